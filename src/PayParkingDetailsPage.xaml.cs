@@ -12,7 +12,6 @@ using Plugin.Permissions.Abstractions;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using FFImageLoading;
 using Flurl;
 using Flurl.Http;
 using Plugin.Settings;

@@ -180,6 +180,8 @@ namespace ParkByAgent
             }
         }
 
+        void OnSearchTextChanged(object sender, TextChangedEventArgs e) => FilterLocations(e.NewTextValue);
+
         void FilterLocations(string filter)
         {
             areaListView.BeginRefresh();

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ParkByAgent
 {
-	[XamlFilePath("/Users/devuser/Projects/Evverix/ParkByAgent/ParkByAgent/Profile/ProfilePage.xaml")]
 	public partial class ProfilePage : ContentPage
 	{
 		public ProfilePage()

@@ -161,7 +161,7 @@ namespace ParkByAgent
         {
             // Assumes MainPage is a RootPage whose Detail is a NavigationPage; any other layout
             // makes this throw.
-            Page page = (((RootPage)Application.Current.MainPage).Detail as NavigationPage).CurrentPage;
+            object page = (((RootPage)Application.Current.MainPage).Detail as NavigationPage).CurrentPage;
             PopupEmail popupEmail = new PopupEmail(ref page);
             if (!string.IsNullOrEmpty(email)) {
                 popupEmail.SetEmail(email);

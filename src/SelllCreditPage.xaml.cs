@@ -169,7 +169,7 @@ namespace ParkByAgent
                 // print
                 var printDetails = new Dictionary<string, string>();
                 printDetails.Add("total", data["credit"].ToString());
-                await receiptPage.setPrintContent((int)CategoryType.SELL_CREDIT, receiptDetails, printDetails);
+                await receiptPage.setPrintContent((int)Config.TransactionType.SellCredit, receiptDetails, printDetails);
 
                 await Navigation.PushAsync(receiptPage);
             }

@@ -139,8 +139,8 @@ namespace ParkByAgent
                     
                     switch (history.type)
                     {
-                        case (int)Config.TransactionType.Start:
-                        case (int)Config.TransactionType.Extend:
+                        case (int)Config.TransactionType.PayParking:
+                        case (int)Config.TransactionType.ExtendParking:
                             // Label resources end with a colon for form display; it is stripped
                             // here because the receipt supplies its own separator.
                             receipt.Add(AppResources.StateLabel.Replace(":", ""), transactionDetails["state"].ToString());
@@ -172,7 +172,7 @@ namespace ParkByAgent
                             moreData.Add("gstamount", transactionDetails["gstamount"].ToString());
 
                             break;
-                        case (int)Config.TransactionType.TopUp:
+                        case (int)Config.TransactionType.SellCredit:
                             receipt.Add(AppResources.Name, transactionDetails["name"].ToString());
                             // Email takes precedence over mobile number; if neither key is present
                             // the row shows an empty string.
@@ -192,7 +192,7 @@ namespace ParkByAgent
                             moreData.Add("total", transactionDetails["amount"].ToString());
 
                             break;
-                        case (int)Config.TransactionType.Permit:
+                        case (int)Config.TransactionType.AddPermit:
                         case (int)Config.TransactionType.ExtendPermit:
 
                             if (transactionDetails["email"] != null)
@@ -226,7 +226,7 @@ namespace ParkByAgent
                             moreData.Add("gstamount", transactionDetails["gstamount"].ToString());
 
                             break;
-                        case (int)Config.TransactionType.Compound:
+                        case (int)Config.TransactionType.PayCompound:
                             receipt.Add(AppResources.CompoundNo, transactionDetails["compoundNo"].ToString());
                             receipt.Add(AppResources.OffenceCode, transactionDetails["offenceCode"].ToString());
                             receipt.Add(AppResources.StateLabel.Replace(":", ""), transactionDetails["state"].ToString());
@@ -276,7 +276,7 @@ namespace ParkByAgent
         {
             // Permit transactions send all row IDs as a JSON array; other types send only the
             // first ID, so an empty rowID throws here.
-            if (transaction.type == (int)Config.TransactionType.Permit || transaction.type == (int)Config.TransactionType.ExtendPermit)
+            if (transaction.type == (int)Config.TransactionType.AddPermit || transaction.type == (int)Config.TransactionType.ExtendPermit)
             {
                 transactionId = JsonConvert.SerializeObject(transaction.rowID);
             }

@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms.Xaml;
 using Newtonsoft.Json.Linq;
-using ParkByAgent.Plugins;
 
 namespace ParkByAgent
 {

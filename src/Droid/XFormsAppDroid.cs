@@ -1,5 +1,6 @@
 using System;
 using Android.App;
+using XLabs.Forms;
 using XLabs.Platform.Mvvm;
 using Xamarin.Forms;
 using XLabs.Platform.Services;

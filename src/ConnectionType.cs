@@ -1,0 +1,7 @@
+namespace ParkByAgent
+{
+	public enum ConnectionType
+	{
+		Bluetooth
+	}
+}

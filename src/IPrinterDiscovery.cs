@@ -1,0 +1,18 @@
+using LinkOS.Plugin.Abstractions;
+
+namespace ParkByAgent
+{
+	/// <summary>
+	/// Finds Zebra printers; found printers are reported through the handler.
+	/// </summary>
+	public interface IPrinterDiscovery
+	{
+		void CancelDiscovery();
+
+		void FindBluetoothPrinters(IDiscoveryHandler handler);
+
+		void FindUSBPrinters(IDiscoveryHandler handler);
+
+		void RequestUSBPermission(IDiscoveredPrinterUsb printer);
+	}
+}

@@ -1,0 +1,57 @@
+// Stands in for the app's backend API: an ASP.NET Core minimal API answering
+// GET /{anything}/m/Agent/{endpoint} (the address the app builds from url.txt and Config.UrlForAPI),
+// the logo images its receipt replies name, and the portal's online top-up page.
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json.Nodes;
+
+public static class ApiServerApp
+{
+	// Builds the app without running it: --urls as for any ASP.NET app; the seed is seed.json beside
+	// the assembly, or the file given by --seed.
+	public static WebApplication Create(string[] args)
+	{
+		var builder = WebApplication.CreateBuilder(args);
+		builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+		var app = builder.Build();
+		var seed = app.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
+		var api = new AgentApi(JsonNode.Parse(File.ReadAllText(seed)).AsObject());
+		var png = BlankPng(160, 48);
+		app.MapGet("/logo/{file}", (string file) => api.HasLogo(file) ? Results.File(png, "image/png") : Results.NotFound());
+		app.MapGet("/wva/online-payment-topup", (HttpRequest r) => api.Topup(r.Query));
+		app.MapGet("/{**path}", (HttpRequest r, string path) =>
+		{
+			int i = (path ?? "").IndexOf("m/Agent/", StringComparison.Ordinal);
+			if (i < 0 || path.IndexOf('/', i + 8) >= 0) return Results.NotFound();
+			return Results.Content(api.Handle(path[(i + 8)..], r.Query, $"{r.Scheme}://{r.Host}").ToJsonString(), "application/json");
+		});
+		return app;
+	}
+
+	// A fully transparent RGBA PNG: the blank placeholder for every logo.
+	static byte[] BlankPng(int w, int h)
+	{
+		var z = new MemoryStream();
+		using (var zs = new ZLibStream(z, CompressionLevel.Optimal)) zs.Write(new byte[(w * 4 + 1) * h]);
+		var png = new MemoryStream();
+		png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+		void BE(int v) => png.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+		void Chunk(string type, byte[] data)
+		{
+			BE(data.Length);
+			var td = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+			png.Write(td);
+			uint c = 0xFFFFFFFF;
+			foreach (var b in td)
+			{
+				c ^= b;
+				for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+			}
+			BE((int)~c);
+		}
+		Chunk("IHDR", new byte[] { 0, 0, (byte)(w >> 8), (byte)w, 0, 0, (byte)(h >> 8), (byte)h, 8, 6, 0, 0, 0 });
+		Chunk("IDAT", z.ToArray());
+		Chunk("IEND", Array.Empty<byte>());
+		return png.ToArray();
+	}
+}
