@@ -44,8 +44,9 @@ namespace Host
 		static readonly HostNavigation nav = new HostNavigation();
 		static readonly List<Alert> alerts = new List<Alert>();
 		static readonly HashSet<Page> shown = new HashSet<Page>();
-		// Each CustomTimePickerAndroid seen on screen, and whether its time dialog is open.
-		static readonly Dictionary<CustomTimePickerAndroid, bool> timeDialogs = new Dictionary<CustomTimePickerAndroid, bool>();
+		// Each picker seen on screen (Picker, DatePicker, CustomTimePickerAndroid), and whether its
+		// dialog is open.
+		static readonly Dictionary<VisualElement, bool> dialogs = new Dictionary<VisualElement, bool>();
 		static Page mainPage;
 
 		public static UiLoop Ui { get; private set; }
@@ -85,7 +86,7 @@ namespace Host
 				alerts.Clear();
 				nav.Modals.Clear();
 				shown.Clear();
-				timeDialogs.Clear();
+				dialogs.Clear();
 				OpenedUris.Clear();
 				lock (Ui.Crashes) Ui.Crashes.Clear();
 				Application.Current = null;
@@ -119,7 +120,8 @@ namespace Host
 
 		public static string Screen() => Ui.Invoke(Render);
 
-		// Waits until the UI queue is empty and no HTTP request is in flight for a while.
+		// Waits until the UI queue is empty and no HTTP request is in flight for a while (longer
+		// while an event handler of the app still runs and no alert waits for an answer).
 		public static bool Settle()
 		{
 			var watch = Stopwatch.StartNew();
@@ -130,7 +132,7 @@ namespace Host
 				if (Ui.Pending == 0 && Volatile.Read(ref CountingHttpClientFactory.InFlight) == 0)
 				{
 					if (quietSince < 0) quietSince = watch.ElapsedMilliseconds;
-					else if (watch.ElapsedMilliseconds - quietSince >= 150) return true;
+					else if (watch.ElapsedMilliseconds - quietSince >= (Ui.Operations > 0 && Ui.Invoke(() => alerts.Count) == 0 ? 1000 : 150)) return true;
 				}
 				else
 					quietSince = -1;
@@ -200,12 +202,25 @@ namespace Host
 				page.IsPlatformEnabled = true;
 				if (shown.Add(page))
 					page.SendAppearing();
-				foreach (var picker in Tree(page).OfType<CustomTimePickerAndroid>().Where(p => !timeDialogs.ContainsKey(p)).ToList())
+				foreach (var picker in Tree(page).OfType<VisualElement>().Where(p => (p is Picker || p is DatePicker || p is CustomTimePickerAndroid) && !dialogs.ContainsKey(p)).ToList())
 				{
-					timeDialogs[picker] = false;
-					picker.Text = "01:00";
-					// The renderer opens the time dialog on any TextColor change.
-					picker.PropertyChanged += (s, e) => { if (e.PropertyName == Label.TextColorProperty.PropertyName) timeDialogs[picker] = true; };
+					dialogs[picker] = false;
+					if (picker is CustomTimePickerAndroid time)
+					{
+						// The renderer starts at 01:00 and opens its dialog on any TextColor change.
+						time.Text = "01:00";
+						time.PropertyChanged += (s, e) => { if (e.PropertyName == Label.TextColorProperty.PropertyName) dialogs[time] = true; };
+					}
+					else
+					{
+						// Focus() opens the picker's dialog, Unfocus() closes it.
+						picker.FocusChangeRequested += (s, e) =>
+						{
+							dialogs[picker] = e.Focus;
+							Focus(picker, e.Focus);
+							e.Result = true;
+						};
+					}
 				}
 			}
 		}
@@ -294,6 +309,13 @@ namespace Host
 			return true;
 		}
 
+		static bool InCell(Element e)
+		{
+			for (; e != null; e = e.Parent)
+				if (e is Cell) return true;
+			return false;
+		}
+
 		static bool IsEnabled(Element e)
 		{
 			for (; e != null; e = e.Parent)
@@ -301,15 +323,41 @@ namespace Host
 			return true;
 		}
 
+		static VisualElement OpenDialog => dialogs.FirstOrDefault(kv => kv.Value).Key;
+
+		// A touch on the screen finds no dialog over it.
+		static void CheckNoDialog()
+		{
+			if (alerts.Count > 0) throw new HostError("an alert is open: answer it or press back");
+			if (OpenDialog != null) throw new HostError("a picker dialog is open: choose in it or press back");
+			if (((UserDialogsImpl)UserDialogs.Instance).IsLoading) throw new HostError("the loading indicator covers the screen");
+		}
+
 		// A touch on an element: it must be shown and enabled, with no dialog over the screen.
 		static T Touch<T>(T e, string name) where T : Element
 		{
-			if (alerts.Count > 0) throw new HostError("an alert is open: answer it or press back");
-			if (timeDialogs.Any(kv => kv.Value)) throw new HostError("a time dialog is open: set a time or press back");
-			if (((UserDialogsImpl)UserDialogs.Instance).IsLoading) throw new HostError("the loading indicator covers the screen");
+			CheckNoDialog();
 			if (!IsShown(e)) throw new HostError(name + " is not visible");
 			if (!IsEnabled(e)) throw new HostError(name + " is disabled");
 			return e;
+		}
+
+		// A picker's dialog: the one open, else opened by a touch on the picker.
+		static T OpenOrTouch<T>(T picker, string name) where T : VisualElement
+		{
+			if (picker != OpenDialog)
+			{
+				Touch(picker, name);
+				dialogs[picker] = true;
+				Focus(picker, true);
+			}
+			return picker;
+		}
+
+		static void CloseDialog(VisualElement picker)
+		{
+			dialogs[picker] = false;
+			Focus(picker, false);
 		}
 
 		static void Focus(VisualElement v, bool focused) => v.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, focused);
@@ -343,19 +391,19 @@ namespace Host
 					return Tap(rest);
 				case "pick":
 				{
-					var e = Touch(Find(name), name);
+					var e = Find(name);
 					int index = int.Parse(value, CultureInfo.InvariantCulture);
 					if (e is SegmentedControl segments)
 					{
+						Touch(segments, name);
 						if (index < 0 || index >= segments.Children.Count) throw new HostError("no option " + index);
 						segments.SelectedValue = segments.Children[index].Text;
 						return null;
 					}
-					var picker = e as Picker ?? throw new HostError(name + " is not a picker");
+					var picker = OpenOrTouch(e as Picker ?? throw new HostError(name + " is not a picker"), name);
 					if (index < 0 || index >= picker.Items.Count) throw new HostError("no item " + index + " in " + name);
-					Focus(picker, true);
 					picker.SelectedIndex = index;
-					Focus(picker, false);
+					CloseDialog(picker);
 					return null;
 				}
 				case "row":
@@ -369,10 +417,9 @@ namespace Host
 				}
 				case "date":
 				{
-					var picker = Touch(Find<DatePicker>(name), name);
-					Focus(picker, true);
+					var picker = OpenOrTouch(Find<DatePicker>(name), name);
 					picker.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-					Focus(picker, false);
+					CloseDialog(picker);
 					return null;
 				}
 				case "check":
@@ -389,10 +436,10 @@ namespace Host
 				{
 					// The time dialog of the renderer (src/Droid/CustomTimePickerRenderer.cs).
 					var picker = Find<CustomTimePickerAndroid>(name);
-					if (!timeDialogs.TryGetValue(picker, out bool open) || !open) throw new HostError("the time dialog of " + name + " is not open");
+					if (picker != OpenDialog) throw new HostError("the time dialog of " + name + " is not open");
 					var time = TimeSpan.ParseExact(value, "hh\\:mm", CultureInfo.InvariantCulture);
 					if (time.Minutes % Math.Max(picker.MinuteInterval, 1) != 0) throw new HostError("the dialog's minutes step by " + picker.MinuteInterval);
-					timeDialogs[picker] = false;
+					dialogs[picker] = false;
 					Focus(picker, true);
 					picker.Text = time.Hours.ToString("00") + ":" + time.Minutes.ToString("00");
 					Focus(picker, false);
@@ -426,6 +473,7 @@ namespace Host
 				case "menu":
 				{
 					// The navigation bar's menu button of a flyout page.
+					CheckNoDialog();
 					var flyout = TopChain().OfType<FlyoutPage>().LastOrDefault() ?? throw new HostError("no menu on this page");
 					flyout.IsPresented = !flyout.IsPresented;
 					return null;
@@ -447,6 +495,7 @@ namespace Host
 				var item = page.ToolbarItems.FirstOrDefault(t => t.Text == target);
 				if (item != null)
 				{
+					CheckNoDialog();
 					((IMenuItemController)item).Activate();
 					return null;
 				}
@@ -484,10 +533,11 @@ namespace Host
 				alert.Cancel();
 				return null;
 			}
-			var dialog = timeDialogs.FirstOrDefault(kv => kv.Value).Key;
+			var dialog = OpenDialog;
 			if (dialog != null)
 			{
-				timeDialogs[dialog] = false;
+				dialogs[dialog] = false;
+				Focus(dialog, false);
 				return null;
 			}
 			if (((UserDialogsImpl)UserDialogs.Instance).IsLoading)
@@ -617,7 +667,12 @@ namespace Host
 			foreach (var e in Tree(page))
 			{
 				if (!names.TryGetValue(e, out var name))
+				{
+					// Texts shown without a name (bound or fixed), outside list rows.
+					if ((e is Label || e is Button) && !string.IsNullOrEmpty(Text(e)) && IsShown(e) && !InCell(e))
+						sb.AppendLine("  - " + Q(Text(e)));
 					continue;
+				}
 				sb.AppendLine("  " + name + ": " + Value(e) + (IsShown(e) ? "" : " (hidden)") + (IsEnabled(e) ? "" : " (disabled)"));
 				if (e is ListView list)
 				{
@@ -634,8 +689,8 @@ namespace Host
 					}
 				}
 			}
-			foreach (var dialog in timeDialogs.Where(kv => kv.Value))
-				sb.AppendLine("TIME DIALOG " + (names.TryGetValue(dialog.Key, out var name) ? name : "") + " " + Q(dialog.Key.Text));
+			if (OpenDialog != null)
+				sb.AppendLine("DIALOG " + (names.TryGetValue(OpenDialog, out var name) ? name : "") + ": " + Value(OpenDialog));
 			var loading = (UserDialogsImpl)UserDialogs.Instance;
 			if (loading.IsLoading)
 				sb.AppendLine("LOADING " + Q(loading.LoadingTitle));

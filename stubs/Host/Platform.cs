@@ -35,6 +35,12 @@ namespace Host
 		// Work queued or running.
 		public int Pending => Volatile.Read(ref pending);
 
+		// The app's async void methods (its event handlers) still running.
+		public int Operations => Volatile.Read(ref operations);
+		int operations;
+		public override void OperationStarted() => Interlocked.Increment(ref operations);
+		public override void OperationCompleted() => Interlocked.Decrement(ref operations);
+
 		public override void Post(SendOrPostCallback d, object state)
 		{
 			Interlocked.Increment(ref pending);

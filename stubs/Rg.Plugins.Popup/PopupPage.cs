@@ -13,5 +13,8 @@ namespace Rg.Plugins.Popup.Pages
 			get { return (bool)GetValue(CloseWhenBackgroundIsClickedProperty); }
 			set { SetValue(CloseWhenBackgroundIsClickedProperty, value); }
 		}
+
+		// Not handled here, so the back button pops the popup itself.
+		protected override bool OnBackButtonPressed() => false;
 	}
 }

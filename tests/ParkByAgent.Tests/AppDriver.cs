@@ -1,0 +1,72 @@
+// Test helper: runs the app from the Host's start (stubs/Host) against the API stand-in
+// (stubs/ApiServer) on a free loopback port, with its own device folder.
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ParkByAgent.Tests
+{
+	public sealed class AppDriver : IDisposable
+	{
+		// Near area 101 (Jalan Melati, council MBSI) of the seed.
+		public const string NearMelati = "3.0739,101.5184";
+		readonly WebApplication server;
+		public readonly string Dir;
+		public readonly string ApiAddress;
+
+		public AppDriver(string gps = NearMelati, string printers = null)
+		{
+			server = ApiServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+			server.StartAsync().Wait();
+			ApiAddress = server.Urls.First();
+			Dir = Path.Combine(Path.GetTempPath(), "pba-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Dir);
+			File.WriteAllText(Path.Combine(Dir, "url.txt"), ApiAddress + "/www");
+			Environment.SetEnvironmentVariable("DEVICE_DIR", Dir);
+			Environment.SetEnvironmentVariable("CONNECTIVITY_HOSTS", "amazon.com=" + new Uri(ApiAddress).Authority);
+			Environment.SetEnvironmentVariable("GEOLOCATOR_POSITION", gps);
+			Environment.SetEnvironmentVariable("LINKOS_BLUETOOTH_PRINTERS", printers);
+		}
+
+		public string Start()
+		{
+			HostApp.Start();
+			return HostApp.Screen();
+		}
+
+		public string Do(string command) => HostApp.Do(command);
+
+		// Signs in from the login page; returns the home page's screen.
+		public string Login(string user = "agent1", string password = "secret1")
+		{
+			Start();
+			Do("type usernameText " + user);
+			Do("type passwordText " + password);
+			return Do("tap loginButton");
+		}
+
+		// Runs the commands in order and returns the last screen.
+		public string Run(params string[] commands)
+		{
+			string screen = null;
+			foreach (var command in commands)
+			{
+				screen = Do(command);
+				Assert.DoesNotContain("error:", screen);
+			}
+			return screen;
+		}
+
+		public void Dispose()
+		{
+			HostApp.Reset();
+			server.StopAsync().Wait();
+			Directory.Delete(Dir, true);
+		}
+	}
+}
