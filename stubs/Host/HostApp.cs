@@ -207,8 +207,8 @@ namespace Host
 					dialogs[picker] = false;
 					if (picker is CustomTimePickerAndroid time)
 					{
-						// The renderer starts at 01:00 and opens its dialog on any TextColor change.
-						time.Text = "01:00";
+						// The renderer starts at the minimum duration and opens its dialog on any TextColor change.
+						time.Text = TimeSpan.FromMinutes(time.MinimumDurationMinutes).ToString("hh\\:mm", CultureInfo.InvariantCulture);
 						time.PropertyChanged += (s, e) => { if (e.PropertyName == Label.TextColorProperty.PropertyName) dialogs[time] = true; };
 					}
 					else
@@ -425,6 +425,16 @@ namespace Host
 				case "check":
 				{
 					var e = Touch(Find(name), name);
+					if (e is ListView list)
+					{
+						// A switch or check box in a list row: check LIST INDEX true.
+						var rows = Rows(list);
+						var rowArgs = value.Split(new[] { ' ' }, 2);
+						int index = int.Parse(rowArgs[0], CultureInfo.InvariantCulture);
+						if (index < 0 || index >= rows.Count) throw new HostError("no row " + index + " in " + name);
+						e = Touch(ShownTree(rows[index].Cell).FirstOrDefault(c => c is Switch || c is XLabs.Forms.Controls.CheckBox || c is CheckBox) ?? throw new HostError("no switch or check box in row " + index + " of " + name), name);
+						value = rowArgs.Length > 1 ? rowArgs[1] : "";
+					}
 					bool on = bool.Parse(value);
 					if (e is Switch toggle) toggle.IsToggled = on;
 					else if (e is XLabs.Forms.Controls.CheckBox box) box.Checked = on;
@@ -619,7 +629,7 @@ namespace Host
 				case TextCell text: texts = new[] { text.Text, text.Detail }; break;
 				case SwitchCell toggle: texts = new[] { toggle.Text, toggle.On.ToString() }; break;
 				case EntryCell entry: texts = new[] { entry.Label, entry.Text }; break;
-				case ViewCell view: texts = view.View == null ? new string[0] : ShownTree(view.View).Select(Text); break;
+				case ViewCell view: texts = view.View == null ? new string[0] : ShownTree(view.View).Select(e => e is Switch toggle ? "Switch " + toggle.IsToggled : Text(e)); break;
 				default: texts = new[] { cell.BindingContext?.ToString() }; break;
 			}
 			return string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t)));
