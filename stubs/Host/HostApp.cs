@@ -657,7 +657,7 @@ namespace Host
 				case WebView web: return "WebView " + ((web.Source as UrlWebViewSource)?.Url ?? (web.Source is HtmlWebViewSource ? "(html)" : ""));
 				case Image image: return "Image " + image.Source;
 				case ZXingScannerView scanner: return "Scanner " + (scanner.IsScanning ? "scanning" : "idle");
-				case ListView list: return "ListView";
+				case ListView list: return "ListView" + (list.Header is string header ? " header " + Q(header) : "");
 				default: return e.GetType().Name;
 			}
 		}
