@@ -37,8 +37,9 @@ namespace ParkByAgent.Droid
             {
                 label = e.NewElement;
                 label.Focus();
-                // The label starts at 01:00 whatever the minimum duration is.
-                label.Text = "01:00";
+                // The label starts at the minimum duration, as the dialog does and as the page
+                // prices it.
+                label.Text = ts.Hours.ToString("00") + ":" + ts.Minutes.ToString("00");
                 this.Control.Focusable = true;
                 this.Control.FocusableInTouchMode = true;
                 this.Control.Clickable = false;

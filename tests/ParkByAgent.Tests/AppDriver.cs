@@ -19,9 +19,10 @@ namespace ParkByAgent.Tests
 		public readonly string Dir;
 		public readonly string ApiAddress;
 
-		public AppDriver(string gps = NearMelati, string printers = null)
+		// seed: a seed file for the API stand-in instead of its seed.json.
+		public AppDriver(string gps = NearMelati, string printers = null, string seed = null)
 		{
-			server = ApiServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+			server = ApiServerApp.Create(seed == null ? new[] { "--urls", "http://127.0.0.1:0" } : new[] { "--urls", "http://127.0.0.1:0", "--seed", seed });
 			server.StartAsync().Wait();
 			ApiAddress = server.Urls.First();
 			Dir = Path.Combine(Path.GetTempPath(), "pba-" + Guid.NewGuid().ToString("N"));
