@@ -512,9 +512,10 @@ namespace ParkByAgent
                 {
                     // The total arrives as display text: the AppResources.Credits text is removed,
                     // and Convert.ToInt32 throws if what remains is not a whole number. Without
-                    // TotalCredits, both the total and the GST stay 0.
+                    // TotalCredits, both the total and the GST stay 0; the GST also stays 0 when the
+                    // caller sets no "gstamount", as the compound and bay paths do not.
                     totalCredits = Convert.ToInt32(receipt[AppResources.TotalCredits].Replace(AppResources.Credits, "").Trim());
-                    totalGST = Convert.ToDouble(extraInfo["gstamount"]);
+                    totalGST = extraInfo.ContainsKey("gstamount") ? Convert.ToDouble(extraInfo["gstamount"]) : 0;
                 }
 
                 if (transactionType == 0 || transactionType == 1)
