@@ -46,5 +46,6 @@ namespace ParkByAgent
 		public string CompanyPhone { get; set;}
 		public string CompanyFax { get; set;}
 		public string CompanyContactPerson { get; set;}
+		public string CompanyMobile { get; set;}
 	}
 }

@@ -103,6 +103,7 @@ namespace ParkByAgent
 				bay.CompanyPhone = companyPhoneText.Text.Trim ();
 				bay.CompanyFax = companyFaxText.Text.Trim ();
 				bay.CompanyContactPerson = companyContactText.Text.Trim ();
+				bay.CompanyMobile = companyMobileText.Text.Trim ();
 			}
 
 			return bay;

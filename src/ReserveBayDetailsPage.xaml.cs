@@ -210,10 +210,8 @@ namespace ParkByAgent
                 reserveBay.fk_area = -1;
                 SetLocation(reserveBay.fk_area, reserveBay.area);
                 bayText.Text = reserveBay.bayNo;
-                // This is a new Vehicle that holds only vehicleNo, not one of the two items in
-                // ItemsSource. Whether the picker matches it depends on how Vehicle defines
-                // equality.
-                vehiclePicker.SelectedItem = new Vehicle {vehicleNo = reserveBay.vehicle};
+                // The stored vehicle type ("Any" or "Specific") selects its item of ItemsSource.
+                vehiclePicker.SelectedItem = vehicleList.Find(v => v.vehicleNo == reserveBay.vehicle);
                 SetVehicle();
                 // An extension starts the day after the current end. For example, an end date of
                 // 31/03 gives a start of 01/04. The picker's date event then fetches the new end
@@ -409,9 +407,8 @@ namespace ParkByAgent
                     // is hidden or locked by IsAdd.
                     if (!isAdd)
                     {
-                        // Same pattern as the vehicle: a fresh CouncilRate carrying only the
-                        // stored purpose name.
-                        purposePicker.SelectedItem = new CouncilRate {name = reserveBay.purpose};
+                        // Same pattern as the vehicle: the rate of the stored reservation.
+                        purposePicker.SelectedItem = list.Find(r => r.id == reserveBay.fk_councilrates);
                         SetPurpose();
                     }
                 }
@@ -810,6 +807,7 @@ namespace ParkByAgent
                         obj.officephone = reserveBay.CompanyPhone;
                         obj.officefax = reserveBay.CompanyFax;
                         obj.contactperson = reserveBay.CompanyContactPerson;
+                        obj.mobileNo = reserveBay.CompanyMobile;
                     }
 
                     url = Config.UrlForAPI

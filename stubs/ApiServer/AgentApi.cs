@@ -631,7 +631,8 @@ class AgentApi
 			["id"] = I(b, "id"), ["council"] = S(Council(I(b, "fk_council")), "code"), ["fk_council"] = I(b, "fk_council"), ["fk_councilrates"] = I(b, "fk_councilrates"),
 			["fk_area"] = I(b, "fk_area"), ["area"] = S(Find(areas, I(b, "fk_area")), "name"), ["bayNo"] = S(b, "bayNo"), ["vehicle"] = S(b, "vehicle"),
 			["purpose"] = S(Find(rates, I(b, "fk_councilrates")), "name"), ["status"] = DT(b, "endDate") >= DateTime.Today ? "Active" : "Expired",
-			["startDate"] = S(b, "startDate"), ["endDate"] = S(b, "endDate"), ["fk_vehiclemember"] = S(b, "fk_vehiclemember")
+			["startDate"] = S(b, "startDate"), ["endDate"] = S(b, "endDate"), ["fk_vehiclemember"] = S(b, "fk_vehiclemember"),
+			["transactionInfo"] = b["transactionInfo"]?.DeepClone()
 		};
 	}
 
