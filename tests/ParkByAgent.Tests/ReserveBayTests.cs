@@ -50,6 +50,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver())
 			{
 				var screen = OpenMemberBays(app);
+				int balance = Balance(app);
 				Assert.Contains("[0] B12 | Pusat Bandar Seri Indah | Specific | Active", screen);
 				Assert.Contains("[1] M05 | Jalan Melati | Any | Expired", screen);
 				app.Run("tap skipButton", "type NRIClText 900101145678");
@@ -76,7 +77,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppResources.Type + " | " + AppResources.Personal, screen);
 				Assert.Contains("printButton: Button \"" + AppResources.PrintSlip + "\"", screen);
 
-				Assert.Equal(500000 - 30000, Balance(app));
+				Assert.Equal(balance - 30000, Balance(app));
 				var bay = Bay(app, "C7");
 				Assert.Equal("Specific", (string)bay["vehicle"]);
 				Assert.Equal("[12]", (string)bay["fk_vehiclemember"]);
@@ -92,6 +93,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver())
 			{
 				OpenMemberBays(app, "0123456789");
+				int balance = Balance(app);
 				var screen = app.Do("row ePermitListView 1");
 				Assert.Contains("bayText: Entry \"M05\" (disabled)", screen);
 				// The stored purpose (rate 22) and vehicle type are selected, not merely shown.
@@ -110,7 +112,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("Reserved bay extension M05 at Jalan Melati (MBSI), 2 month(s)", screen);
 				Assert.Contains(AppResources.Purpose + " | Residential", screen);
 
-				Assert.Equal(500000 - 40000, Balance(app));
+				Assert.Equal(balance - 40000, Balance(app));
 				var bay = Bay(app, "M05");
 				Assert.Equal("Active", (string)bay["status"]);
 				Assert.Equal(DateTime.Today.AddMonths(2).AddDays(-1), DateTime.Parse((string)bay["endDate"], CultureInfo.InvariantCulture));
