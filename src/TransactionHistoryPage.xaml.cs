@@ -245,6 +245,25 @@ namespace ParkByAgent
                             receipt.Add(AppResources.TotalAmount, string.Format("RM{0}", transactionDetails["charge"]));
 
                             break;
+                        case (int)Config.TransactionType.AddReserveBay:
+                        case (int)Config.TransactionType.ExtendReserveBay:
+                            // The rows of the bay receipt (ReserveBayDetailsPage.ShowReceipt), with the
+                            // same company rule for the type and the credit paid.
+                            receipt.Add(AppResources.Type, string.IsNullOrEmpty(transactionDetails["registrationNo"]?.ToString()) ? AppResources.Personal : AppResources.Commercial);
+                            receipt.Add(AppResources.StateLabel.Replace(":", ""), transactionDetails["state"].ToString());
+                            receipt.Add(AppResources.CouncilLabel.Replace(":", ""), transactionDetails["council"].ToString());
+                            receipt.Add(AppResources.LocationLabel.Replace(":", ""), transactionDetails["area"].ToString());
+                            receipt.Add(AppResources.BayNumber, transactionDetails["bayNo"].ToString());
+                            receipt.Add(AppResources.Purpose, transactionDetails["purpose"].ToString());
+                            receipt.Add(AppResources.VehicleType, transactionDetails["vehicle"].ToString());
+                            receipt.Add(AppResources.StartDate, DateTime.Parse(transactionDetails["startDate"].ToString()).ToString("dd/MM/yyyy "));
+                            receipt.Add(AppResources.EndDate, DateTime.Parse(transactionDetails["endDate"].ToString()).ToString("dd/MM/yyyy "));
+                            receipt.Add(AppResources.TotalCredits, transactionDetails["credit"].ToString());
+                            receipt.Add(AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(transactionDetails["credit"].ToString())));
+
+                            moreData.Add("customerCode", transactionDetails["customerCode"].ToString());
+
+                            break;
                     }
 
                     Config.TransactionType transactioType = (Config.TransactionType)history.type;

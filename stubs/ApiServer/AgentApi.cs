@@ -653,6 +653,10 @@ class AgentApi
 		var details = BayJson(b);
 		details["startDate"] = start.ToString(Fmt);
 		details["credit"] = credit;
+		var m = Find(members, I(b, "fk_member"));
+		details["state"] = StateName(Council(I(b, "fk_council")));
+		details["customerCode"] = string.IsNullOrEmpty(S(m, "email")) ? S(m, "mobileNo") : S(m, "email");
+		details["registrationNo"] = S(b["transactionInfo"], "registrationNo") ?? "";
 		var desc = $"{(type == 5 ? "Reserved bay" : "Reserved bay extension")} {S(b, "bayNo")} at {S(details, "area")} ({S(details, "council")}), {months} month(s)";
 		var t = Record(agent, type, desc, credit, new[] { I(b, "id") }, details);
 		return Ok(new JsonObject { ["receiptNo"] = S(t, "referenceNo"), ["date"] = DT(t, "date").ToString(ShowFmt, Inv), ["description"] = desc, ["permitID"] = I(b, "id") });

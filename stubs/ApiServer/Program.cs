@@ -16,7 +16,8 @@
 // - members: 1 Nur Aisyah, aisyah@example.com, 0123456789, 1500 credits, vehicles WXY1234 (11),
 //   BKL88 (12); 2 Tan Ah Kow, tan@example.com, 0198765432, 0 credits, PKM5566 (21).
 // - parkings: 5001 WXY1234 in area 101, started 30 min ago, 120 min (active; paid by agent1);
-//   5002 PKM5566 in area 201, ended a day ago.
+//   5002 PKM5566 in area 201, ended a day ago
+//   (paid by agent1, so its history spans two days).
 // - compounds: 9001 MBSI2024000123 WXY1234 RM30 payable; 9002 MBSI2024000456 WXY1234 RM100 not
 //   payable; 9003 MPTJ2024000789 PKM5566 RM50 payable.
 // - permit 7001 (member 1, WXY1234, area 101, ends in 30 days); bays 8001 B12 (member 1, Active),
