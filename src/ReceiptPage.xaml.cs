@@ -475,7 +475,7 @@ namespace ParkByAgent
             // constructor sets.
             if (transactionType == 3 || transactionType == 4)
             {
-                setPrintContentMultiple(transactionType, receipt, extraInfo);
+                await setPrintContentMultiple(transactionType, receipt, extraInfo);
                 return;
             }
 
@@ -620,7 +620,7 @@ namespace ParkByAgent
             }
         }
 
-        public async void setPrintContentMultiple(int transactionType, Dictionary<string, string> receipt, Dictionary<string, string> extraInfo)
+        public async Task setPrintContentMultiple(int transactionType, Dictionary<string, string> receipt, Dictionary<string, string> extraInfo)
         {
             var transactionTitle = "";
             // Each extra permit adds the page height less 60. With the default 828 and 3 permits
@@ -645,12 +645,13 @@ namespace ParkByAgent
                 // empty.
                 string councilCode = string.IsNullOrEmpty(permit.code) ? permit.councilCode : permit.code;
 
-                // logoList and operatorList cache by council code. Each council's details and logo
-                // are fetched once, however many permits share it.
+                // logoList and operatorList cache by council code, so each council's logo and
+                // operator are fetched once; its details (name, address) are read for each permit,
+                // as extraInfo holds only the last council's.
+                extraInfo["Council"] = councilCode;
+                await getCouncilDetails(extraInfo);
                 if (!logoList.ContainsKey(councilCode))
                 {
-                    extraInfo["Council"] = councilCode;
-                    await getCouncilDetails(extraInfo);
                     logoList.Add(councilCode, extraInfo["logo"]);
                     await getReceiptStuff(extraInfo);
                     operatorList.Add(councilCode, extraInfo["operator"]);
@@ -672,8 +673,8 @@ namespace ParkByAgent
                 if (Config.PrinterSelectedType.Length == 0)
                 {
                     zebraPrintContent += setZebraContent(malayReceipt, extraInfo);
-                    networkPrintContent = setNetworkPrinterContent(malayReceipt, extraInfo);
-                    return;
+                    networkPrintContent += setNetworkPrinterContent(malayReceipt, extraInfo);
+                    continue;
                 }
 
                 if (Config.PrinterSelectedType == Config.PrinterType.Zebra.ToString())
@@ -809,9 +810,6 @@ namespace ParkByAgent
                 content.AppendLine("<div style=\"text-align: right; width:100%\">");
                 content.AppendFormat("{0}: {1}\n", extra["ReceiptNumberTitle"], extra["Receipt No"]);
                 content.AppendLine("</div>");
-            } else
-            {
-                yPosition += 50;
             }
             content.AppendLine("<div style=\"text-align: center; width:100%\">");
 

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Xamarin.Forms;
-using ParkByAgent.Translation;
 
 namespace ParkByAgent
 {
 	/// <summary>
-	/// Holds new permits as ePermitExtendPage holds the member's existing ones. Its summary
-	/// (PrepareSummary) cannot be reused from there: it is private, reads that page's own list and
-	/// always confirms an extension.
+	/// Holds new permits as ePermitExtendPage holds the member's existing ones.
 	/// </summary>
 	public partial class ePermitAddPage : ContentPage
 	{
@@ -48,9 +45,14 @@ namespace ParkByAgent
 			Navigation.PushAsync(new ePermitDetailsPage(selectedVehicles, new Permit(), this));
 		}
 
+		/// <summary>
+		/// The summary of the ePermitExtendPage that opened this page, with extend false: a confirm
+		/// page that adds the permits.
+		/// </summary>
 		void OnNext(object sender, EventArgs e)
 		{
-			PrepareSummary();
+			Navigation.NavigationStack.OfType<ePermitExtendPage>().Last()
+				.PrepareSummary(permitList.Where(item => item.IsSelected).Select(wrappedItem => wrappedItem.Item).ToList(), false);
 		}
 
 		/// <summary>
@@ -72,36 +74,6 @@ namespace ParkByAgent
 			// Rebinding makes the list redraw the edited permit.
 			ePermitListView.ItemsSource = null;
 			ePermitListView.ItemsSource = permitList;
-		}
-
-		/// <summary>
-		/// The checks of ePermitExtendPage.PrepareSummary, in its order, ending in a confirm page
-		/// that adds the permits.
-		/// </summary>
-		private void PrepareSummary()
-		{
-			var permitsForAdd = permitList.Where(item => item.IsSelected).Select(wrappedItem => wrappedItem.Item).ToList();
-
-			if (permitsForAdd.Count == 0)
-			{
-				DisplayAlert("", AppResources.PermitRequired, "OK");
-				return;
-			}
-
-			if (permitsForAdd.Any(permit => permit.startDate == DateTime.MinValue))
-			{
-				DisplayAlert("", AppResources.OneOrMorePermitsNoStartDate, "OK");
-				return;
-			}
-
-			if (permitsForAdd.GroupBy(x => new { x.vehicleNo, x.startDate, x.fk_council }).Any(g => g.Count() > 1))
-			{
-				DisplayAlert(AppResources.DuplicatesFound, AppResources.OneOrMorePermitsDuplicate, "OK");
-				return;
-			}
-
-			int totalCreditRequired = permitsForAdd.Sum(permit => permit.creditRequired);
-			Navigation.PushAsync(new ePermitConfirmPage(member, permitsForAdd, totalCreditRequired, false));
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace ParkByAgent
 
         void OnNext(object sender, EventArgs e)
         {
-            PrepareSummary();
+            PrepareSummary(permitList.Where(item => item.IsSelected).Select(wrappedItem => wrappedItem.Item).ToList(), true);
         }
 
         private async void listPermitByMember()
@@ -151,12 +151,11 @@ namespace ParkByAgent
 
         /// <summary>
         /// Checks run in order: nothing selected, then a missing start date, then duplicates; only
-        /// when all pass is the confirm page opened.
+        /// when all pass is the confirm page opened. ePermitAddPage passes its new permits with
+        /// extend false.
         /// </summary>
-        private void PrepareSummary()
+        public void PrepareSummary(List<Permit> permitsForExtend, bool extend)
         {
-            var permitsForExtend = permitList.Where(item => item.IsSelected).Select(wrappedItem => wrappedItem.Item).ToList();
-
             if (permitsForExtend.Count == 0)
             {
                 DisplayAlert("", AppResources.PermitRequired, "OK");
@@ -197,7 +196,7 @@ namespace ParkByAgent
                 return;
             }
 
-            ePermitConfirmPage ePermitConfirmPage = new ePermitConfirmPage(member, permitsForExtend, totalCreditRequired, true);
+            ePermitConfirmPage ePermitConfirmPage = new ePermitConfirmPage(member, permitsForExtend, totalCreditRequired, extend);
             Navigation.PushAsync(ePermitConfirmPage);
         }
     }
