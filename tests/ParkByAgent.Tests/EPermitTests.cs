@@ -25,15 +25,6 @@ namespace ParkByAgent.Tests
 
 		static JsonArray Permits(AppDriver app) => Api(app, "listPermitByMember", "member=1")["data"]["permits"].AsArray();
 
-		// Finds member 1 (Nur Aisyah) and switches on the vehicles of the given rows.
-		static string SelectVehicles(AppDriver app, string search, params int[] rows)
-		{
-			app.Run("menu", "row menuListView 3", "type searchText " + search, "tap searchButton");
-			foreach (var row in rows)
-				app.Run($"check vehicleListView {row} true");
-			return app.Run("tap nextButton");
-		}
-
 		// On ePermitAddPage: a new permit for the vehicle of that picker row, at the detected area
 		// (Jalan Melati, MBSI), for months.
 		static string AddPermit(AppDriver app, int vehicle, int months) =>
@@ -53,7 +44,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver(printers: Printer + "=ZQ520"))
 			{
 				app.Login();
-				var screen = SelectVehicles(app, "aisyah@example.com", 0, 1);
+				var screen = app.Run("menu", "row menuListView 3", "type searchText aisyah@example.com", "tap searchButton", "check vehicleListView 0 true", "check vehicleListView 1 true", "tap nextButton");
 				Assert.Contains("ePermitExtendPage", screen);
 				Assert.Contains("WXY1234 | MBSI | Jalan Melati", screen);
 				Assert.Contains("ePermitAddPage", app.Run("tap addPermitButton"));
@@ -101,8 +92,14 @@ namespace ParkByAgent.Tests
 			{
 				app.Login();
 				string end = (string)Permits(app)[0]["endDate"];
-				var screen = SelectVehicles(app, "0123456789", 0);
+				// A vehicle added on the way is registered to the member and listed switched on; it has
+				// no permit to extend.
+				app.Run("menu", "row menuListView 3", "type searchText 0123456789", "tap searchButton", "tap addVehicleButton", "type vehicleText VAN 77", "type descText Van");
+				Assert.Contains("[2] Switch True | VAN77 | Van", app.Run("tap confirmButton"));
+				Assert.Contains("VAN77", Api(app, "findMember", "email=aisyah@example.com").ToJsonString());
+				var screen = app.Run("check vehicleListView 0 true", "tap nextButton");
 				Assert.Contains("[0] Switch False | WXY1234 | MBSI | Jalan Melati", screen);
+				Assert.DoesNotContain("[1]", screen);
 				screen = app.Run("row ePermitListView 0", "tap durationLabel", "pick durationPicker 1");
 				var start = DateTime.Parse(end).AddDays(1);
 				Assert.Contains($"startDatePicker: DatePicker {start:yyyy-MM-dd}", screen);
