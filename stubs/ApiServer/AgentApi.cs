@@ -726,26 +726,4 @@ class AgentApi
 		Console.WriteLine($"[MAIL to {email}] Receipt {S(t, "referenceNo")} of {S(t, "date")}: {S(t, "description")}, {S(t, "credit")} credits");
 		return Ok(null, "Email sent");
 	}
-
-	// The online top-up page of the portal (opened by the app's top-up WebView): a form for the amount,
-	// then the agent is credited and sent to the page address the app waits for.
-	public IResult Topup(IQueryCollection query)
-	{
-		lock (this)
-		{
-			q = query;
-			var token = P("accessToken") ?? "";
-			if (!tokens.TryGetValue(token, out var agent)) return Results.Content($"<html><body>{Expired}</body></html>", "text/html");
-			if (!int.TryParse(P("amount"), out var rm) || rm <= 0)
-				return Results.Content($"<html><body><form method=\"get\"><input type=\"hidden\" name=\"accessToken\" value=\"{System.Net.WebUtility.HtmlEncode(token)}\"/>"
-					+ "Amount (RM) <input name=\"amount\"/> <input type=\"submit\" value=\"Pay\"/></form></body></html>", "text/html");
-			agent["creditBalance"] = I(agent, "creditBalance") + rm * 100;
-			topups.Add(new JsonObject
-			{
-				["agent"] = I(agent, "id"), ["receiptNo"] = $"TP{DateTime.Now:yyMMdd}{++receiptSeq:D5}", ["transactionDate"] = DateTime.Now.ToString(Fmt),
-				["description"] = "Online top-up", ["credit"] = rm * 100, ["status"] = "Success"
-			});
-			return Results.Redirect("https://portal.example/wva/online-payment-topup-close");
-		}
-	}
 }

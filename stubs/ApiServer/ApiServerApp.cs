@@ -1,6 +1,6 @@
 // Stands in for the app's backend API: an ASP.NET Core minimal API answering
 // GET /{anything}/m/Agent/{endpoint} (the address the app builds from url.txt and Config.UrlForAPI),
-// the logo images its receipt replies name, and the portal's online top-up page.
+// and the logo images its receipt replies name.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -18,7 +18,6 @@ public static class ApiServerApp
 		var api = new AgentApi(JsonNode.Parse(File.ReadAllText(seed)).AsObject());
 		var png = BlankPng(160, 48);
 		app.MapGet("/logo/{file}", (string file) => api.HasLogo(file) ? Results.File(png, "image/png") : Results.NotFound());
-		app.MapGet("/wva/online-payment-topup", (HttpRequest r) => api.Topup(r.Query));
 		app.MapGet("/{**path}", (HttpRequest r, string path) =>
 		{
 			int i = (path ?? "").IndexOf("m/Agent/", StringComparison.Ordinal);
