@@ -89,6 +89,7 @@ namespace Host
 				dialogs.Clear();
 				OpenedUris.Clear();
 				lock (Ui.Crashes) Ui.Crashes.Clear();
+				Ui.ForgetOperations();
 				Application.Current = null;
 			}, null);
 		}

@@ -39,7 +39,12 @@ namespace Host
 		public int Operations => Volatile.Read(ref operations);
 		int operations;
 		public override void OperationStarted() => Interlocked.Increment(ref operations);
-		public override void OperationCompleted() => Interlocked.Decrement(ref operations);
+		public override void OperationCompleted()
+		{
+			if (Interlocked.Decrement(ref operations) < 0) Interlocked.Increment(ref operations);
+		}
+		// The app is gone: handlers still waiting (on an alert nobody will answer) no longer count.
+		public void ForgetOperations() => Volatile.Write(ref operations, 0);
 
 		public override void Post(SendOrPostCallback d, object state)
 		{

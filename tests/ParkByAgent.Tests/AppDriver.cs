@@ -3,6 +3,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Json.Nodes;
 using Host;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -49,6 +51,13 @@ namespace ParkByAgent.Tests
 			Do("type usernameText " + user);
 			Do("type passwordText " + password);
 			return Do("tap loginButton");
+		}
+
+		// Calls the API stand-in directly, with the token of the signed-in agent.
+		public JsonNode Api(string endpoint, string query = "")
+		{
+			using (var http = new HttpClient())
+				return JsonNode.Parse(http.GetStringAsync($"{ApiAddress}/www/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
 		}
 
 		// Runs the commands in order and returns the last screen.

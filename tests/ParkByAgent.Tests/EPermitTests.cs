@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -15,15 +14,9 @@ namespace ParkByAgent.Tests
 	{
 		const string Printer = "AC3FA4010203";
 
-		static JsonNode Api(AppDriver app, string endpoint, string query = "")
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
+		static int Balance(AppDriver app) => (int)app.Api("readCreditBalance")["data"]["creditBalance"];
 
-		static int Balance(AppDriver app) => (int)Api(app, "readCreditBalance")["data"]["creditBalance"];
-
-		static JsonArray Permits(AppDriver app) => Api(app, "listPermitByMember", "member=1")["data"]["permits"].AsArray();
+		static JsonArray Permits(AppDriver app) => app.Api("listPermitByMember", "member=1")["data"]["permits"].AsArray();
 
 		// On ePermitAddPage: a new permit for the vehicle of that picker row, at the detected area
 		// (Jalan Melati, MBSI), for months.
@@ -96,7 +89,7 @@ namespace ParkByAgent.Tests
 				// no permit to extend.
 				app.Run("menu", "row menuListView 3", "type searchText 0123456789", "tap searchButton", "tap addVehicleButton", "type vehicleText VAN 77", "type descText Van");
 				Assert.Contains("[2] Switch True | VAN77 | Van", app.Run("tap confirmButton"));
-				Assert.Contains("VAN77", Api(app, "findMember", "email=aisyah@example.com").ToJsonString());
+				Assert.Contains("VAN77", app.Api("findMember", "email=aisyah@example.com").ToJsonString());
 				var screen = app.Run("check vehicleListView 0 true", "tap nextButton");
 				Assert.Contains("[0] Switch False | WXY1234 | MBSI | Jalan Melati", screen);
 				Assert.DoesNotContain("[1]", screen);

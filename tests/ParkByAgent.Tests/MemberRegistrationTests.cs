@@ -47,7 +47,7 @@ namespace ParkByAgent.Tests
 				var code = sms.CodeSentTo("0171234567");
 				Assert.Matches(@"^\d{6}$", code);
 				// Not verified yet, so not a member yet.
-				Assert.Equal("0", SellCreditTests.Api(app, "findMember", "mobileNo=0171234567")["status"].ToString());
+				Assert.Equal("0", app.Api("findMember", "mobileNo=0171234567")["status"].ToString());
 
 				app.Do("type verifyCodeText " + code);
 				Assert.Contains(Alert(AppResources.MobileVerified), app.Do("tap nextButton"));
@@ -62,7 +62,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("[0] WA1234B | Myvi putih", screen);
 
 				Assert.Contains("NavigationPage > HomePage", app.Do("tap doneButton"));
-				var member = SellCreditTests.Api(app, "findMember", "email=ali@example.com")["data"];
+				var member = app.Api("findMember", "email=ali@example.com")["data"];
 				Assert.Equal("Ali bin Abu", member["name"].ToString());
 				Assert.Equal("0171234567", member["mobileNo"].ToString());
 				Assert.Equal("WA1234B", member["vehicles"][0]["vehicleNo"].ToString());
@@ -115,7 +115,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains(Alert("Invalid verification code"), screen);
 				Assert.Contains("NavigationPage > MemberRegistrationVerifyPage", screen);
 				app.Do("answer OK");
-				Assert.Equal("0", SellCreditTests.Api(app, "findMember", "mobileNo=0181112222")["status"].ToString());
+				Assert.Equal("0", app.Api("findMember", "mobileNo=0181112222")["status"].ToString());
 
 				app.Do("type verifyCodeText " + sms.CodeSentTo("0181112222"));
 				app.Do("tap nextButton");
@@ -134,7 +134,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains(Alert($"{AppResources.PleaseEnter} {AppResources.Description}"), screen);
 				Assert.Contains("PopupAddVehicle (popup)", screen);
 				app.Do("answer OK");
-				Assert.Empty(SellCreditTests.Api(app, "findMember", "mobileNo=0181112222")["data"]["vehicles"].AsArray());
+				Assert.Empty(app.Api("findMember", "mobileNo=0181112222")["data"]["vehicles"].AsArray());
 			}
 		}
 	}

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
 using Xunit;
@@ -12,12 +11,6 @@ namespace ParkByAgent.Tests
 	public class ParkingTests
 	{
 		const string NearLebuhPantai = "5.4164,100.3327";
-
-		static JsonNode Api(AppDriver app, string endpoint, string query)
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www.citylot.example/m/Agent/{endpoint}?apiToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
 
 		// Signs in and searches the plate on the pay parking page; returns the screen after the search.
 		static string Search(AppDriver app, string plate)
@@ -59,9 +52,9 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppResources.TotalCredits + " | 40 " + AppResources.Credits, screen);
 				Assert.Equal(499960, Config.Balance);
 
-				var active = Api(app, "findActiveParking", "vehicleNo=WXY1234")["data"].AsArray();
+				var active = app.Api("findActiveParking", "vehicleNo=WXY1234")["data"].AsArray();
 				Assert.Equal(2, active.Count);
-				Assert.Equal(499960, (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"]);
+				Assert.Equal(499960, (int)app.Api("readCreditBalance", "")["data"]["creditBalance"]);
 			}
 		}
 
@@ -71,7 +64,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver())
 			{
 				Search(app, "WXY1234");
-				var end = DateTime.Parse((string)Api(app, "findActiveParking", "vehicleNo=WXY1234")["data"][0]["endTime"]);
+				var end = DateTime.Parse((string)app.Api("findActiveParking", "vehicleNo=WXY1234")["data"][0]["endTime"]);
 				var screen = app.Do("row activeParkingListView 0");
 				Assert.Contains("PayParkingExtendPage", screen);
 				Assert.Contains("Jalan Melati", screen);
@@ -87,7 +80,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("Parking extension WXY1234 at Jalan Melati (MBSI), 60 min", screen);
 				Assert.Contains(AppResources.EndTime + " | " + end.AddHours(1).ToString("dd/MM/yyyy hh:mm tt", new CultureInfo("ms")), screen);
 				Assert.Equal(499920, Config.Balance);
-				Assert.Equal(end.AddHours(1), DateTime.Parse((string)Api(app, "findActiveParking", "vehicleNo=WXY1234")["data"][0]["endTime"]));
+				Assert.Equal(end.AddHours(1), DateTime.Parse((string)app.Api("findActiveParking", "vehicleNo=WXY1234")["data"][0]["endTime"]));
 			}
 		}
 
@@ -198,7 +191,7 @@ namespace ParkByAgent.Tests
 					screen = app.Do("tap payButton");
 					Assert.Contains("ALERT \"\" \"" + AppResources.PeriodNotEnforcementTime + "\"", screen);
 					Assert.DoesNotContain("PopupConfirmPage", screen);
-					Assert.Equal(500000, (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"]);
+					Assert.Equal(500000, (int)app.Api("readCreditBalance", "")["data"]["creditBalance"]);
 				}
 			}
 			finally { File.Delete(file); }

@@ -1,8 +1,6 @@
 // Issue 9: the agent's profile (view, edit), credit and online top-up, top-up history and the
 // change-password popup, driven from the Host's start against the API stand-in.
-using System.Net.Http;
 using Host;
-using Newtonsoft.Json.Linq;
 using ParkByAgent.Translation;
 using Xunit;
 
@@ -11,9 +9,6 @@ namespace ParkByAgent.Tests
 	public class ProfileTests
 	{
 		const string Portal = "https://portal.example/wva/online-payment-topup";
-
-		static JObject Api(AppDriver app, string endpoint, string query) =>
-			JObject.Parse(new HttpClient().GetStringAsync(app.ApiAddress + "/www/m/Agent/" + endpoint + "?" + query).Result);
 
 		// Signs in and opens the profile page from the menu's name header.
 		static void OpenProfile(AppDriver app)
@@ -45,7 +40,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("TOOLBAR [" + AppResources.Edit + "]", screen);
 				Assert.Equal("Ali Baba", Config.FullName);
 				Assert.Equal("0111222333", Config.MobilePhone);
-				var profile = Api(app, "readAgentProfile", "accessToken=" + Config.AccessToken)["data"];
+				var profile = app.Api("readAgentProfile")["data"];
 				Assert.Equal("Ali Baba", (string)profile["name"]);
 				Assert.Equal("0111222333", (string)profile["mobileNo"]);
 				Assert.Contains("nameLabel: Label \"Ali Baba\"", app.Run("answer OK", "menu"));
@@ -168,7 +163,7 @@ namespace ParkByAgent.Tests
 					app.Do(command);
 					Assert.Contains("errorLabel: Label \"" + message + "\"", app.Do("tap okButton"));
 				}
-				Assert.Equal("1", (string)Api(app, "login", "username=agent1&password=secret1")["status"]);
+				Assert.Equal("1", (string)app.Api("login", "username=agent1&password=secret1")["status"]);
 			}
 		}
 	}

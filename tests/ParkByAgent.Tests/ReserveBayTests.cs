@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
 using Xunit;
@@ -12,16 +11,10 @@ namespace ParkByAgent.Tests
 	// Specific/Active and 8002 M05 Any/Expired in MBSI; rates 21 Perniagaan 30000, 22 Kediaman 20000).
 	public class ReserveBayTests
 	{
-		static JsonNode Api(AppDriver app, string endpoint, string query)
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www.citylot.example/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
-
 		static JsonNode Bay(AppDriver app, string bayNo) =>
-			Api(app, "findMemberBay", "email=aisyah@example.com")["data"]["bay"].AsArray().Single(b => (string)b["bayNo"] == bayNo);
+			app.Api("findMemberBay", "email=aisyah@example.com")["data"]["bay"].AsArray().Single(b => (string)b["bayNo"] == bayNo);
 
-		static int Balance(AppDriver app) => (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"];
+		static int Balance(AppDriver app) => (int)app.Api("readCreditBalance", "")["data"]["creditBalance"];
 
 		static string Alert(string message) => "ALERT \"\" \"" + message + "\" [OK]";
 

@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
 using Xunit;
@@ -9,12 +8,6 @@ namespace ParkByAgent.Tests
 	public class SellCreditTests
 	{
 		// What the API holds now, asked with the agent's token as the app would ask.
-		internal static JsonNode Api(AppDriver app, string endpoint, string query)
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www.citylot.example/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
-
 		static string Pay(AppDriver app, string member, string amount)
 		{
 			app.Run("type memberText " + member, "type creditText " + amount);
@@ -49,8 +42,8 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppResources.CurrentBalance + " | 2000 ", screen);
 
 				Assert.Equal(499500, Config.Balance);
-				Assert.Equal(2000, (int)Api(app, "findMember", "email=aisyah@example.com")["data"]["creditBalance"]);
-				Assert.Equal(499500, (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"]);
+				Assert.Equal(2000, (int)app.Api("findMember", "email=aisyah@example.com")["data"]["creditBalance"]);
+				Assert.Equal(499500, (int)app.Api("readCreditBalance", "")["data"]["creditBalance"]);
 			}
 		}
 
@@ -76,7 +69,7 @@ namespace ParkByAgent.Tests
 					Assert.Contains("SelllCreditPage", app.Do("tap cancelButton"));
 				}
 				// Nothing was sold.
-				Assert.Equal(1500, (int)Api(app, "findMember", "email=aisyah@example.com")["data"]["creditBalance"]);
+				Assert.Equal(1500, (int)app.Api("findMember", "email=aisyah@example.com")["data"]["creditBalance"]);
 			}
 		}
 
@@ -108,7 +101,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("Tan Ah Kow", Pay(app, "019-876 5432", "2"));
 				var screen = app.Do("tap confirmButton");
 				Assert.Contains(AppResources.EmailOrMobile + " | 0198765432", screen);
-				Assert.Equal(200, (int)Api(app, "findMember", "email=tan@example.com")["data"]["creditBalance"]);
+				Assert.Equal(200, (int)app.Api("findMember", "email=tan@example.com")["data"]["creditBalance"]);
 
 				app.Run("menu", "row menuListView 2");
 				foreach (var member in new[] { "nobody@example.com", "tan@example", "0100000000" })

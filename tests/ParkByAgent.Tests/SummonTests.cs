@@ -1,7 +1,6 @@
 // Job: find and pay a summons (SummonPage, PopupSearchCompound, SummonListPage, SummonDetailsPage,
 // paySummon and its ReceiptPage), from the Host's start, signed in.
 using System;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
 using Xunit;
@@ -10,12 +9,6 @@ namespace ParkByAgent.Tests
 {
 	public class SummonTests
 	{
-		static JsonNode Api(AppDriver app, string endpoint, string query)
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www.citylot.example/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
-
 		static string OpenSummonPage(AppDriver app)
 		{
 			app.Login();
@@ -41,9 +34,9 @@ namespace ParkByAgent.Tests
 				Assert.DoesNotContain("CRASH", screen);
 
 				// The server charged the agent and the local balance follows; the compound is paid.
-				Assert.Equal(497000, (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"]);
+				Assert.Equal(497000, (int)app.Api("readCreditBalance", "")["data"]["creditBalance"]);
 				Assert.Equal(497000, Config.Balance);
-				Assert.Equal("0", (string)Api(app, "findSummon", "compoundNo=MBSI2024000123")["status"]);
+				Assert.Equal("0", (string)app.Api("findSummon", "compoundNo=MBSI2024000123")["status"]);
 			}
 		}
 
@@ -95,8 +88,8 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppResources.WouldYouTopupNow, screen);
 				screen = app.Run("answer " + AppResources.Cancel);
 				Assert.Contains("NavigationPage > SummonDetailsPage", screen);
-				Assert.Equal(300, (int)Api(app, "readCreditBalance", "")["data"]["creditBalance"]);
-				Assert.Equal("1", (string)Api(app, "findSummon", "compoundNo=MPTJ2024000789")["status"]);
+				Assert.Equal(300, (int)app.Api("readCreditBalance", "")["data"]["creditBalance"]);
+				Assert.Equal("1", (string)app.Api("findSummon", "compoundNo=MPTJ2024000789")["status"]);
 			}
 		}
 	}

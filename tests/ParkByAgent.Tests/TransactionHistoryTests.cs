@@ -2,7 +2,6 @@
 // readTransactionDetails, ReceiptPage with its back button), from the Host's start, signed in.
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
 using Xunit;
@@ -11,12 +10,6 @@ namespace ParkByAgent.Tests
 {
 	public class TransactionHistoryTests
 	{
-		static JsonNode Api(AppDriver app, string endpoint, string query)
-		{
-			using (var http = new HttpClient())
-				return JsonNode.Parse(http.GetStringAsync($"{app.ApiAddress}/www.citylot.example/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
-		}
-
 		static string OpenHistory(AppDriver app) => app.Run("menu", "row menuListView 8");
 
 		// Taps the history row whose text holds the given reference number; returns the screen.
@@ -32,7 +25,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver())
 			{
 				app.Login();
-				var receiptNo = (string)Api(app, "paySummon", "summon_id=9001")["data"]["receiptNo"];
+				var receiptNo = (string)app.Api("paySummon", "summon_id=9001")["data"]["receiptNo"];
 				var screen = Open(app, OpenHistory(app), receiptNo);
 				Assert.Contains("NavigationPage > ReceiptPage title \"Compound MBSI2024000123 (WXY1234)\"", screen);
 				Assert.Contains(AppResources.ReceiptNo + " | " + receiptNo, screen);
@@ -80,12 +73,12 @@ namespace ParkByAgent.Tests
 				app.Login();
 				string day(int months) => DateTime.Today.AddMonths(months).ToString("yyyy-MM-dd");
 				string No(JsonNode reply) => (string)(reply["data"]["receiptNo"] ?? reply["referenceNo"]);
-				var extension = No(Api(app, "extendParking", "fk_parking=5001&duration=60"));
-				var sale = No(Api(app, "sellCredit", "email=aisyah@example.com&credit=1000"));
-				var bay = No(Api(app, "applyReserveBay", "fk_member=1&fk_area=101&fk_council=1&fk_councilrates=21&period=1&startDate=" + day(0)
+				var extension = No(app.Api("extendParking", "fk_parking=5001&duration=60"));
+				var sale = No(app.Api("sellCredit", "email=aisyah@example.com&credit=1000"));
+				var bay = No(app.Api("applyReserveBay", "fk_member=1&fk_area=101&fk_council=1&fk_councilrates=21&period=1&startDate=" + day(0)
 					+ "&transactionInfo=" + Uri.EscapeDataString("{\"bay\":\"B20\",\"registrationNo\":\"RC-77\"}")));
-				var bayExtension = No(Api(app, "extendReserveBay", "id=8001&period=1"));
-				var permit = No(Api(app, "addPermit", "permits=" + Uri.EscapeDataString("[{\"permitDuration\":1,\"fk_member\":1,\"fk_area\":101,\"fk_council\":1,"
+				var bayExtension = No(app.Api("extendReserveBay", "id=8001&period=1"));
+				var permit = No(app.Api("addPermit", "permits=" + Uri.EscapeDataString("[{\"permitDuration\":1,\"fk_member\":1,\"fk_area\":101,\"fk_council\":1,"
 					+ "\"fk_councilrates\":11,\"vehicleNo\":\"BKL88\",\"startDate\":\"" + day(0) + "\",\"endDate\":\"" + day(1) + "\"}]")));
 				var history = OpenHistory(app);
 
