@@ -633,9 +633,9 @@ namespace ParkByAgent
             }
 
             var selectedVehicle = (Vehicle) vehiclePicker.SelectedItem;
-            // "Specific" counts as done only after at least one vehicle has come back through
-            // setSpecificVehicle.
-            if (selectedVehicle.description == AppResources.Specific && vehicleList.Count == 0)
+            // For a new request, "Specific" counts as done only after at least one vehicle has come
+            // back through setSpecificVehicle; an extension keeps the bay's vehicles.
+            if (selectedVehicle.description == AppResources.Specific && vehicleList.Count == 0 && isAdd)
             {
                 DisplayAlert("", AppResources.VehicleRequired, "OK");
                 return false;

@@ -691,7 +691,7 @@ class AgentApi
 		decimal months = PDec("period");
 		Afford(agent, CreditCost(D(Find(rates, I(b, "fk_councilrates")), "rate"), months));
 		if (P("vehicle") != null) b["vehicle"] = P("vehicle");
-		if (P("fk_vehiclemember") != null) b["fk_vehiclemember"] = P("fk_vehiclemember");
+		if (P("fk_vehiclemember") is string v && v != "[]") b["fk_vehiclemember"] = v;
 		return BayReceipt(agent, b, 6, start, months);
 	}
 

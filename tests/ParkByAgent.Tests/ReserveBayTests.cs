@@ -111,6 +111,14 @@ namespace ParkByAgent.Tests
 				Assert.Equal(DateTime.Today.AddMonths(2).AddDays(-1), DateTime.Parse((string)bay["endDate"], CultureInfo.InvariantCulture));
 				Assert.Equal("Any", (string)bay["vehicle"]);
 			}
+			// A bay for specific vehicles is extended with the vehicles it has.
+			using (var app = new AppDriver())
+			{
+				OpenMemberBays(app, "0123456789");
+				Assert.Contains("vehicleNoLabel: Label \"" + AppResources.Specific + "\"", app.Do("row ePermitListView 0"));
+				Assert.Contains("ReceiptPage", app.Run("tap durationLabel", "pick durationPicker 0", "tap confirmButton", "tap confirmButton"));
+				Assert.Equal("[11]", (string)Bay(app, "B12")["fk_vehiclemember"]);
+			}
 		}
 
 		[Fact]
