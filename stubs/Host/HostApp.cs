@@ -155,20 +155,13 @@ namespace Host
 			DependencyService.Register<IPrinterDiscovery, PrinterDiscovery>();
 			Resolver.SetResolver(new SimpleContainer().Register<IDevice>(r => new HostDevice()).GetResolver());
 			FlurlHttp.Configure(s => s.HttpClientFactory = new CountingHttpClientFactory());
-			// The platform's dialogs for Page.DisplayAlert and DisplayActionSheet.
+			// The platform's dialog for Page.DisplayAlert.
 			MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (page, a) => AddAlert(new Alert
 			{
 				Text = "ALERT " + Q(a.Title) + " " + Q(a.Message),
 				Buttons = new[] { a.Accept, a.Cancel }.Where(b => b != null).ToList(),
 				Answer = b => a.SetResult(b == a.Accept),
 				Cancel = () => a.SetResult(false),
-			}));
-			MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, a) => AddAlert(new Alert
-			{
-				Text = "ACTIONSHEET " + Q(a.Title),
-				Buttons = new[] { a.Destruction }.Concat(a.Buttons ?? new string[0]).Concat(new[] { a.Cancel }).Where(b => b != null).ToList(),
-				Answer = b => a.SetResult(b),
-				Cancel = () => a.SetResult(null),
 			}));
 		}
 
