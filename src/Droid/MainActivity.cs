@@ -39,7 +39,6 @@ namespace ParkByAgent.Droid
             }
 
             Forms.Init(this, bundle);
-            Xamarin.Essentials.Platform.Init(this, bundle);
             CrossCurrentActivity.Current.Init(this, bundle);
             UserDialogs.Init(this);
             Rg.Plugins.Popup.Popup.Init(this);
@@ -50,10 +49,8 @@ namespace ParkByAgent.Droid
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
-            // The answers to CrossPermissions' requests (storage, location) and to the scanner's
-            // camera request come back here.
+            // The answers to CrossPermissions' requests (storage, location) come back here.
             PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
-            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
     }
