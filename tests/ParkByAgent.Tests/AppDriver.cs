@@ -60,6 +60,9 @@ namespace ParkByAgent.Tests
 				return JsonNode.Parse(http.GetStringAsync($"{ApiAddress}/www/m/Agent/{endpoint}?accessToken={Uri.EscapeDataString(Config.AccessToken)}&{query}").Result);
 		}
 
+		// How the screen shows an untitled alert with an OK button.
+		public static string Alert(string message) => $"ALERT \"\" \"{message}\" [OK]";
+
 		// Runs the commands in order and returns the last screen.
 		public string Run(params string[] commands)
 		{

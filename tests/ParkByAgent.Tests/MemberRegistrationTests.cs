@@ -19,8 +19,6 @@ namespace ParkByAgent.Tests
 			public void Dispose() { Console.SetOut(console); console.Write(printed.ToString()); }
 		}
 
-		static string Alert(string message) => $"ALERT \"\" \"{message}\" [OK]";
-
 		static void OpenRegistration(AppDriver app)
 		{
 			app.Login();
@@ -50,7 +48,7 @@ namespace ParkByAgent.Tests
 				Assert.Equal("0", app.Api("findMember", "mobileNo=0171234567")["status"].ToString());
 
 				app.Do("type verifyCodeText " + code);
-				Assert.Contains(Alert(AppResources.MobileVerified), app.Do("tap nextButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.MobileVerified), app.Do("tap nextButton"));
 				var screen = app.Do("answer OK");
 				Assert.Contains("MemberRegistrationAddVehiclePage", screen);
 				Assert.Contains($"ALERT \"{AppResources.Done}\" \"{AppResources.PasswordWillBeSent}\"", screen);
@@ -92,7 +90,7 @@ namespace ParkByAgent.Tests
 				foreach (var (name, mobile, email, terms, message) in steps)
 				{
 					var screen = Register(app, name, mobile, email, terms);
-					Assert.Contains(Alert(message), screen);
+					Assert.Contains(AppDriver.Alert(message), screen);
 					Assert.Contains("NavigationPage > MemberRegistrationPage", screen);
 					app.Do("answer OK");
 				}
@@ -107,12 +105,12 @@ namespace ParkByAgent.Tests
 			{
 				OpenRegistration(app);
 				Register(app, "Siti", "0181112222", "", true);
-				Assert.Contains(Alert(AppResources.PleaseKeyInVerificationCode), app.Do("tap nextButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseKeyInVerificationCode), app.Do("tap nextButton"));
 				app.Do("answer OK");
 				var wrong = sms.CodeSentTo("0181112222") == "123456" ? "654321" : "123456";
 				app.Do("type verifyCodeText " + wrong);
 				var screen = app.Do("tap nextButton");
-				Assert.Contains(Alert("Invalid verification code"), screen);
+				Assert.Contains(AppDriver.Alert("Invalid verification code"), screen);
 				Assert.Contains("NavigationPage > MemberRegistrationVerifyPage", screen);
 				app.Do("answer OK");
 				Assert.Equal("0", app.Api("findMember", "mobileNo=0181112222")["status"].ToString());
@@ -125,13 +123,13 @@ namespace ParkByAgent.Tests
 				Assert.DoesNotContain("ALERT", screen);
 
 				app.Do("tap addButton");
-				Assert.Contains(Alert($"{AppResources.PleaseEnter} {AppResources.VehicleNumber}"), app.Run("type descText Axia", "tap confirmButton"));
+				Assert.Contains(AppDriver.Alert($"{AppResources.PleaseEnter} {AppResources.VehicleNumber}"), app.Run("type descText Axia", "tap confirmButton"));
 				app.Do("answer OK");
 				screen = app.Run("type vehicleText - -", "tap confirmButton");
-				Assert.Contains(Alert($"{AppResources.PleaseEnter} {AppResources.VehicleNumber}"), screen);
+				Assert.Contains(AppDriver.Alert($"{AppResources.PleaseEnter} {AppResources.VehicleNumber}"), screen);
 				app.Do("answer OK");
 				screen = app.Run("type vehicleText BKL 9", "type descText  ", "tap confirmButton");
-				Assert.Contains(Alert($"{AppResources.PleaseEnter} {AppResources.Description}"), screen);
+				Assert.Contains(AppDriver.Alert($"{AppResources.PleaseEnter} {AppResources.Description}"), screen);
 				Assert.Contains("PopupAddVehicle (popup)", screen);
 				app.Do("answer OK");
 				Assert.Empty(app.Api("findMember", "mobileNo=0181112222")["data"]["vehicles"].AsArray());

@@ -16,8 +16,6 @@ namespace ParkByAgent.Tests
 
 		static int Balance(AppDriver app) => (int)app.Api("readCreditBalance", "")["data"]["creditBalance"];
 
-		static string Alert(string message) => "ALERT \"\" \"" + message + "\" [OK]";
-
 		static string Day(DateTime d) => d.ToString("dd/MM/yyyy ", CultureInfo.InvariantCulture);
 
 		// From the start, signed in: the reserve-bay menu entry and the member's search.
@@ -54,7 +52,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("ReserveBaySelectVehiclePage (modal)", screen);
 				Assert.Contains("Switch False | WXY1234 | Proton Saga", screen);
 				Assert.Contains("Switch False | BKL88 | Honda City", screen);
-				Assert.Contains(Alert(AppResources.VehicleRequired), app.Do("tap submitButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.VehicleRequired), app.Do("tap submitButton"));
 				app.Run("answer OK", "check vehicleListView 1 true");
 				screen = app.Do("tap submitButton");
 				Assert.Contains("vehicleNoLabel: Label \"BKL88\"", screen);
@@ -128,8 +126,8 @@ namespace ParkByAgent.Tests
 			{
 				app.Login();
 				Assert.Contains("ReserveBayCheckPage", app.Run("menu", "row menuListView 5"));
-				Assert.Contains(Alert(AppResources.EmailOrMobileRequired), app.Do("tap searchButton"));
-				Assert.Contains(Alert(AppResources.MemberNotFound), app.Run("answer OK", "type searchText nobody@example.com", "tap searchButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.EmailOrMobileRequired), app.Do("tap searchButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.MemberNotFound), app.Run("answer OK", "type searchText nobody@example.com", "tap searchButton"));
 				var screen = app.Run("answer OK", "type searchText tan@example.com", "tap searchButton");
 				Assert.Contains("ePermitListView: ListView header \"" + AppResources.NoResultFound + "\"", screen);
 
@@ -150,12 +148,12 @@ namespace ParkByAgent.Tests
 				Assert.Contains("commercialLayout: StackLayout (hidden)", screen);
 
 				app.Run("type nameText", "type mobileText", "type emailText");
-				Assert.Contains(Alert(AppResources.PleaseEnter + " " + AppResources.Name), app.Do("tap proceedButton"));
-				Assert.Contains(Alert(AppResources.PleaseEnter + " " + AppResources.NRICorPassport), app.Run("answer OK", "type nameText Siti", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Name), app.Do("tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.NRICorPassport), app.Run("answer OK", "type nameText Siti", "tap proceedButton"));
 				// At least 9 characters once trimmed.
-				Assert.Contains(Alert(AppResources.InvalidNRICPassport), app.Run("answer OK", "type NRIClText  12345678", "tap proceedButton"));
-				Assert.Contains(Alert(AppResources.PleaseEnter + " " + AppResources.Mobile), app.Run("answer OK", "type NRIClText 123456789", "tap proceedButton"));
-				Assert.Contains(Alert(AppResources.PleaseEnter + " " + AppResources.Email), app.Run("answer OK", "type mobileText 0111", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.InvalidNRICPassport), app.Run("answer OK", "type NRIClText  12345678", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Mobile), app.Run("answer OK", "type NRIClText 123456789", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Email), app.Run("answer OK", "type mobileText 0111", "tap proceedButton"));
 				app.Run("answer OK", "type emailText siti@example.com");
 				Proceed(app);
 			}
@@ -183,7 +181,7 @@ namespace ParkByAgent.Tests
 				};
 				foreach (var (name, label, value) in fields)
 				{
-					Assert.Contains(Alert(AppResources.PleaseEnter + " " + label), app.Do("tap proceedButton"));
+					Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + label), app.Do("tap proceedButton"));
 					app.Run("answer OK", "type " + name + " " + value);
 				}
 				Proceed(app);
