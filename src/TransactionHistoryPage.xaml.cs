@@ -189,7 +189,7 @@ namespace ParkByAgent
                             receipt.Add(AppResources.PreviousBalance, transactionDetails["previousBalance"].ToString() + " " + AppResources.Credits);
                             receipt.Add(AppResources.CurrentBalance, transactionDetails["currentBalance"].ToString() + " " + AppResources.Credits);
                             
-                            moreData.Add("total", transactionDetails["amount"].ToString());
+                            moreData.Add("total", (Convert.ToInt32(transactionDetails["amount"].ToString()) * 100).ToString());
 
                             break;
                         case (int)Config.TransactionType.AddPermit:

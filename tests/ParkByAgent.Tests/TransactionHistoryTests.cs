@@ -1,6 +1,7 @@
 // Job: transaction history and its receipts (TransactionHistoryPage, readTransactionHistory,
 // readTransactionDetails, ReceiptPage with its back button), from the Host's start, signed in.
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using ParkByAgent.Translation;
@@ -93,6 +94,10 @@ namespace ParkByAgent.Tests
 				Check(extension, AppResources.Extend + " | 01:00", AppResources.TotalCredits + " | 80", AppResources.TotalAmount + " | RM 0.80");
 				Check(sale, AppResources.EmailOrMobile + " | aisyah@example.com", AppResources.PreviousBalance + " | 1500 " + AppResources.Credits,
 					AppResources.CurrentBalance + " | 2500 " + AppResources.Credits);
+				// Its slip, printed from the history, carries the sale's credits as the live one does.
+				Open(app, history, sale);
+				app.Run("tap printButton", "tap networkButton", "back", "tap printButton", "back");
+				Assert.Matches(@"<td>Jumlah e-Kredit</td>\s*<td>:</td>\s*<td>1000</td>", File.ReadAllText(Path.Combine(app.Dir, "Receipt-1.html")));
 				Check(bay, AppResources.Type + " | " + AppResources.Commercial, AppResources.BayNumber + " | B20", AppResources.Purpose + " | ",
 					AppResources.TotalCredits + " | 30000", AppResources.StartDate + " | " + DateTime.Today.ToString("dd/MM/yyyy"));
 				Check(bayExtension, AppResources.Type + " | " + AppResources.Personal, AppResources.BayNumber + " | B12",
