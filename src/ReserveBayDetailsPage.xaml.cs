@@ -724,15 +724,16 @@ namespace ParkByAgent
                 // when no specific vehicles were set.
                 reserveBay.fk_vehiclemember = JsonConvert.SerializeObject(vehicleList.Select(v => v.vehiclememberID));
                 reserveBay.lastSelectedDuration = ((Duration) durationPicker.SelectedItem).Key;
-                // Dates are only copied for a new request. An extension keeps the reservation's
-                // current end date, which the server extends by the chosen period.
+                // The receipt shows the confirmed period. Only a new request sends its dates; an
+                // extension sends the reservation's current end date, which the server extends by
+                // the chosen period.
                 if (isAdd)
                 {
                     reserveBay.startDate = startDatePicker.Date;
-                    reserveBay.startDateFormatted = startDatePicker.Date.ToString("dd/MM/yyyy ");
                     reserveBay.endDate = endDate;
-                    reserveBay.endDateFormatted = endDate.ToString("dd/MM/yyyy ");
                 }
+                reserveBay.startDateFormatted = startDatePicker.Date.ToString("dd/MM/yyyy ");
+                reserveBay.endDateFormatted = endDate.ToString("dd/MM/yyyy ");
 
                 // The popup only shows a summary. Submit is expected to be called from it once the
                 // user agrees.

@@ -102,6 +102,9 @@ namespace ParkByAgent.Tests
 				Assert.Contains("ReceiptPage", screen);
 				Assert.Contains("Reserved bay extension M05 at Jalan Melati (MBSI), 2 month(s)", screen);
 				Assert.Contains(AppResources.Purpose + " | Residential", screen);
+				// The receipt shows the period confirmed and charged, not the bay's old dates.
+				Assert.Contains(AppResources.StartDate + " | " + Day(DateTime.Today), screen);
+				Assert.Contains(AppResources.EndDate + " | " + Day(DateTime.Today.AddMonths(2).AddDays(-1)), screen);
 
 				Assert.Equal(balance - 40000, Balance(app));
 				var bay = Bay(app, "M05");
