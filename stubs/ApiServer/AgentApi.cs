@@ -236,7 +236,7 @@ class AgentApi
 
 	// ---- parking ----
 	// Credit for parking in an area: the council's hourly rate over the minutes that fall within its
-	// enforcement hours and days; 0 when none do or (for a new parking) the duration is off-interval.
+	// enforcement hours and days; 0 when none do or (when checked) the duration is off-interval.
 	int ParkingCredit(JsonObject area, DateTime start, int minutes, bool checkInterval)
 	{
 		var c = Council(I(area, "fk_council"));
@@ -351,8 +351,13 @@ class AgentApi
 		int minutes = PI("duration");
 		var end = DT(p, "endTime");
 		if (end <= DateTime.Now) throw new ApiError("This parking has already ended");
-		int credit = ParkingCredit(AreaOf(I(p, "fk_area")), end, minutes, false);
-		if (credit == 0) throw new ApiError("Nothing to pay: the extension is outside enforcement hours");
+		// Charged as the app prices it before the agent confirms: from now by calculateParkingCredit's
+		// rule at or above the council's minimum, else the council's type 1 rate (getCouncilrates) per hour.
+		var area = AreaOf(I(p, "fk_area"));
+		var c = Council(I(area, "fk_council"));
+		int credit = minutes >= I(c, "minParkingDuration") ? ParkingCredit(area, Minute(DateTime.Now), minutes, true)
+			: Convert.ToInt32(minutes / 60.0 * D(rates.First(r => S(r, "kind") == "parking" && I(r, "fk_council") == I(c, "id") && I(r, "type") == 1), "rate"));
+		if (credit == 0) throw new ApiError("Nothing to pay: check the duration and the enforcement hours");
 		Charge(agent, credit);
 		p["endTime"] = end.AddMinutes(minutes).ToString(Fmt);
 		return ParkingReceipt(agent, RecordParking(agent, p, 1, minutes, credit, DateTime.Now));
