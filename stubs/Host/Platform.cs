@@ -203,6 +203,9 @@ namespace Host
 				Interlocked.Increment(ref InFlight);
 				try
 				{
+					// As on a phone, no reply comes back while the app's code that sent the request
+					// still runs: the request goes out after the UI work in hand.
+					await Task.Yield();
 					if (!IsLocal(request.RequestUri.Host))
 						throw new HttpRequestException("No network: " + request.RequestUri.Host + " is not reachable from this device.");
 					return await base.SendAsync(request, cancellationToken);
