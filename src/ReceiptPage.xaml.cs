@@ -891,9 +891,11 @@ namespace ParkByAgent
             {
                 await Helper.GetInitialData();
             }
-            // Helper.councils is loaded on first use. An unknown council code throws, and so does
-            // any status other than "1", with the exception carrying the server's msg.
-            council = Helper.councils.Find(delegate(Council c) { return c.code == councilInfo["Council"]; });
+            // Helper.councils is loaded on first use. The code is a council's or, for a gated
+            // permit, an operator's. A code in neither throws, and so does any status other than
+            // "1", with the exception carrying the server's msg.
+            council = Helper.councils.Find(delegate(Council c) { return c.code == councilInfo["Council"]; })
+                ?? Helper.operators?.Find(delegate(Council c) { return c.code == councilInfo["Council"]; });
 
             if (council == null)
             {

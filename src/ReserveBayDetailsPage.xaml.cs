@@ -196,9 +196,15 @@ namespace ParkByAgent
             }
             else
             {
-                // In extend mode the council is looked up by its code. If the code is not in
-                // Helper.councils, the fk_state access below throws a NullReferenceException.
+                // In extend mode the council is looked up by its code. A code that is an
+                // operator's marks a gated bay, so the gated type lists operators.
                 var selectedCouncil = Helper.councils.Find(c => c.code == reserveBay.council);
+                if (selectedCouncil == null)
+                {
+                    selectedCouncil = Helper.operators.Find(c => c.code == reserveBay.council);
+                    parkingTypePicker.SelectedItem = list[1];
+                    selectedParkingTypeLabel.Text = list[1].Value;
+                }
                 var selectedState = Helper.states.Find(s => s.Key == selectedCouncil.fk_state);
                 statePicker.SelectedItem = selectedState;
                 initCouncil();

@@ -173,12 +173,11 @@ namespace ParkByAgent
                 {
                     permit.endDate = permit.previousEndDate;
                 }
-                permit.endDate = permit.endDate.AddDays(1);
                 permit.endDateFormatted = permit.endDate.ToString("dd/MM/yyyy ");
                 // An extension's start date is fixed, so the start date row is hidden and the
                 // picker is set directly.
                 startDateLayout.IsVisible = false;
-                startDatePicker.Date = permit.endDate;
+                startDatePicker.Date = permit.endDate.AddDays(1);
             }
             else
             {
@@ -206,8 +205,15 @@ namespace ParkByAgent
             else
             {
                 // The order matters: initCouncil and showSelectedCouncil both call resetLocation,
-                // so SetLocation must come after them or the area would be cleared again.
+                // so SetLocation must come after them or the area would be cleared again. A code
+                // that is an operator's marks a gated permit, so the gated type lists operators.
                 Council council = Helper.councils.Find(c => c.code == permit.code);
+                if (council == null)
+                {
+                    council = Helper.operators.Find(c => c.code == permit.code);
+                    parkingTypePicker.SelectedItem = parkingTypeList[1];
+                    selectedParkingTypeLabel.Text = parkingTypeList[1].Value;
+                }
                 MyKeyValue state = Helper.states.Find(s => s.Key == council.fk_state);
                 statePicker.SelectedItem = state;
                 initCouncil();

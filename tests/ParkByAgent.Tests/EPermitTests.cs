@@ -99,6 +99,10 @@ namespace ParkByAgent.Tests
 				Assert.Contains($"Tarikh Tamat: {start.AddMonths(2).AddDays(-1):dd/MM/yyyy}", screen);
 				Assert.Contains("totalCreditLabel: Label \"16000\"", screen);
 				Assert.Contains("[0] Switch True | WXY1234", app.Run("tap confirmButton"));
+				// Opened again before confirming, it still starts the day after its original end.
+				screen = app.Run("row ePermitListView 0", "tap durationLabel", "pick durationPicker 1");
+				Assert.Contains($"startDatePicker: DatePicker {start:yyyy-MM-dd}", screen);
+				app.Run("tap confirmButton");
 
 				Assert.Contains("totalCreditLabel: Label \"16000\"", app.Run("tap nextButton"));
 				screen = app.Run("tap payButton", "answer Sahkan");
@@ -109,6 +113,34 @@ namespace ParkByAgent.Tests
 				var permits = Permits(app);
 				Assert.Single(permits);
 				Assert.Equal(start.AddMonths(2).AddDays(-1), DateTime.Parse((string)permits[0]["endDate"]));
+			}
+		}
+
+		[Fact]
+		public void GatedPermitReachesItsReceiptAndReopensWithItsOperator()
+		{
+			using (var app = new AppDriver())
+			{
+				app.Login();
+				app.Run("menu", "row menuListView 3", "type searchText aisyah@example.com", "tap searchButton", "check vehicleListView 0 true", "tap nextButton", "tap addPermitButton", "tap addPermitButton");
+				// Gated: the operator GPK of Selangor and its area.
+				var screen = app.Run("tap selectedParkingTypeLabel", "pick parkingTypePicker 1", "tap selectedOperatorLabel", "pick councilPicker 0", "tap locationLabel", "row areaListView 0",
+					"tap vehicleNoLabel", "pick vehiclePicker 0", "tap durationLabel", "pick durationPicker 1");
+				Assert.Contains("locationLabel: Label \"Menara Gerbang\"", screen);
+				Assert.Contains("totalCreditLabel: Label \"30000\"", screen);
+				screen = app.Run("tap confirmButton", "tap nextButton", "tap payButton", "answer Sahkan");
+				Assert.Contains("ReceiptPage", screen);
+				Assert.Contains("descriptionLabel: Label \"Permit WXY1234 (GPK)\"", screen);
+				Assert.Contains("[0] WXY1234 | Menara Gerbang", screen);
+				Assert.Equal(470000, Balance(app));
+
+				// Opened again to extend it, it shows the gated type with its operator.
+				screen = app.Run("tap doneButton", "menu", "row menuListView 3", "type searchText aisyah@example.com", "tap searchButton", "check vehicleListView 0 true", "tap nextButton");
+				var row = Regex.Match(screen, @"\[(\d)\] Switch False \| WXY1234 \| GPK").Groups[1].Value;
+				screen = app.Run("row ePermitListView " + row);
+				Assert.Contains("selectedParkingTypeLabel: Label \"E-Permit Berpalang\"", screen);
+				Assert.Contains("selectedOperatorLabel: Label \"Gerbang Parkir\"", screen);
+				Assert.Contains("locationLabel: Label \"Menara Gerbang\"", screen);
 			}
 		}
 
