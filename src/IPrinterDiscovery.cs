@@ -10,9 +10,5 @@ namespace ParkByAgent
 		void CancelDiscovery();
 
 		void FindBluetoothPrinters(IDiscoveryHandler handler);
-
-		void FindUSBPrinters(IDiscoveryHandler handler);
-
-		void RequestUSBPermission(IDiscoveredPrinterUsb printer);
 	}
 }

@@ -39,6 +39,8 @@ namespace ParkByAgent.Droid
             }
 
             Forms.Init(this, bundle);
+            // ZXing.Net.Mobile.Forms 3 asks for the scanner's camera through Xamarin.Essentials.
+            Xamarin.Essentials.Platform.Init(this, bundle);
             CrossCurrentActivity.Current.Init(this, bundle);
             UserDialogs.Init(this);
             Rg.Plugins.Popup.Popup.Init(this);
@@ -49,9 +51,17 @@ namespace ParkByAgent.Droid
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
-            // The answers to CrossPermissions' requests (storage, location) come back here.
+            // The answers to CrossPermissions' requests (storage, location) and to the scanner's
+            // camera request come back here.
             PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+        }
+
+        public override void OnBackPressed()
+        {
+            // The back button closes the popup on top (PopupConfirmPage, PopupEmail, ...) first.
+            Rg.Plugins.Popup.Popup.SendBackPressed(base.OnBackPressed);
         }
     }
 }

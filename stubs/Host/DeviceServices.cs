@@ -86,14 +86,6 @@ namespace Host
 		public void CancelDiscovery() { }
 
 		public void FindBluetoothPrinters(IDiscoveryHandler handler) => BluetoothDiscoverer.Current.FindPrinters(null, handler);
-
-		public void FindUSBPrinters(IDiscoveryHandler handler) => UsbDiscoverer.Current.FindPrinters(null, handler);
-
-		public void RequestUSBPermission(IDiscoveredPrinterUsb printer)
-		{
-			if (!printer.HasPermissionToCommunicate)
-				printer.RequestPermission(null);
-		}
 	}
 
 	// The device id (Android's ANDROID_ID): made once, kept in the device folder.

@@ -46,12 +46,6 @@ namespace LinkOS.Plugin.Abstractions
 		string FriendlyName { get; }
 	}
 
-	public interface IDiscoveredPrinterUsb : IDiscoveredPrinter
-	{
-		bool HasPermissionToCommunicate { get; }
-		void RequestPermission(object context);
-	}
-
 	public interface IDiscoveryHandler
 	{
 		void DiscoveryError(string message);
@@ -60,11 +54,6 @@ namespace LinkOS.Plugin.Abstractions
 	}
 
 	public interface IBluetoothDiscoverer
-	{
-		void FindPrinters(object context, IDiscoveryHandler handler);
-	}
-
-	public interface IUsbDiscoverer
 	{
 		void FindPrinters(object context, IDiscoveryHandler handler);
 	}

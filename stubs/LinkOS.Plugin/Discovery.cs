@@ -1,6 +1,5 @@
 // Stand-in for the LinkOS.Plugin package (Zebra's Link-OS SDK): printer discovery. The Bluetooth
-// printers in range are those in env LINKOS_BLUETOOTH_PRINTERS (`address=name;...`); no USB
-// printer is attached to this device.
+// printers in range are those in env LINKOS_BLUETOOTH_PRINTERS (`address=name;...`).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,16 +34,6 @@ namespace LinkOS.Plugin
 				handler.DiscoveryError(e.Message);
 				return;
 			}
-			handler.DiscoveryFinished();
-		}
-	}
-
-	public class UsbDiscoverer : IUsbDiscoverer
-	{
-		public static IUsbDiscoverer Current { get; } = new UsbDiscoverer();
-
-		public void FindPrinters(object context, IDiscoveryHandler handler)
-		{
 			handler.DiscoveryFinished();
 		}
 	}
