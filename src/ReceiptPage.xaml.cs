@@ -894,8 +894,8 @@ namespace ParkByAgent
             // Helper.councils is loaded on first use. The code is a council's or, for a gated
             // permit, an operator's. A code in neither throws, and so does any status other than
             // "1", with the exception carrying the server's msg.
-            council = Helper.councils.Find(delegate(Council c) { return c.code == councilInfo["Council"]; })
-                ?? Helper.operators?.Find(delegate(Council c) { return c.code == councilInfo["Council"]; });
+            Predicate<Council> sameCode = delegate(Council c) { return c.code == councilInfo["Council"]; };
+            council = Helper.councils.Find(sameCode) ?? Helper.operators?.Find(sameCode);
 
             if (council == null)
             {
