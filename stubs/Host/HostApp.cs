@@ -121,9 +121,9 @@ namespace Host
 
 		public static string Screen() => Ui.Invoke(Render);
 
-		// Waits until the UI queue is empty, no HTTP request is in flight and no loading indicator
-		// shows, for a while (longer while an event handler of the app still runs and no alert
-		// waits for an answer).
+		// Waits until the UI queue is empty, no HTTP request or reachability check is in flight and
+		// no loading indicator shows, for a while (longer while an event handler of the app still
+		// runs and no alert waits for an answer).
 		public static bool Settle()
 		{
 			var watch = Stopwatch.StartNew();
@@ -131,7 +131,7 @@ namespace Host
 			while (watch.Elapsed < SettleTimeout)
 			{
 				Ui.Send(_ => Refresh(), null);
-				if (Ui.Pending == 0 && Volatile.Read(ref CountingHttpClientFactory.InFlight) == 0 && !((UserDialogsImpl)UserDialogs.Instance).IsLoading)
+				if (Ui.Pending == 0 && Volatile.Read(ref CountingHttpClientFactory.InFlight) == 0 && Volatile.Read(ref Plugin.Connectivity.CrossConnectivity.Checking) == 0 && !((UserDialogsImpl)UserDialogs.Instance).IsLoading)
 				{
 					if (quietSince < 0) quietSince = watch.ElapsedMilliseconds;
 					else if (watch.ElapsedMilliseconds - quietSince >= (Ui.Operations > 0 && Ui.Invoke(() => alerts.Count) == 0 ? 1000 : 150)) return true;

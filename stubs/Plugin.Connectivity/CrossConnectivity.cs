@@ -5,6 +5,7 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Plugin.Connectivity
@@ -18,6 +19,8 @@ namespace Plugin.Connectivity
 	public static class CrossConnectivity
 	{
 		public static IConnectivity Current { get; } = new ConnectivityImpl();
+		// Reachability checks in progress, which a host waits for as for requests in flight.
+		public static int Checking;
 	}
 
 	class ConnectivityImpl : IConnectivity
@@ -50,6 +53,7 @@ namespace Plugin.Connectivity
 
 			using (var client = new TcpClient())
 			{
+				Interlocked.Increment(ref CrossConnectivity.Checking);
 				try
 				{
 					var connect = client.ConnectAsync(host, port);
@@ -62,6 +66,7 @@ namespace Plugin.Connectivity
 				{
 					return false;
 				}
+				finally { Interlocked.Decrement(ref CrossConnectivity.Checking); }
 			}
 		}
 	}
