@@ -57,8 +57,9 @@ namespace ParkByAgent
 			Acr.UserDialogs.UserDialogs.Instance.ShowLoading();
 
 			IDevice device = Resolver.Resolve<IDevice>();
-			var loginUrl = Config.UrlForAPI.AppendPathSegment("login")
-													   .SetQueryParams(new
+			// The credentials go in the body of a POST, so no URL log records the password.
+			var loginUrl = Config.UrlForAPI.AppendPathSegment("login");
+			var loginData = new
 													   {
 														   username = username,
 														   password = password,
@@ -66,11 +67,11 @@ namespace ParkByAgent
 														   deviceToken = "123",
 														   devicePlatform = Device.OS.ToString(),
 														   lang = Helper.GetCountryCode()
-													   });
+													   };
 
 			try
 			{
-				var result = JsonConvert.DeserializeObject<JObject>(await loginUrl.GetStringAsync());
+				var result = JsonConvert.DeserializeObject<JObject>(await loginUrl.PostUrlEncodedAsync(loginData).ReceiveString());
 
 				Acr.UserDialogs.UserDialogs.Instance.HideLoading();
 
@@ -148,9 +149,10 @@ namespace ParkByAgent
 
 				Application.Current.MainPage = new RootPage();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				Acr.UserDialogs.UserDialogs.Instance.HideLoading();
+				await DisplayAlert(Translation.AppResources.UnableLogin, ex.Message, "OK");
 			}
 		}
 	}

@@ -97,10 +97,10 @@ namespace ParkByAgent
 
 				if (jsonObject["status"].ToString() == "1")
 				{
-					// Email is copied untrimmed from the field. The vehicle page shows the
+					// Email is copied trimmed from the field. The vehicle page shows the
 					// password notice only when this is non-empty.
 					var member = JsonConvert.DeserializeObject<Member>(jsonObject["data"].ToString());
-					member.email = emailText.Text;
+					member.email = emailText.Text.Trim();
 
 					// A mobile number goes through SMS verification before vehicle entry.
 					if (mobileText.Text.Length > 0) // verify mobile first

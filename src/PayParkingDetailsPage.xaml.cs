@@ -55,6 +55,7 @@ namespace ParkByAgent
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
+            isDisappearing = false;
 
             if(statePicker.ItemsSource != null)
             {
@@ -639,7 +640,7 @@ namespace ParkByAgent
                 durationPickerAndroid.Unfocused += (object sender, FocusEventArgs e) =>
                 {
                     // isDisappearing stops the Unfocused handler from repricing while the page is
-                    // going away; SetLocation clears it when an area is chosen again.
+                    // going away; the page's return or SetLocation clears it.
                     if (!isDisappearing)
                     {
                         TimeSpan time = new TimeSpan();

@@ -20,7 +20,7 @@ namespace ParkByAgent
         private TimeSpan extendDuration;
         /// <summary>
         /// Set when the page leaves and after a successful extension, so a later picker Unfocused
-        /// event does not reopen the confirmation.
+        /// event does not reopen the confirmation; cleared when the page shows again.
         /// </summary>
         private bool isDisappearing;
         private Council council;
@@ -50,6 +50,12 @@ namespace ParkByAgent
             };
             listView.ItemsSource = details;
             setupDurationPicker(council);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            isDisappearing = false;
         }
 
         protected override void OnDisappearing()
@@ -110,33 +116,41 @@ namespace ParkByAgent
             // Under the council's minimum duration, the charge is worked out here from the type 1
             // rate per hour instead of the area calculation. For example, 30 minutes at rate 4
             // gives 0.5 × 4 = 2 credits.
-            if (extendDuration.TotalMinutes < council.minParkingDuration)
+            try
             {
-                Url url = Config.UrlForAPI.AppendPathSegment("getCouncilrates")
-                    .SetQueryParams(new
-                    {
-                        fk_council = council.id,
-                        countryCode = Helper.GetCountryCode()
-                    });
-                // This request and the throw below are outside any try, so a network error or
-                // failed status leaves the loading dialog open.
-                var ratesResponse = await url.GetStringAsync();
-                JObject ratesJObject = JsonConvert.DeserializeObject<JObject>(ratesResponse);
-
-                if (ratesJObject["status"].ToString() == "1")
+                if (extendDuration.TotalMinutes < council.minParkingDuration)
                 {
-                    var rates = JsonConvert.DeserializeObject<List<CouncilRate>>(ratesJObject["data"].ToString());
-                    CouncilRate rate = rates.Find(r => r.type == 1);
-                    charges = Convert.ToInt32(extendDuration.TotalHours * rate.rate);
+                    Url url = Config.UrlForAPI.AppendPathSegment("getCouncilrates")
+                        .SetQueryParams(new
+                        {
+                            fk_council = council.id,
+                            countryCode = Helper.GetCountryCode()
+                        });
+                    // A network error or a failed status ends in the alert below.
+                    var ratesResponse = await url.GetStringAsync();
+                    JObject ratesJObject = JsonConvert.DeserializeObject<JObject>(ratesResponse);
+
+                    if (ratesJObject["status"].ToString() == "1")
+                    {
+                        var rates = JsonConvert.DeserializeObject<List<CouncilRate>>(ratesJObject["data"].ToString());
+                        CouncilRate rate = rates.Find(r => r.type == 1);
+                        charges = Convert.ToInt32(extendDuration.TotalHours * rate.rate);
+                    }
+                    else
+                    {
+                        throw new Exception(ratesJObject["msg"].ToString());
+                    }
                 }
                 else
                 {
-                    throw new Exception(ratesJObject["msg"].ToString());
+                    charges = await Helper.CalculateCredit(activeParking.fk_area, extendDuration);
                 }
             }
-            else
+            catch (Exception ex)
             {
-                charges = await Helper.CalculateCredit(activeParking.fk_area, extendDuration);
+                UserDialogs.Instance.HideLoading();
+                await DisplayAlert(Translation.AppResources.Error, ex.Message, "OK");
+                return;
             }
             UserDialogs.Instance.HideLoading();
 

@@ -201,9 +201,9 @@ namespace ParkByAgent
 
         void ShowLocationInMap()
         {
-            // The coordinates are formatted with the current culture, so a culture that uses a
-            // decimal comma would put commas into the query.
-            string url = string.Format("https://citylot.example/wv/area-map?lat={0}&lng={1}&fk_council={2}",
+            // The coordinates are formatted with the invariant culture, so they always carry a
+            // decimal point.
+            string url = string.Format(System.Globalization.CultureInfo.InvariantCulture, "https://citylot.example/wv/area-map?lat={0}&lng={1}&fk_council={2}",
                                       position.Latitude,
                                       position.Longitude,
                                       councilId);

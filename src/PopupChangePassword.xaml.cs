@@ -56,20 +56,22 @@ namespace ParkByAgent
                 return;
             }
 
-            var url = Config.UrlForAPI.AppendPathSegment("changePassword").SetQueryParams(new
+            // The passwords go in the body of a POST, so no URL log records them.
+            var url = Config.UrlForAPI.AppendPathSegment("changePassword");
+            var data = new
             {
                 currentPassword = currentPassword,
                 newPassword = newPassword,
                 accessToken = Config.AccessToken,
                 lang = Helper.GetCountryCode()
-            });
+            };
 
             string response;
 
             try
             {
 
-                response = await url.GetStringAsync();
+                response = await url.PostUrlEncodedAsync(data).ReceiveString();
                 JObject result = JsonConvert.DeserializeObject<JObject>(response);
 
                 if (result["status"].ToString() == "1")

@@ -1,6 +1,6 @@
 // Stands in for the app's backend API: an ASP.NET Core minimal API answering
 // GET /{anything}/m/Agent/{endpoint} (the address the app builds from url.txt and Config.UrlForAPI),
-// and the logo images its receipt replies name.
+// or a form POST there (sign-in and password change), and the logo images its receipt replies name.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -18,11 +18,19 @@ public static class ApiServerApp
 		var api = new AgentApi(JsonNode.Parse(File.ReadAllText(seed)).AsObject());
 		var png = BlankPng(160, 48);
 		app.MapGet("/logo/{file}", (string file) => api.HasLogo(file) ? Results.File(png, "image/png") : Results.NotFound());
-		app.MapGet("/{**path}", (HttpRequest r, string path) =>
+		app.MapMethods("/{**path}", new[] { "GET", "POST" }, async (HttpRequest r, string path) =>
 		{
 			int i = (path ?? "").IndexOf("m/Agent/", StringComparison.Ordinal);
 			if (i < 0 || path.IndexOf('/', i + 8) >= 0) return Results.NotFound();
-			return Results.Content(api.Handle(path[(i + 8)..], r.Query, $"{r.Scheme}://{r.Host}").ToJsonString(), "application/json");
+			// A form POST's fields count as parameters too, beside the query's.
+			var query = r.Query;
+			if (r.HasFormContentType)
+			{
+				var fields = r.Query.ToDictionary(p => p.Key, p => p.Value);
+				foreach (var p in await r.ReadFormAsync()) fields[p.Key] = p.Value;
+				query = new QueryCollection(fields);
+			}
+			return Results.Content(api.Handle(path[(i + 8)..], query, $"{r.Scheme}://{r.Host}").ToJsonString(), "application/json");
 		});
 		return app;
 	}

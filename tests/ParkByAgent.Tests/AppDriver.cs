@@ -1,6 +1,7 @@
 // Test helper: runs the app from the Host's start (stubs/Host) against the API stand-in
 // (stubs/ApiServer) on a free loopback port, with its own device folder.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -20,11 +21,14 @@ namespace ParkByAgent.Tests
 		readonly WebApplication server;
 		public readonly string Dir;
 		public readonly string ApiAddress;
+		// Every request the API stand-in received: path and query string.
+		public readonly List<string> Requests = new List<string>();
 
 		// seed: a seed file for the API stand-in instead of its seed.json.
 		public AppDriver(string gps = NearMelati, string printers = null, string seed = null)
 		{
 			server = ApiServerApp.Create(seed == null ? new[] { "--urls", "http://127.0.0.1:0" } : new[] { "--urls", "http://127.0.0.1:0", "--seed", seed });
+			server.Use((context, next) => { lock (Requests) Requests.Add(context.Request.Path + context.Request.QueryString); return next(); });
 			server.StartAsync().Wait();
 			ApiAddress = server.Urls.First();
 			Dir = Path.Combine(Path.GetTempPath(), "pba-" + Guid.NewGuid().ToString("N"));

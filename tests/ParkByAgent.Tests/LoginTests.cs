@@ -25,6 +25,9 @@ namespace ParkByAgent.Tests
 				Assert.Equal("agent1", Config.UserName);
 				Assert.Equal("aminah@example.com", Config.Email);
 				Assert.Equal(500000, Config.Balance);
+				// The password went in the request's body, not its URL.
+				Assert.Contains(app.Requests, r => r.EndsWith("/login"));
+				Assert.DoesNotContain(app.Requests, r => r.Contains("secret1"));
 			}
 		}
 

@@ -21,6 +21,16 @@ namespace ParkByAgent.Tests
 			return app.Do("tap searchButon");
 		}
 
+		// A seed file for the API stand-in: seed.json with a change.
+		static string SeedWith(Action<JsonNode> change)
+		{
+			var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+			change(seed);
+			var file = Path.GetTempFileName();
+			File.WriteAllText(file, seed.ToJsonString());
+			return file;
+		}
+
 		[Fact]
 		public void PaysParkingAtDetectedAreaForMemberUpToReceipt()
 		{
@@ -81,6 +91,56 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppResources.EndTime + " | " + end.AddHours(1).ToString("dd/MM/yyyy hh:mm tt", new CultureInfo("ms")), screen);
 				Assert.Equal(499920, Config.Balance);
 				Assert.Equal(end.AddHours(1), DateTime.Parse((string)app.Api("findActiveParking", "vehicleNo=WXY1234")["data"][0]["endTime"]));
+			}
+		}
+
+		[Fact]
+		public void ExtensionUnderTheCouncilMinimumReportsAFailedRateLookup()
+		{
+			// MPTJ (minimum 60 minutes) has no parking rate; PKM5566 is parked there now.
+			var file = SeedWith(seed =>
+			{
+				var rates = seed["rates"].AsArray();
+				rates.Remove(rates.First(r => (int)r["id"] == 3));
+				var parking = seed["parkings"].AsArray().First(p => (string)p["vehicleNo"] == "PKM5566").AsObject();
+				parking["startMinutes"] = -30;
+				parking.Remove("agent");
+			});
+			try
+			{
+				using (var app = new AppDriver(gps: NearLebuhPantai, seed: file))
+				{
+					Search(app, "PKM5566");
+					app.Run("row activeParkingListView 0", "tap extendButton");
+					var screen = app.Do("time durationPickerAndroid 00:15");
+					Assert.Contains("ALERT \"" + AppResources.Error + "\" \"No rate found\" [OK]", screen);
+					Assert.DoesNotContain("LOADING", screen);
+					Assert.DoesNotContain("CRASH", screen);
+				}
+			}
+			finally { File.Delete(file); }
+		}
+
+		[Fact]
+		public void AfterATopUpThePriceFollowsTheDurationAndExtendingConfirmsAgain()
+		{
+			using (var app = new AppDriver())
+			{
+				// agent2 holds 300 credits: four hours (320) opens the top-up page, which is closed.
+				app.Login("agent2", "secret2");
+				app.Run("answer OK", "menu", "row menuListView 1", "type vehicleNoText WXY1234", "tap searchButon", "tap skipButton", "row profileListView 0", "tap durationRow", "time durationPickerAndroid 04:00", "tap payButton");
+				Assert.Contains("TopupPage (modal)", app.Do("answer " + AppResources.Topup));
+				app.Run("back", "tap durationRow");
+				var screen = app.Do("time durationPickerAndroid 01:00");
+				Assert.Contains("durationLabel: Label \"01:00\"", screen);
+				Assert.Contains("totalCreditLabel: Label \"80\"", screen);
+
+				// The same on the extension page: after the top-up page, an affordable hour is confirmed.
+				app.Run("back", "back", "row activeParkingListView 0", "tap extendButton", "time durationPickerAndroid 04:00");
+				app.Run("answer " + AppResources.Topup, "back", "tap extendButton");
+				screen = app.Do("time durationPickerAndroid 01:00");
+				Assert.Contains("PopupConfirmPage (popup)", screen);
+				Assert.Contains(AppResources.TotalCredits + " | 80", screen);
 			}
 		}
 
@@ -164,12 +224,12 @@ namespace ParkByAgent.Tests
 		public void ZeroCreditExplainsItselfAndIsNotPaid()
 		{
 			// MPTJ: minimum 60 minutes, steps of 45, never enforced.
-			var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
-			var mptj = seed["councils"].AsArray().First(c => (string)c["code"] == "MPTJ");
-			mptj["parkingDurationGap"] = 45;
-			mptj["enforceDays"] = new JsonArray();
-			var file = Path.GetTempFileName();
-			File.WriteAllText(file, seed.ToJsonString());
+			var file = SeedWith(seed =>
+			{
+				var mptj = seed["councils"].AsArray().First(c => (string)c["code"] == "MPTJ");
+				mptj["parkingDurationGap"] = 45;
+				mptj["enforceDays"] = new JsonArray();
+			});
 			try
 			{
 				using (var app = new AppDriver(gps: NearLebuhPantai, seed: file))

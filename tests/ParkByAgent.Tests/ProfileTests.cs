@@ -136,6 +136,9 @@ namespace ParkByAgent.Tests
 				Assert.Contains("PAGE NavigationPage > LoginPage", screen);
 				Assert.Contains("\"\" \"Password changed, please login again\" [OK]", screen);
 				Assert.True(string.IsNullOrEmpty(Config.AccessToken));
+				// The passwords went in the request's body, not its URL.
+				Assert.Contains(app.Requests, r => r.EndsWith("/changePassword"));
+				Assert.DoesNotContain(app.Requests, r => r.Contains("newpass1"));
 
 				app.Run("answer OK", "type usernameText agent1", "type passwordText secret1");
 				Assert.Contains("Invalid username or password", app.Do("tap loginButton"));
