@@ -91,7 +91,8 @@ namespace ParkByAgent
 				bay.Email = emailText.Text.Trim ();
 				bay.Mobile = mobileText.Text.Trim ();
 				bay.NRIC = NRIClText.Text.Trim ();
-				bay.Address = addressText.Text.Trim ();
+				// The gray Address placeholder text is no address.
+				bay.Address = addressText.Text.Equals (AppResources.Address) ? "" : addressText.Text.Trim ();
 			} else {
 				bay.Name = companyNameText.Text.Trim ();
 				bay.RegNo = companyRegNoText.Text.Trim ();

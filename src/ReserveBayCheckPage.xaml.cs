@@ -125,9 +125,15 @@ namespace ParkByAgent
                         ePermitListView.Header = AppResources.NoResultFound;
                         ePermitListView.HorizontalOptions = LayoutOptions.Center;
                     }
+                    else
+                    {
+                        ePermitListView.Header = null;
+                        ePermitListView.HorizontalOptions = LayoutOptions.Fill;
+                    }
                 }
                 else
                 {
+                    ePermitListView.ItemsSource = null;
                     ePermitListView.Header = json["msg"].ToString();
                     ePermitListView.HorizontalOptions = LayoutOptions.Center;
                 }

@@ -210,10 +210,8 @@ namespace ParkByAgent
                 initCouncil();
                 councilPicker.SelectedItem = selectedCouncil;
                 showSelectedCouncil();
-                // In extend mode the area id becomes -1, not 0. The "areaId == 0" guards therefore
-                // pass without the area picker being used. This value is also what Confirm later
-                // writes back to fk_area.
-                reserveBay.fk_area = -1;
+                // In extend mode the bay's own area is kept, so the "areaId == 0" guards pass
+                // without the area picker being used and the area's purposes are listed.
                 SetLocation(reserveBay.fk_area, reserveBay.area);
                 bayText.Text = reserveBay.bayNo;
                 // The stored vehicle type ("Any" or "Specific") selects its item of ItemsSource.
@@ -306,6 +304,7 @@ namespace ParkByAgent
 
                 if (!CrossGeolocator.Current.IsGeolocationEnabled)
                 {
+                    UserDialogs.Instance.HideLoading();
                     await DisplayAlert(AppResources.GPSNotEnabled, AppResources.PleaseEnableGPS, "OK");
                     // Without location services on, the page closes and goes back, because a new
                     // request needs a detected area.

@@ -102,11 +102,17 @@ namespace ParkByAgent
                         StartBluetoothDiscovery();
                     });
                 t.Start();
+                // An exception inside the task is reported as well.
+                t.ContinueWith(task => OnError(task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
                 OnError(ex.Message);
             }
+
+            // An earlier search's timer would end this search early.
+            if (timer != null)
+                timer.Stop();
 
             timer = new System.Timers.Timer();
             timer.Interval = 10000; 
@@ -188,8 +194,7 @@ namespace ParkByAgent
 
         private void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            timer = (System.Timers.Timer)sender;
-            timer.Stop();
+            ((System.Timers.Timer)sender).Stop();
 
             Device.BeginInvokeOnMainThread(() =>
                 {

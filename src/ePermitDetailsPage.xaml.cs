@@ -324,6 +324,7 @@ namespace ParkByAgent
 
                 if (!CrossGeolocator.Current.IsGeolocationEnabled)
                 {
+                    UserDialogs.Instance.HideLoading();
                     await DisplayAlert(AppResources.GPSNotEnabled, AppResources.PleaseEnableGPS, "OK");
                     await Navigation.PopAsync();
                     return;

@@ -372,8 +372,7 @@ class AgentApi
 		if (P("fk_membership") != null) list = RatesFor("permit", AreaOf(PI("fk_membership")));
 		else if (P("fk_area") != null)
 		{
-			int id = PI("fk_area");
-			list = id == -1 ? rates.Where(r => S(r, "kind") == "bay") : RatesFor("bay", AreaOf(id));
+			list = RatesFor("bay", AreaOf(PI("fk_area")));
 			if (P("type") != null) list = list.Where(r => I(r, "type") == PI("type"));
 		}
 		else

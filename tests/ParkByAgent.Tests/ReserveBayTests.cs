@@ -87,9 +87,10 @@ namespace ParkByAgent.Tests
 				int balance = Balance(app);
 				var screen = app.Do("row ePermitListView 1");
 				Assert.Contains("bayText: Entry \"M05\" (disabled)", screen);
-				// The stored purpose (rate 22) and vehicle type are selected, not merely shown.
+				// The stored purpose (rate 22) and vehicle type are selected, not merely shown; the
+				// purposes are those of the bay's area.
 				Assert.Contains("purposeLabel: Label \"Kediaman\"", screen);
-				Assert.Contains("purposePicker: Picker 1 \"Kediaman\"", screen);
+				Assert.Contains("purposePicker: Picker 1 \"Kediaman\" items [0:Perniagaan | 1:Kediaman] (hidden)", screen);
 				Assert.Contains("vehicleNoLabel: Label \"" + AppResources.Any + "\"", screen);
 				Assert.Contains("vehiclePicker: Picker 0 ", screen);
 
@@ -135,6 +136,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("ePermitListView: ListView header \"" + AppResources.NoResultFound + "\"", screen);
 
 				screen = app.Run("type searchText 0123456789", "tap searchButton");
+				Assert.Contains("ePermitListView: ListView\n", screen);
 				Assert.Contains("[0] B12 | MBSI | Pusat Bandar Seri Indah | Specific | Active | " + Day(DateTime.Today.AddDays(-30)) + " | " + Day(DateTime.Today.AddDays(60)), screen);
 				Assert.Contains("[1] M05 | MBSI | Jalan Melati | Any | Expired", screen);
 			}
