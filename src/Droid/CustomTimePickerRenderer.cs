@@ -21,6 +21,9 @@ namespace ParkByAgent.Droid
 		protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
 		{
 			base.OnElementChanged(e);
+            // A renderer detached from its label has nothing to set up.
+            if (e.NewElement == null)
+                return;
 
             // The interval is static, so the most recently created picker sets it for every picker
             // dialog.

@@ -22,6 +22,9 @@ namespace ParkByAgent.Droid
         protected override void OnElementChanged(ElementChangedEventArgs<SegmentedControl> e)
         {
             base.OnElementChanged(e);
+            // A renderer detached from its control has nothing to set up.
+            if (e.NewElement == null)
+                return;
 
             LayoutInflater inflater = (LayoutInflater)Context.GetSystemService(Context.LayoutInflaterService);
 
