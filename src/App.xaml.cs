@@ -25,7 +25,7 @@ namespace ParkByAgent
 			CultureInfo cultureInfo = new CultureInfo(Config.Language);
 			ParkByAgent.Translation.AppResources.Culture = cultureInfo;
 			DependencyService.Get<ILocalize>().SetLocale(cultureInfo);
-			string fileName = "url.txt";
+			string fileName = Config.API_URL_FILENAME;
 			if (!DependencyService.Get<IInfoService>().FileExists(fileName))
 			{
 				DependencyService.Get<IInfoService>().SaveFileAsync(fileName, "");

@@ -83,7 +83,7 @@ namespace ParkByAgent
 		{
 			// Credits are converted to RM at 100 per RM with two decimals. For example, 250 gives
 			// "RM 2.50" and 5 gives "RM 0.05".
-			return string.Format("RM {0}", (credit/100.00).ToString("0.00"));
+			return string.Format("RM {0}", ((double)credit / Config.CONVERSION_RATE).ToString("0.00"));
 		}
 
 		public static async Task GetInitialData()

@@ -15,8 +15,8 @@ namespace ParkByAgent
         /// <summary>
         /// Defaults give the unselected look: dark background, grey text.
         /// </summary>
-        private Color _backgroundColor = Color.FromHex("#1f2428");
-        private Color _textColor = Color.FromHex("#a6a6a6");
+        private Color _backgroundColor = Color.FromHex(Config.DRAWER_COLOR);
+        private Color _textColor = Color.FromHex(Config.DRAWER_TEXT_COLOR);
 
         public string Title { get; set; }
 
@@ -66,12 +66,12 @@ namespace ParkByAgent
         {
             if (isSelected)
             {
-                BackgroundColor = Color.FromHex("#1f2428");
+                BackgroundColor = Color.FromHex(Config.DRAWER_COLOR);
                 TextColor = Color.White;
             }
             else
             {
-                TextColor = Color.FromHex("#a6a6a6");
+                TextColor = Color.FromHex(Config.DRAWER_TEXT_COLOR);
             }
         }
 

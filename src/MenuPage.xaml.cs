@@ -17,7 +17,7 @@ namespace ParkByAgent
 				settingsButton.HeightRequest = 55;
 			}
 
-			menuListView.BackgroundColor = Color.FromHex("#1f2428");
+			menuListView.BackgroundColor = Color.FromHex(Config.DRAWER_COLOR);
 			menuListView.ItemsSource = new MenuListData();
 
 			Menu = menuListView;

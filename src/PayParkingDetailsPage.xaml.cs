@@ -407,10 +407,10 @@ namespace ParkByAgent
                     // Start time is taken now at confirm, not when the duration was picked, so the
                     // times shown here may differ from those shown by showEndTime.
                     parking.startTime = DateTime.Now;
-                    startTimeLabel.Text = string.Format("{0}: {1}", AppResources.StartTime, DateTime.Now.ToString("dd/MM/yyyy hh:mm tt"));
+                    startTimeLabel.Text = string.Format("{0}: {1}", AppResources.StartTime, DateTime.Now.ToString(Config.DATE_FORMAT));
                     parking.endTime = parking.startTime.Add(duration);
 
-                    endTimeLabel.Text = string.Format("{0}: {1}", AppResources.EndTime, parking.endTime.ToString("dd/MM/yyyy hh:mm tt"));
+                    endTimeLabel.Text = string.Format("{0}: {1}", AppResources.EndTime, parking.endTime.ToString(Config.DATE_FORMAT));
 
                     if (currentPosition != null)
                     {
@@ -427,8 +427,8 @@ namespace ParkByAgent
                         { AppResources.LocationLabel.Replace(":", ""), parking.Area },
                         { AppResources.VehicleNumber.Replace(":","") , parking.vehicleNo },
                         { AppResources.ParkingDurationLabel.Replace(":", ""), string.Format(Config.TIME_FORMAT, parking.Duration) },
-                        { AppResources.Start, parking.startTime.ToString("dd/MM/yyyy hh:mm tt") },
-                        { AppResources.End, parking.endTime.ToString("dd/MM/yyyy hh:mm tt") },
+                        { AppResources.Start, parking.startTime.ToString(Config.DATE_FORMAT) },
+                        { AppResources.End, parking.endTime.ToString(Config.DATE_FORMAT) },
                         { AppResources.TotalCredits, creditRequired.ToString() },
                         { AppResources.TotalAmount, Helper.CalculateAmount(creditRequired) }
                     };
@@ -453,7 +453,7 @@ namespace ParkByAgent
                 fk_area = parking.fk_area,
                 member_id = parking.MemberId,
                 vehicle_number = parking.vehicleNo,
-                entry_date = parking.startTime.ToString("yyyy-MM-dd hh:mm tt"),
+                entry_date = parking.startTime.ToString(Config.API_DATE_TIME_FORMAT),
                 duration = (int)parking.Duration.TotalMinutes,
                 alert = parking.AlertId,
                 alert_credit = 0,
@@ -496,7 +496,7 @@ namespace ParkByAgent
         {
             try
             {
-                string date = DateTime.Now.ToString("dd/MM/yyyy hh:mm tt");
+                string date = DateTime.Now.ToString(Config.DATE_FORMAT);
                 Dictionary<string, string> dict = new Dictionary<string, string>()
                 {
                     { AppResources.ReceiptNo, ((Newtonsoft.Json.Linq.JValue)data["receiptNo"]).ToString() },
@@ -509,8 +509,8 @@ namespace ParkByAgent
                     { AppResources.LocationLabel.Replace(":", ""), parking.Area },
                     { AppResources.VehicleNumber, parking.vehicleNo },
                     { AppResources.ParkingDurationLabel.Replace(":", ""), string.Format(Config.TIME_FORMAT, parking.Duration) },
-                    { AppResources.StartTime, parking.startTime.ToString("dd/MM/yyyy hh:mm tt") },
-                    { AppResources.EndTime, parking.endTime.ToString("dd/MM/yyyy hh:mm tt") },
+                    { AppResources.StartTime, parking.startTime.ToString(Config.DATE_FORMAT) },
+                    { AppResources.EndTime, parking.endTime.ToString(Config.DATE_FORMAT) },
                     { AppResources.TotalCredits, string.Format("{0} {1}", ((Newtonsoft.Json.Linq.JValue)data["parkingCredit"]), AppResources.Credits) },
                     { AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)data["parkingCredit"]).ToString())) }
                 };
@@ -524,7 +524,7 @@ namespace ParkByAgent
                 serverData.Add("customerCode", ((Newtonsoft.Json.Linq.JValue)data["customerCode"]).ToString());
                 serverData.Add("gstrate", ((Newtonsoft.Json.Linq.JValue)data["gstrate"]).ToString());
                 serverData.Add("gstamount", ((Newtonsoft.Json.Linq.JValue)data["gstamount"]).ToString());
-                await receiptPage.setPrintContent(0, dict,serverData);
+                await receiptPage.setPrintContent((int)Config.TransactionType.PayParking, dict,serverData);
                 await Navigation.PushAsync(receiptPage);
             }
             catch (Exception e)
@@ -564,10 +564,10 @@ namespace ParkByAgent
                 durationLabel.Text = string.Format(Config.TIME_FORMAT, duration);
                 
                 DateTime startDate = DateTime.Now;
-                startTimeLabel.Text = string.Format("{0}: {1}", AppResources.StartTime, startDate.ToString("dd/MM/yyyy hh:mm tt"));
+                startTimeLabel.Text = string.Format("{0}: {1}", AppResources.StartTime, startDate.ToString(Config.DATE_FORMAT));
 
                 DateTime endDate = startDate.Add(duration);
-                endTimeLabel.Text = string.Format("{0}: {1}", AppResources.EndTime, endDate.ToString("dd/MM/yyyy hh:mm tt"));
+                endTimeLabel.Text = string.Format("{0}: {1}", AppResources.EndTime, endDate.ToString(Config.DATE_FORMAT));
 
                 // The credit comes from Helper.CalculateCredit for this area and duration; Confirm
                 // compares it with Config.Balance before paying.

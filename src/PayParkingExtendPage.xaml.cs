@@ -44,8 +44,8 @@ namespace ParkByAgent
                 { Translation.AppResources.CouncilLabel.Replace(":", ""), activeParking.code},
                 { Translation.AppResources.LocationLabel.Replace(":",""), activeParking.name},
                 { Translation.AppResources.VehicleNumber, activeParking.vehicleNo},
-                { Translation.AppResources.StartTime, activeParking.startTime.ToString("dd/MM/yyyy hh:mm tt")},
-                { Translation.AppResources.EndTime, activeParking.endTime.ToString("dd/MM/yyyy hh:mm tt")},
+                { Translation.AppResources.StartTime, activeParking.startTime.ToString(Config.DATE_FORMAT)},
+                { Translation.AppResources.EndTime, activeParking.endTime.ToString(Config.DATE_FORMAT)},
                 { Translation.AppResources.DurationLeft, activeParking.RemainingTimeFormatted},
             };
             listView.ItemsSource = details;
@@ -181,8 +181,8 @@ namespace ParkByAgent
                     { Translation.AppResources.LocationLabel.Replace(":",""), activeParking.name},
                     { Translation.AppResources.VehicleNumber, activeParking.vehicleNo},
                     { Translation.AppResources.Extend, string.Format(Config.TIME_FORMAT, extendDuration)},
-                    { Translation.AppResources.Start, activeParking.endTime.ToString("dd/MM/yyyy hh:mm tt") },
-                    { Translation.AppResources.End, activeParking.endTime.Add(extendDuration).ToString("dd/MM/yyyy hh:mm tt")},
+                    { Translation.AppResources.Start, activeParking.endTime.ToString(Config.DATE_FORMAT) },
+                    { Translation.AppResources.End, activeParking.endTime.Add(extendDuration).ToString(Config.DATE_FORMAT)},
                     { Translation.AppResources.TotalCredits, charges.ToString()},
                     { Translation.AppResources.TotalAmount, Helper.CalculateAmount(charges)},
                 };
@@ -252,7 +252,7 @@ namespace ParkByAgent
                 details = new Dictionary<string, string>()
                 {
                     { Translation.AppResources.ReceiptNo, data["receiptNo"].ToString()},
-                    { Translation.AppResources.Date, DateTime.Now.ToString("dd/MM/yyyy hh:mm tt")},
+                    { Translation.AppResources.Date, DateTime.Now.ToString(Config.DATE_FORMAT)},
                     { Translation.AppResources.AgentCode, Config.AgentCode},
                     { Translation.AppResources.AgentCompany, Config.AgentCompany},
                     { Translation.AppResources.Description, data["description"].ToString() },
@@ -261,8 +261,8 @@ namespace ParkByAgent
                     { Translation.AppResources.LocationLabel.Replace(":",""), activeParking.name},
                     { Translation.AppResources.VehicleNumber, activeParking.vehicleNo},
                     { Translation.AppResources.Extend, string.Format(Config.TIME_FORMAT, extendDuration)},
-                    { Translation.AppResources.StartTime, activeParking.startTime.ToString("dd/MM/yyyy hh:mm tt")},
-                    { Translation.AppResources.EndTime, activeParking.endTime.ToString("dd/MM/yyyy hh:mm tt")},
+                    { Translation.AppResources.StartTime, activeParking.startTime.ToString(Config.DATE_FORMAT)},
+                    { Translation.AppResources.EndTime, activeParking.endTime.ToString(Config.DATE_FORMAT)},
                     { Translation.AppResources.TotalCredits, string.Format("{0} {1}", data["parkingCredit"], Translation.AppResources.Credits)},
                     { Translation.AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(data["parkingCredit"].ToString()))},
                 };
@@ -278,7 +278,7 @@ namespace ParkByAgent
                 parseDict.Add("gstrate", data["gstrate"].ToString());
                 parseDict.Add("gstamount", data["gstamount"].ToString());
 
-                await receiptPage.setPrintContent(1, details, parseDict);
+                await receiptPage.setPrintContent((int)Config.TransactionType.ExtendParking, details, parseDict);
 
                 await Navigation.PushAsync(receiptPage);
             }

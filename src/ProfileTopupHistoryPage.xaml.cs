@@ -112,7 +112,7 @@ namespace ParkByAgent
                 Dictionary<string, string> data = new Dictionary<string, string>()
                 {
                     { AppResources.ReceiptNo, history.receiptNo },
-                    { AppResources.Date, history.transactionDate.ToString("dd/MM/yyyy hh:mm tt" )},
+                    { AppResources.Date, history.transactionDate.ToString(Config.DATE_FORMAT)},
                     { AppResources.AgentCode, Config.AgentCode },
                     { AppResources.AgentCompany, Config.AgentCompany },
                     { AppResources.Description, history.description },

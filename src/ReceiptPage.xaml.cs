@@ -471,9 +471,9 @@ namespace ParkByAgent
             extraInfo["Receipt No"] = receipt[AppResources.ReceiptNo];
             extraInfo.Add("ReceiptNumberTitle", "No. Resit");
 
-            // Types 3 and 4 are built per permit from permitList, which only the second
+            // Permit receipts are built per permit from permitList, which only the second
             // constructor sets.
-            if (transactionType == 3 || transactionType == 4)
+            if (transactionType == (int)Config.TransactionType.AddPermit || transactionType == (int)Config.TransactionType.ExtendPermit)
             {
                 await setPrintContentMultiple(transactionType, receipt, extraInfo);
                 return;
@@ -481,9 +481,12 @@ namespace ParkByAgent
 
             // These types carry a council on the receipt and get its address and logo. All other
             // types fall to the branch that calls only getReceiptStuff.
-            if (transactionType == 0 || transactionType == 1 || transactionType == 5 || transactionType == 6 || transactionType == 7)
+            if (transactionType == (int)Config.TransactionType.PayParking || transactionType == (int)Config.TransactionType.ExtendParking
+                || transactionType == (int)Config.TransactionType.AddReserveBay || transactionType == (int)Config.TransactionType.ExtendReserveBay
+                || transactionType == (int)Config.TransactionType.PayCompound)
             {
-                // Council-based types grow the label by 20, and type 7 adds a further 130 below.
+                // Council-based types grow the label by 20, and a compound payment adds a further
+                // 130 below.
                 zebraHeight += 20;
                 extraInfo.Add("Council", receipt[AppResources.CouncilLabel.Replace(":", "")]);
                 // getCouncilDetails must run first because it sets the council whose id
@@ -494,16 +497,16 @@ namespace ParkByAgent
                 extraInfo["ReceiptNumberTitle"] = "No. Invois";
 
                 transactionTitle = "E-Kupon Parkir Letak Kereta";
-                if (transactionType == 1)
+                if (transactionType == (int)Config.TransactionType.ExtendParking)
                 {
                     transactionTitle = "E-Kupon Tambah Masa Parkir Letak Kereta";
-                } else if (transactionType == 5)
+                } else if (transactionType == (int)Config.TransactionType.AddReserveBay)
                 {
                     transactionTitle = "Pemohonan Sewa Petak Khas";
-                } else if (transactionType == 6)
+                } else if (transactionType == (int)Config.TransactionType.ExtendReserveBay)
                 {
                     transactionTitle = "Pemohonan Perbaharui Sewa Petak Khas";
-                } else if (transactionType == 7)
+                } else if (transactionType == (int)Config.TransactionType.PayCompound)
                 {
                     transactionTitle = "Resit bayaran kompoun kesalahan";
                 }
@@ -518,7 +521,7 @@ namespace ParkByAgent
                     totalGST = extraInfo.ContainsKey("gstamount") ? Convert.ToDouble(extraInfo["gstamount"]) : 0;
                 }
 
-                if (transactionType == 0 || transactionType == 1)
+                if (transactionType == (int)Config.TransactionType.PayParking || transactionType == (int)Config.TransactionType.ExtendParking)
                 {
 
                     malayReceipt.Add("No. Kenderaan", receipt[AppResources.VehicleNumber]);
@@ -530,7 +533,7 @@ namespace ParkByAgent
                     malayReceipt.Add("Jumlah GST", string.Format("RM{0:0.00}", totalGST));
                     malayReceipt.Add("Waktu Bayaran", receipt[AppResources.StartTime]);
                     malayReceipt.Add("Sah Sehingga", receipt[AppResources.EndTime]);
-                } else if (transactionType == 7)
+                } else if (transactionType == (int)Config.TransactionType.PayCompound)
                 {
                     zebraHeight += 130;
                     receiptTitle = "Resit Rasmi";
@@ -571,7 +574,7 @@ namespace ParkByAgent
                 receiptTitle = "Resit Rasmi";
                 totalCredits = Convert.ToInt32(extraInfo["total"]);
 
-                if (transactionType == 8)
+                if (transactionType == (int)Config.TransactionType.Topup)
                 {
                     transactionTitle = "Pembelian e-Kredit Evverix";
 
@@ -627,10 +630,10 @@ namespace ParkByAgent
             // this gives 828 + 768 × 2 = 2364.
             zebraHeight += ((zebraHeight - 60) * (permitList.Count - 1));
 
-            if (transactionType == 3)
+            if (transactionType == (int)Config.TransactionType.AddPermit)
             {
                 transactionTitle = "Pembelian e-Permit Evverix";
-            } else if (transactionType == 4)
+            } else if (transactionType == (int)Config.TransactionType.ExtendPermit)
             {
                 transactionTitle = "Tambah Masa e-Permit Evverix";
             }

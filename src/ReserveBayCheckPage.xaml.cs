@@ -114,8 +114,8 @@ namespace ParkByAgent
                         {
                             // Day and month come first and are zero-padded, with a trailing space
                             // kept from the format string.
-                            reserveBay.startDateFormatted = reserveBay.startDate.ToString("dd/MM/yyyy ");
-                            reserveBay.endDateFormatted = reserveBay.endDate.ToString("dd/MM/yyyy ");
+                            reserveBay.startDateFormatted = reserveBay.startDate.ToString(Config.DATE_FORMAT_NO_TIME);
+                            reserveBay.endDateFormatted = reserveBay.endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                         }
                     }
                     ePermitListView.ItemsSource = listReserveBay;

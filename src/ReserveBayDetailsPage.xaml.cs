@@ -657,7 +657,7 @@ namespace ParkByAgent
                 startDateLabel.FontAttributes = FontAttributes.Bold;
                 // The trailing space in the date format is kept the same across all labels and
                 // query values.
-                startDateLabel.Text = startDate.ToString("dd/MM/yyyy ");
+                startDateLabel.Text = startDate.ToString(Config.DATE_FORMAT_NO_TIME);
                 // The end date starts equal to the start date and stays that way if the request
                 // fails. Confirm can then show a zero-length period.
                 endDate = startDate;
@@ -667,7 +667,7 @@ namespace ParkByAgent
                     .SetQueryParams(new
                     {
                         fk_council = ((Council) councilPicker.SelectedItem).id,
-                        startDate = startDate.ToString("yyyy-MM-dd "),
+                        startDate = startDate.ToString(Config.API_DATE_FORMAT),
                         duration = ((Duration) durationPicker.SelectedItem).Key,
                         country = Helper.GetCountryCode()
                     });
@@ -679,8 +679,8 @@ namespace ParkByAgent
                 startDate = DateTime.Parse(data["startDate"] + "");
                 endDate = DateTime.Parse(data["endDate"] + "");
                 startDatePicker.Date = startDate;
-                startDateLabel.Text = startDate.ToString("dd/MM/yyyy ");
-                endDateLabel.Text = AppResources.EndDate + ": " + endDate.ToString("dd/MM/yyyy ");
+                startDateLabel.Text = startDate.ToString(Config.DATE_FORMAT_NO_TIME);
+                endDateLabel.Text = AppResources.EndDate + ": " + endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                 UserDialogs.Instance.HideLoading();
             }
             catch (Exception e)
@@ -737,8 +737,8 @@ namespace ParkByAgent
                     reserveBay.startDate = startDatePicker.Date;
                     reserveBay.endDate = endDate;
                 }
-                reserveBay.startDateFormatted = startDatePicker.Date.ToString("dd/MM/yyyy ");
-                reserveBay.endDateFormatted = endDate.ToString("dd/MM/yyyy ");
+                reserveBay.startDateFormatted = startDatePicker.Date.ToString(Config.DATE_FORMAT_NO_TIME);
+                reserveBay.endDateFormatted = endDate.ToString(Config.DATE_FORMAT_NO_TIME);
 
                 // The popup only shows a summary. Submit is expected to be called from it once the
                 // user agrees.
@@ -767,10 +767,10 @@ namespace ParkByAgent
                         ((Duration) durationPicker.SelectedItem).Value
                     },
                     {
-                        AppResources.StartDate, startDatePicker.Date.ToString("dd/MM/yyyy ")
+                        AppResources.StartDate, startDatePicker.Date.ToString(Config.DATE_FORMAT_NO_TIME)
                     },
                     {
-                        AppResources.EndDate, endDate.ToString("dd/MM/yyyy ")
+                        AppResources.EndDate, endDate.ToString(Config.DATE_FORMAT_NO_TIME)
                     }
                 }), true);
             }
@@ -825,7 +825,7 @@ namespace ParkByAgent
                             fk_councilrates = reserveBay.fk_councilrates,
                             fk_area = reserveBay.fk_area,
                             period = reserveBay.lastSelectedDuration,
-                            startDate = reserveBay.startDate.ToString("yyyy-MM-dd "),
+                            startDate = reserveBay.startDate.ToString(Config.API_DATE_FORMAT),
                             vehicle = reserveBay.vehicle,
                             fk_vehiclemember = reserveBay.fk_vehiclemember,
                             transactionInfo = JsonConvert.SerializeObject(obj),
@@ -840,7 +840,7 @@ namespace ParkByAgent
                         .SetQueryParams(new
                         {
                             id = reserveBay.id,
-                            endDate = reserveBay.endDate.ToString("yyyy-MM-dd "),
+                            endDate = reserveBay.endDate.ToString(Config.API_DATE_FORMAT),
                             period = reserveBay.lastSelectedDuration,
                             vehicle = reserveBay.vehicle,
                             fk_vehiclemember = reserveBay.fk_vehiclemember,

@@ -83,7 +83,7 @@ namespace ParkByAgent
 						foreach (var bay in bayList) 
 						{
 							// The format string includes a trailing space.
-							bay.endDateFormatted = bay.endDate.ToString ("dd/MM/yyyy ");
+							bay.endDateFormatted = bay.endDate.ToString (Config.DATE_FORMAT_NO_TIME);
 							bay.member = member;
 						}
 					}

@@ -65,13 +65,13 @@ namespace ParkByAgent
 				return;
 			}
 			// is amount within minimum/maximum range
-			if (amount > MAX_AMOUNT || amount < 1)
+			if (amount > MAX_AMOUNT || amount < MIN_AMOUNT)
 			{
 				await DisplayAlert(invalidAmountHeader, invalidAmountDetails, "OK");
 				return;
 			}
 			// check balance
-			if ((amount*100) > Config.Balance)
+			if ((amount * Config.CONVERSION_RATE) > Config.Balance)
 			{
 				if (await DisplayAlert(AppResources.NotEnoughCredit, AppResources.WouldYouTopupNow, AppResources.Topup, AppResources.Cancel))
 				{
@@ -97,7 +97,7 @@ namespace ParkByAgent
 							{
 								email = email,
 								mobileNo = mobileNo,
-								credit = amount * 100,
+								credit = amount * Config.CONVERSION_RATE,
 								accessToken = Config.AccessToken,
 								countryCode = Helper.GetCountryCode()
 							});
@@ -146,7 +146,7 @@ namespace ParkByAgent
                 var receiptDetails = new Dictionary<string, string>()
                 {
                     { AppResources.ReceiptNo, result["referenceNo"].ToString() },
-                    { AppResources.Date, DateTime.Now.ToString("dd/MM/yyyy hh:mm tt") },
+                    { AppResources.Date, DateTime.Now.ToString(Config.DATE_FORMAT) },
                     { AppResources.AgentCode, Config.AgentCode },
                     { AppResources.AgentCompany, Config.AgentCompany },
                     { AppResources.Description , data["description"].ToString() },
@@ -231,7 +231,7 @@ namespace ParkByAgent
 						{ AppResources.Email, jsonObject["data"]["email"].ToString() },
 						{ AppResources.Mobile, jsonObject["data"]["mobileNo"].ToString() },
 						{ AppResources.Name, name },
-						{ AppResources.TotalAmount, string.Format("RM {0} ({1} {2})", amount, amount * 100, AppResources.Credits)},
+						{ AppResources.TotalAmount, string.Format("RM {0} ({1} {2})", amount, amount * Config.CONVERSION_RATE, AppResources.Credits)},
 						{ AppResources.CurrentBalance, string.Format("{0} {1}", memberBalance, AppResources.Credits)}
 					};
 

@@ -24,7 +24,7 @@ namespace ParkByAgent
             InitializeComponent();
 
             // Credits are the charge times 100, so a charge of 12.50 needs 1250 credits.
-            totalCreditRequired = Convert.ToInt32(summon.charge * 100);
+            totalCreditRequired = Convert.ToInt32(summon.charge * Config.CONVERSION_RATE);
             summon.AmountAndCredit = string.Format("RM{0} ({1} {2})", summon.charge, totalCreditRequired, AppResources.Credits);
 
             this.summon = summon;
@@ -117,7 +117,7 @@ namespace ParkByAgent
                 { AppResources.BayNumber, summon.bay},
                 { AppResources.VehicleNumber, summon.vehicleNo},
                 { AppResources.TotalAmount, string.Format("RM{0}", summon.charge)},
-                { AppResources.TotalCredits, Convert.ToInt32(summon.charge * 100).ToString()},
+                { AppResources.TotalCredits, Convert.ToInt32(summon.charge * Config.CONVERSION_RATE).ToString()},
             };
 
             // The transaction type goes to the receipt page as its name and to the print layout as

@@ -117,7 +117,7 @@ namespace ParkByAgent
                 Dictionary<string, string> receipt = new Dictionary<string, string>
                 {
                     { AppResources.ReceiptNo, history.referenceNo },
-                    { AppResources.Date, history.transactionDate.ToString("dd/MM/yyyy hh:mm tt") },
+                    { AppResources.Date, history.transactionDate.ToString(Config.DATE_FORMAT) },
                     { AppResources.AgentCode, Config.AgentCode },
                     { AppResources.AgentCompany, Config.AgentCompany },
                     { AppResources.Description, history.description }
@@ -151,9 +151,7 @@ namespace ParkByAgent
                             // parkingDuration is in minutes, so 90 gives a TimeSpan of 1:30 before
                             // formatting.
                             TimeSpan durationInTimeSpan = TimeSpan.FromMinutes(Convert.ToInt32(transactionDetails["parkingDuration"].ToString()));
-                            // Type 0 is checked literally here; elsewhere the TransactionType enum
-                            // is used.
-                            if (history.type == 0)
+                            if (history.type == (int)Config.TransactionType.PayParking)
                             {
                                 receipt.Add(AppResources.ParkingDurationLabel.Replace(":", ""), string.Format(Config.TIME_FORMAT, durationInTimeSpan));
                             }
@@ -162,8 +160,8 @@ namespace ParkByAgent
                                 receipt.Add(AppResources.Extend, string.Format(Config.TIME_FORMAT, durationInTimeSpan));
                             }
 
-                            receipt.Add(AppResources.StartTime, DateTime.Parse(transactionDetails["startTime"].ToString()).ToString("dd/MM/yyyy hh:mm tt"));
-                            receipt.Add(AppResources.EndTime, DateTime.Parse(transactionDetails["endTime"].ToString()).ToString("dd/MM/yyyy hh:mm tt"));
+                            receipt.Add(AppResources.StartTime, DateTime.Parse(transactionDetails["startTime"].ToString()).ToString(Config.DATE_FORMAT));
+                            receipt.Add(AppResources.EndTime, DateTime.Parse(transactionDetails["endTime"].ToString()).ToString(Config.DATE_FORMAT));
                             receipt.Add(AppResources.TotalCredits, transactionDetails["parkingCredit"].ToString());
                             receipt.Add(AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(transactionDetails["parkingCredit"].ToString())));
 
@@ -189,7 +187,7 @@ namespace ParkByAgent
                             receipt.Add(AppResources.PreviousBalance, transactionDetails["previousBalance"].ToString() + " " + AppResources.Credits);
                             receipt.Add(AppResources.CurrentBalance, transactionDetails["currentBalance"].ToString() + " " + AppResources.Credits);
                             
-                            moreData.Add("total", (Convert.ToInt32(transactionDetails["amount"].ToString()) * 100).ToString());
+                            moreData.Add("total", (Convert.ToInt32(transactionDetails["amount"].ToString()) * Config.CONVERSION_RATE).ToString());
 
                             break;
                         case (int)Config.TransactionType.AddPermit:
@@ -212,8 +210,8 @@ namespace ParkByAgent
                             {
                                 // The trailing space in the date format is part of the displayed
                                 // text.
-                                permit.startDateFormatted = permit.startDate.ToString("dd/MM/yyyy ");
-                                permit.endDateFormatted = permit.endDate.ToString("dd/MM/yyyy ");
+                                permit.startDateFormatted = permit.startDate.ToString(Config.DATE_FORMAT_NO_TIME);
+                                permit.endDateFormatted = permit.endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                                 permit.code = permit.council;
                                 permit.creditRequired = permit.permitCredit;
                                 permit.amountRequired = Helper.CalculateAmount(permit.permitCredit);
@@ -241,7 +239,7 @@ namespace ParkByAgent
                             // Credits are the charge multiplied by 100, so a charge of 5 shows 500
                             // credits and "RM5"; a non-integer charge throws and ends in the error
                             // alert.
-                            receipt.Add(AppResources.TotalCredits, (Convert.ToInt32(transactionDetails["charge"].ToString()) * 100).ToString());
+                            receipt.Add(AppResources.TotalCredits, (Convert.ToInt32(transactionDetails["charge"].ToString()) * Config.CONVERSION_RATE).ToString());
                             receipt.Add(AppResources.TotalAmount, string.Format("RM{0}", transactionDetails["charge"]));
 
                             break;
@@ -256,8 +254,8 @@ namespace ParkByAgent
                             receipt.Add(AppResources.BayNumber, transactionDetails["bayNo"].ToString());
                             receipt.Add(AppResources.Purpose, transactionDetails["purpose"].ToString());
                             receipt.Add(AppResources.VehicleType, transactionDetails["vehicle"].ToString());
-                            receipt.Add(AppResources.StartDate, DateTime.Parse(transactionDetails["startDate"].ToString()).ToString("dd/MM/yyyy "));
-                            receipt.Add(AppResources.EndDate, DateTime.Parse(transactionDetails["endDate"].ToString()).ToString("dd/MM/yyyy "));
+                            receipt.Add(AppResources.StartDate, DateTime.Parse(transactionDetails["startDate"].ToString()).ToString(Config.DATE_FORMAT_NO_TIME));
+                            receipt.Add(AppResources.EndDate, DateTime.Parse(transactionDetails["endDate"].ToString()).ToString(Config.DATE_FORMAT_NO_TIME));
                             receipt.Add(AppResources.TotalCredits, transactionDetails["credit"].ToString());
                             receipt.Add(AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(transactionDetails["credit"].ToString())));
 

@@ -88,7 +88,7 @@ namespace ParkByAgent
                     permitForExtend.permitRateID = permit.fk_councilrates;
                     // The format string ends in a space, so that space is sent as part of each
                     // date.
-                    permitForExtend.previousEndDate = permit.previousEndDate.ToString("yyyy-MM-dd ");
+                    permitForExtend.previousEndDate = permit.previousEndDate.ToString(Config.API_DATE_FORMAT);
                     permitExtendList.Add(permitForExtend);
                 }
 
@@ -110,8 +110,8 @@ namespace ParkByAgent
                     permitForAdd.fk_councilrates = permit.fk_councilrates;
                     permitForAdd.fk_area = permit.fk_area;
                     permitForAdd.permitDuration = permit.permitDuration;
-                    permitForAdd.startDate = permit.startDate.ToString("yyyy-MM-dd ");
-                    permitForAdd.endDate = permit.endDate.ToString("yyyy-MM-dd ");
+                    permitForAdd.startDate = permit.startDate.ToString(Config.API_DATE_FORMAT);
+                    permitForAdd.endDate = permit.endDate.ToString(Config.API_DATE_FORMAT);
                     permitAddList.Add(permitForAdd);
                 }
 
@@ -223,9 +223,8 @@ namespace ParkByAgent
             extra.Add("gstrate", receipt["gstrate"].ToString());
             extra.Add("gstamount", receipt["gstamount"].ToString());
 
-            // 4 is passed for an extension and 3 for a new permit; the print content is set before
-            // the page is pushed.
-            await receiptPage.setPrintContent(extend ? 4 : 3, parames, extra);
+            // The print content is set before the page is pushed.
+            await receiptPage.setPrintContent((int)(extend ? Config.TransactionType.ExtendPermit : Config.TransactionType.AddPermit), parames, extra);
 
             await Navigation.PushAsync(receiptPage);
         }

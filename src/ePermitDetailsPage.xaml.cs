@@ -173,7 +173,7 @@ namespace ParkByAgent
                 {
                     permit.endDate = permit.previousEndDate;
                 }
-                permit.endDateFormatted = permit.endDate.ToString("dd/MM/yyyy ");
+                permit.endDateFormatted = permit.endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                 // An extension's start date is fixed, so the start date row is hidden and the
                 // picker is set directly.
                 startDateLayout.IsVisible = false;
@@ -181,7 +181,7 @@ namespace ParkByAgent
             }
             else
             {
-                startDateLabel.Text = DateTime.Now.ToString("dd/MM/yyyy ");
+                startDateLabel.Text = DateTime.Now.ToString(Config.DATE_FORMAT_NO_TIME);
             }
 
             // An empty code marks a new permit. An existing permit has its state, operator and
@@ -624,7 +624,7 @@ namespace ParkByAgent
             {
                 startDateLabel.TextColor = Color.Black;
                 startDateLabel.FontAttributes = FontAttributes.Bold;
-                startDateLabel.Text = startDate.ToString("dd/MM/yyyy ");
+                startDateLabel.Text = startDate.ToString(Config.DATE_FORMAT_NO_TIME);
                 // endDate first takes the requested start, so it is never left at MinValue once a
                 // calculation has begun, even if the server call fails.
                 endDate = startDate;
@@ -653,8 +653,8 @@ namespace ParkByAgent
                 // Setting the picker to the server's date can raise DateSelected again, which runs
                 // this calculation once more with that date.
                 startDatePicker.Date = startDate;
-                startDateLabel.Text = startDate.ToString("dd/MM/yyyy ");
-                endDateLabel.Text = $"{AppResources.EndDate}: {endDate.ToString("dd/MM/yyyy ")}";
+                startDateLabel.Text = startDate.ToString(Config.DATE_FORMAT_NO_TIME);
+                endDateLabel.Text = $"{AppResources.EndDate}: {endDate.ToString(Config.DATE_FORMAT_NO_TIME)}";
 
                 //Get council rate original amount
                 url = Config.UrlForAPI.AppendPathSegment("getCouncilrates").SetQueryParams(new
@@ -733,7 +733,7 @@ namespace ParkByAgent
                 if(endDate != DateTime.MinValue)
                 {
                     permit.endDate = endDate;
-                    permit.endDateFormatted = endDate.ToString("dd/MM/yyyy ");
+                    permit.endDateFormatted = endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                 }
 
                 permit.fk_area = areaId;
@@ -741,7 +741,7 @@ namespace ParkByAgent
                 permit.vehicleNo = ((Vehicle)vehiclePicker.SelectedItem).vehicleNo;
                 permit.vehicleMemberID = ((Vehicle)vehiclePicker.SelectedItem).vehiclememberID;
                 permit.startDate = startDatePicker.Date;
-                permit.startDateFormatted = startDatePicker.Date.ToString("dd/MM/yyyy ");
+                permit.startDateFormatted = startDatePicker.Date.ToString(Config.DATE_FORMAT_NO_TIME);
                 permit.creditRequired = Int32.Parse(totalCreditLabel.Text);
                 permit.amountRequired = Helper.CalculateAmount(permit.creditRequired);
 

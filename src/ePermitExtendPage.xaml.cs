@@ -87,7 +87,7 @@ namespace ParkByAgent
                     {
                         // Day-first display format, with a trailing space as in the other date
                         // formats.
-                        permit.endDateFormatted = permit.endDate.ToString("dd/MM/yyyy ");
+                        permit.endDateFormatted = permit.endDate.ToString(Config.DATE_FORMAT_NO_TIME);
 
                         // Only permits whose vehicle number is among the selected vehicles are
                         // listed; all others are dropped.
