@@ -27,7 +27,7 @@ namespace ParkByAgent
 				Title = Translation.AppResources.SellCreditMenu,
 				IconSource = "drawer_sell_credit",
 				ShowInHome = true,
-				TargetType = typeof(SelllCreditPage)
+				TargetType = typeof(SellCreditPage)
 			});
 
             Add(new MenuItem

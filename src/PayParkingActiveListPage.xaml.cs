@@ -21,7 +21,7 @@ namespace ParkByAgent
         {
             InitializeComponent();
             this.vehicleNo = vehicleNo;
-            vehicleNolabel.Text = vehicleNo;
+            vehicleNoLabel.Text = vehicleNo;
 			activeParkingListView.ItemsSource = activeParkingList;
             // The search runs from the constructor and is not awaited, so the page can show before
             // the list fills in.

@@ -34,9 +34,9 @@ namespace ParkByAgent
             {
                 ((PayParkingExtendPage)page).ExtendParking();
             }
-            else if (page.GetType() == typeof(SelllCreditPage))
+            else if (page.GetType() == typeof(SellCreditPage))
             {
-                ((SelllCreditPage)page).TransferCredit();
+                ((SellCreditPage)page).TransferCredit();
             }
             else if (page.GetType() == typeof(PayParkingDetailsPage))
             {

@@ -218,7 +218,7 @@ namespace ParkByAgent
 
             if (Config.PrinterSelectedType == Config.PrinterType.Network.ToString())
             {
-                PrintByNetwrokPrinter();
+                PrintByNetworkPrinter();
             }
         }
 
@@ -321,7 +321,7 @@ namespace ParkByAgent
 
         }
 
-        private void PrintByNetwrokPrinter()
+        private void PrintByNetworkPrinter()
         {
             Acr.UserDialogs.UserDialogs.Instance.ShowLoading(AppResources.ConnectingPrinter);
             try

@@ -90,7 +90,7 @@ namespace ParkByAgent
 				bay.Name = nameText.Text.Trim ();
 				bay.Email = emailText.Text.Trim ();
 				bay.Mobile = mobileText.Text.Trim ();
-				bay.NRIC = NRIClText.Text.Trim ();
+				bay.NRIC = NRICText.Text.Trim ();
 				// The gray Address placeholder text is no address.
 				bay.Address = addressText.Text.Equals (AppResources.Address) ? "" : addressText.Text.Trim ();
 			} else {
@@ -123,14 +123,14 @@ namespace ParkByAgent
 					return false;
 				}
 
-				if (string.IsNullOrEmpty (NRIClText.Text)) {
+				if (string.IsNullOrEmpty (NRICText.Text)) {
 					DisplayAlert ("", AppResources.PleaseEnter + " " + AppResources.NRICorPassport, "OK");
 					return false;
 				}
 
 				// NRIC or passport must have at least 9 characters after trimming, e.g. " 12345678
 				// " trims to 8 characters and is rejected.
-				if (NRIClText.Text.Trim ().Length < 9) {
+				if (NRICText.Text.Trim ().Length < 9) {
 					DisplayAlert ("", AppResources.InvalidNRICPassport , "OK");
 					return false;
 				}

@@ -152,7 +152,7 @@ namespace ParkByAgent
 
             operatorLabel.Text = AppResources.Operator + ":";
             selectedOperatorLabel.Text = AppResources.Operator + " " + AppResources.Required;
-            purposeDescirption.Text = AppResources.Purpose + ":";
+            purposeDescription.Text = AppResources.Purpose + ":";
             vehicleTypeDescription.Text = AppResources.VehicleType + ":";
             durationDescription.Text = AppResources.ReserveDuration + ":";
             startDescription.Text = AppResources.StartDate + ":";
@@ -511,8 +511,8 @@ namespace ParkByAgent
         {
             if (parkingTypePicker.SelectedIndex > -1 || parkingTypePicker.SelectedItem != null)
             {
-                var selectedPakingType = (MyKeyValue) parkingTypePicker.SelectedItem;
-                selectedParkingTypeLabel.Text = ((MyKeyValue) parkingTypePicker.SelectedItem).Value;
+                var selectedParkingType = (MyKeyValue) parkingTypePicker.SelectedItem;
+                selectedParkingTypeLabel.Text = selectedParkingType.Value;
                 initCouncil();
             }
         }

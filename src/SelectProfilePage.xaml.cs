@@ -24,7 +24,7 @@ namespace ParkByAgent
         {
             InitializeComponent();
             this.vehicleNo = vehicleNo;
-            vehicleNolabel.Text = vehicleNo;
+            vehicleNoLabel.Text = vehicleNo;
 			profileListView.ItemsSource = memberList;
 			// The search runs from the constructor and is not awaited, so the page can show before
 			// the list fills in.

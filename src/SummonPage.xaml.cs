@@ -88,20 +88,20 @@ namespace ParkByAgent
         /// <summary>
         /// Scanning stays off while the popup is open, and the popup's Cancel restarts it.
         /// </summary>
-        void SearchByCompund(System.Object sender, System.EventArgs e)
+        void SearchByCompound(System.Object sender, System.EventArgs e)
         {
             zxing.IsScanning = false;
             searchType = AppResources.CompoundNo;
-            PopupPage popupSearchCompund = new PopupSearchCompound(searchType);
-            PopupNavigation.PushAsync(popupSearchCompund, true);
+            PopupPage popupSearchCompound = new PopupSearchCompound(searchType);
+            PopupNavigation.PushAsync(popupSearchCompound, true);
         }
 
         void SearchByVehicle(System.Object sender, System.EventArgs e)
         {
             zxing.IsScanning = false;
             searchType = AppResources.VehicleNumber;
-            PopupPage popupSearchCompund = new PopupSearchCompound(searchType);
-            PopupNavigation.PushAsync(popupSearchCompund, true);
+            PopupPage popupSearchCompound = new PopupSearchCompound(searchType);
+            PopupNavigation.PushAsync(popupSearchCompound, true);
         }
 
         public async void SearchSummon(string query)

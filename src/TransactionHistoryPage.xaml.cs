@@ -264,13 +264,13 @@ namespace ParkByAgent
                             break;
                     }
 
-                    Config.TransactionType transactioType = (Config.TransactionType)history.type;
+                    Config.TransactionType transactionType = (Config.TransactionType)history.type;
 
                     // Only the permit cases create the page inside the switch; every other type,
                     // including unmatched ones, uses the generic constructor.
                     if (receiptPage == null)
                     {
-                        receiptPage = new ReceiptPage(receipt, transactioType.ToString(), transactionId, true, receipt[AppResources.Description]);
+                        receiptPage = new ReceiptPage(receipt, transactionType.ToString(), transactionId, true, receipt[AppResources.Description]);
                     }
 
                     // Print content is prepared before the loading dialog hides, so the spinner

@@ -12,7 +12,7 @@ namespace ParkByAgent
     public partial class ZebraSelectPrinterPage : ContentPage
     {
         ObservableCollection<IDiscoveredPrinter> printerList;
-        ConnectionType connetionType;
+        ConnectionType connectionType;
         System.Timers.Timer timer;
         public static event PrinterSelectedHandler OnPrinterSelected;
 
@@ -131,7 +131,7 @@ namespace ParkByAgent
         void StartBluetoothDiscovery()
         {
             var discoveryHandler = DiscoveryHandler.Current;
-            connetionType = ConnectionType.Bluetooth;
+            connectionType = ConnectionType.Bluetooth;
             DependencyService.Get<IPrinterDiscovery>().FindBluetoothPrinters(discoveryHandler);
         }
 

@@ -509,7 +509,7 @@ namespace ParkByAgent
             {
 
                 var selectedParkingType = (MyKeyValue)this.parkingTypePicker.SelectedItem;
-                selectedParkingTypeLabel.Text = ((MyKeyValue)this.parkingTypePicker.SelectedItem).Value;
+                selectedParkingTypeLabel.Text = selectedParkingType.Value;
                 initCouncil();
 
             }

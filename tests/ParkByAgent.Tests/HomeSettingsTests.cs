@@ -15,7 +15,7 @@ namespace ParkByAgent.Tests
 				var screen = app.Login();
 				Assert.Contains("[0] Bayar Letak Kereta | Jual Kredit", screen);
 				Assert.Contains("[1] Pendaftaran Ahli | Sejarah Transaksi", screen);
-				Assert.Contains("PAGE RootPage > NavigationPage > SelllCreditPage title \"Jual Kredit\"", app.Do("tap Jual Kredit"));
+				Assert.Contains("PAGE RootPage > NavigationPage > SellCreditPage title \"Jual Kredit\"", app.Do("tap Jual Kredit"));
 
 				app.Do("menu");
 				screen = app.Do("row menuListView 4");

@@ -173,10 +173,10 @@ namespace ParkByAgent.Tests
 
 				app.Run("answer OK", "type vehicleNoText  bkl-8 8 ");
 				screen = app.Do("tap searchButon");
-				Assert.Contains("vehicleNolabel: Label \"BKL88\"", screen);
+				Assert.Contains("vehicleNoLabel: Label \"BKL88\"", screen);
 				Assert.Contains(AppResources.NoResultFound, screen);
 				screen = app.Do("tap skipButton");
-				Assert.Contains("vehicleNolabel: Label \"BKL88\"", screen);
+				Assert.Contains("vehicleNoLabel: Label \"BKL88\"", screen);
 				Assert.Contains("[0] Nur Aisyah binti Kamal", screen);
 			}
 		}

@@ -44,7 +44,7 @@ namespace ParkByAgent.Tests
 				int balance = Balance(app);
 				Assert.Contains("[0] B12 | Pusat Bandar Seri Indah | Specific | Active", screen);
 				Assert.Contains("[1] M05 | Jalan Melati | Any | Expired", screen);
-				app.Run("tap skipButton", "type NRIClText 900101145678");
+				app.Run("tap skipButton", "type NRICText 900101145678");
 				Proceed(app);
 				app.Run("tap purposeLabel", "pick purposePicker 0", "tap vehicleNoLabel");
 				// "Specific" opens the member's vehicles: each row shows the plate and the model.
@@ -156,8 +156,8 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Name), app.Do("tap proceedButton"));
 				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.NRICorPassport), app.Run("answer OK", "type nameText Siti", "tap proceedButton"));
 				// At least 9 characters once trimmed.
-				Assert.Contains(AppDriver.Alert(AppResources.InvalidNRICPassport), app.Run("answer OK", "type NRIClText  12345678", "tap proceedButton"));
-				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Mobile), app.Run("answer OK", "type NRIClText 123456789", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.InvalidNRICPassport), app.Run("answer OK", "type NRICText  12345678", "tap proceedButton"));
+				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Mobile), app.Run("answer OK", "type NRICText 123456789", "tap proceedButton"));
 				Assert.Contains(AppDriver.Alert(AppResources.PleaseEnter + " " + AppResources.Email), app.Run("answer OK", "type mobileText 0111", "tap proceedButton"));
 				app.Run("answer OK", "type emailText siti@example.com");
 				Proceed(app);

@@ -18,7 +18,7 @@ namespace ParkByAgent.Tests
 		{
 			if (app.Login(user, password).Contains(AppResources.LowCreditAlert))
 				app.Do("answer OK");
-			Assert.Contains("SelllCreditPage", app.Run("menu", "row menuListView 2"));
+			Assert.Contains("SellCreditPage", app.Run("menu", "row menuListView 2"));
 		}
 
 		[Fact]
@@ -66,7 +66,7 @@ namespace ParkByAgent.Tests
 				foreach (var amount in new[] { "1", "200" })
 				{
 					Assert.Contains("PopupConfirmPage (popup)", Pay(app, "aisyah@example.com", amount));
-					Assert.Contains("SelllCreditPage", app.Do("tap cancelButton"));
+					Assert.Contains("SellCreditPage", app.Do("tap cancelButton"));
 				}
 				// Nothing was sold.
 				Assert.Equal(1500, (int)app.Api("findMember", "email=aisyah@example.com")["data"]["creditBalance"]);

@@ -13,7 +13,7 @@ using ParkByAgent.Translation;
 namespace ParkByAgent
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	public partial class SelllCreditPage : ContentPage
+	public partial class SellCreditPage : ContentPage
 	{
 		/// <summary>
 		/// Amount is entered in whole RM and sent as credits at 100 per RM, e.g. RM 5 is 500
@@ -29,7 +29,7 @@ namespace ParkByAgent
 		private const int MIN_AMOUNT = 1;
 		private const int MAX_AMOUNT = 200;
 
-		public SelllCreditPage()
+		public SellCreditPage()
 		{
 			InitializeComponent();
 
