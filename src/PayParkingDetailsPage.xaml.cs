@@ -237,21 +237,21 @@ namespace ParkByAgent
                     });
 
                     var response = await WebUrl.GetStringAsync();
-                    var PostData = JsonConvert.DeserializeObject<JObject>(response);
+                    var jsonObject = JsonConvert.DeserializeObject<JObject>(response);
 
                     UserDialogs.Instance.HideLoading();
 
                     // The server reports success as status "1"; any other value carries a message
                     // in "msg".
-                    if (((Newtonsoft.Json.Linq.JValue)PostData["status"]).ToString() == "1")
+                    if (((Newtonsoft.Json.Linq.JValue)jsonObject["status"]).ToString() == "1")
                     {
                         // These are locals, so they shadow the fields of the same name; the fields
                         // are only set through SetLocation below.
-                        int areaId = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)PostData["data"]["fk_area"]).ToString());
-                        string area = ((Newtonsoft.Json.Linq.JValue)PostData["data"]["areaname"]).ToString();
+                        int areaId = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_area"]).ToString());
+                        string area = ((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["areaname"]).ToString();
 
-                        int fk_council = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)PostData["data"]["fk_council"]).ToString());
-                        int fk_state = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)PostData["data"]["fk_state"]).ToString());
+                        int fk_council = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_council"]).ToString());
+                        int fk_state = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_state"]).ToString());
 
                         // Order matters: selecting the state and calling initCouncil resets the
                         // council list and the location, then the council is chosen and
@@ -269,7 +269,7 @@ namespace ParkByAgent
                     }
                     else
                     {
-                        string msg = ((Newtonsoft.Json.Linq.JValue)PostData["msg"]).ToString();
+                        string msg = ((Newtonsoft.Json.Linq.JValue)jsonObject["msg"]).ToString();
                         // Any server message that mentions "detect" is replaced with the localised
                         // CannotDetectArea text; other messages are shown as sent.
                         if(msg.ToLower().Contains("detect"))
@@ -466,15 +466,15 @@ namespace ParkByAgent
             try
             {
                 var response = await WebUrl.GetStringAsync();
-                var PostData = JsonConvert.DeserializeObject<JObject>(response);
-                if (((Newtonsoft.Json.Linq.JValue)PostData["status"]).ToString() == "1")
+                var jsonObject = JsonConvert.DeserializeObject<JObject>(response);
+                if (((Newtonsoft.Json.Linq.JValue)jsonObject["status"]).ToString() == "1")
                 {
-                    ShowReceipt(PostData["data"]);
+                    ShowReceipt(jsonObject["data"]);
                     UserDialogs.Instance.HideLoading();
                 }
                 else
                 {
-                    String msg = ((Newtonsoft.Json.Linq.JValue)PostData["msg"]).ToString();
+                    String msg = ((Newtonsoft.Json.Linq.JValue)jsonObject["msg"]).ToString();
                     // A server refusal is rethrown so its "msg" text is shown by the same catch
                     // block as network errors.
                     throw new Exception(msg);
@@ -691,17 +691,17 @@ namespace ParkByAgent
             // The duration must be a multiple of the council step. With a step of 15, 45 minutes
             // gives 45 % 15 = 0 and passes, while 50 gives 5 and is rejected. When the step is
             // larger than the duration, step % duration is used instead, e.g. 30 % 20 = 10.
-            int subtraction = 0;
+            int remainder = 0;
             if(interval > selectedMins)
             {
-                subtraction = interval % selectedMins;
+                remainder = interval % selectedMins;
             }
             else
             {
-                subtraction = selectedMins % interval;
+                remainder = selectedMins % interval;
             }
 
-            if(subtraction != 0)
+            if(remainder != 0)
             {
                 DisplayAlert(AppResources.InvalidDuration, string.Format(AppResources.PleaseSelectCorrectInterval, interval), "OK");
                 return;

@@ -140,17 +140,17 @@ namespace ParkByAgent
             websiteLabel.Text = Config.Website;
 
             //refresh master page
-            MenuPage MasterP = (MenuPage)((RootPage)Application.Current.MainPage).Master;
+            MenuPage menuPage = (MenuPage)((RootPage)Application.Current.MainPage).Master;
             // Assumes the app's main page is a RootPage whose Master is a MenuPage; the casts
             // throw otherwise.
-            MasterP.UpdateProfile();
+            menuPage.UpdateProfile();
 
             //refresh home page
-            Page HomeP = this.Navigation.NavigationStack[0];
+            Page homePage = this.Navigation.NavigationStack[0];
             // The bottom of the navigation stack is refreshed only when it is a HomePage.
-            if (HomeP.GetType() == typeof(HomePage))
+            if (homePage.GetType() == typeof(HomePage))
             {
-                ((HomePage)HomeP).UpdateProfile();
+                ((HomePage)homePage).UpdateProfile();
             }
         }
     }

@@ -61,7 +61,7 @@ namespace ParkByAgent
                 {
                     // This call is not awaited. It reads the email and mobileNo fields set above,
                     // so they must stay unchanged until its request is built.
-                    listPermitByMember();
+                    listBayByMember();
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace ParkByAgent
             listview.SelectedItem = null;
         }
 
-        async void listPermitByMember()
+        async void listBayByMember()
         {
             UserDialogs.Instance.ShowLoading();
             var url = Config.UrlForAPI
@@ -118,24 +118,24 @@ namespace ParkByAgent
                             reserveBay.endDateFormatted = reserveBay.endDate.ToString(Config.DATE_FORMAT_NO_TIME);
                         }
                     }
-                    ePermitListView.ItemsSource = listReserveBay;
+                    bayListView.ItemsSource = listReserveBay;
 
                     if (listReserveBay.Count <= 0)
                     {
-                        ePermitListView.Header = AppResources.NoResultFound;
-                        ePermitListView.HorizontalOptions = LayoutOptions.Center;
+                        bayListView.Header = AppResources.NoResultFound;
+                        bayListView.HorizontalOptions = LayoutOptions.Center;
                     }
                     else
                     {
-                        ePermitListView.Header = null;
-                        ePermitListView.HorizontalOptions = LayoutOptions.Fill;
+                        bayListView.Header = null;
+                        bayListView.HorizontalOptions = LayoutOptions.Fill;
                     }
                 }
                 else
                 {
-                    ePermitListView.ItemsSource = null;
-                    ePermitListView.Header = json["msg"].ToString();
-                    ePermitListView.HorizontalOptions = LayoutOptions.Center;
+                    bayListView.ItemsSource = null;
+                    bayListView.Header = json["msg"].ToString();
+                    bayListView.HorizontalOptions = LayoutOptions.Center;
                 }
             }
             catch (Exception ex)

@@ -933,15 +933,15 @@ namespace ParkByAgent
             if (isAdd)
                 type = Config.TransactionType.AddReserveBay;
             var receiptPage = new ReceiptPage(receiptDetails, type.ToString(), data["permitID"] + "", false, "");
-            var receiptName = new Dictionary<string, string>();
+            var extraInfo = new Dictionary<string, string>();
 
             // The receipt is tagged with the member's email, or with the mobile number when there
             // is no email.
-            receiptName.Add("customerCode",
+            extraInfo.Add("customerCode",
                 String.IsNullOrEmpty(reserveBay.member.email)
                     ? reserveBay.member.mobileNo
                     : reserveBay.member.email);
-            await receiptPage.setPrintContent((int) type, receiptDetails, receiptName);
+            await receiptPage.setPrintContent((int) type, receiptDetails, extraInfo);
             await Navigation.PushAsync(receiptPage);
         }
     }

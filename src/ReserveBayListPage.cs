@@ -28,9 +28,9 @@ namespace ParkByAgent
 			this.member = member;
 			// Falls back to the mobile number when the member has no email.
 			memberNameLabel.Text = string.IsNullOrEmpty (member.email) ? member.mobileNo : member.email;
-			ePermitListView.ItemsSource = bayList;
+			bayListView.ItemsSource = bayList;
 			// Runs as async void, so the constructor returns before any data arrives.
-			listPermitByMember ();
+			listBayByMember ();
 		}
 
 		async void OnSkip(object sender, EventArgs e)
@@ -49,7 +49,7 @@ namespace ParkByAgent
 			await Navigation.PushAsync (bayDetailPage);
 		}
 
-		async void listPermitByMember()
+		async void listBayByMember()
 		{
 			UserDialogs.Instance.ShowLoading();
 			var uri = Config.UrlForAPI.AppendPathSegment("findMemberBay").SetQueryParams(new  
@@ -88,19 +88,19 @@ namespace ParkByAgent
 						}
 					}
 
-					ePermitListView.ItemsSource = bayList;
+					bayListView.ItemsSource = bayList;
 
 					if (bayList.Count <= 0)
 					{
-						ePermitListView.Header = AppResources.NoResultFound;
-						ePermitListView.HorizontalOptions = LayoutOptions.Center;
+						bayListView.Header = AppResources.NoResultFound;
+						bayListView.HorizontalOptions = LayoutOptions.Center;
 					}
 
 					return;
 				} 
 
-				ePermitListView.Header = dObject ["msg"].ToString ();
-				ePermitListView.HorizontalOptions = LayoutOptions.Center;
+				bayListView.Header = dObject ["msg"].ToString ();
+				bayListView.HorizontalOptions = LayoutOptions.Center;
 			} 
 			catch (Exception ex) 
 			{

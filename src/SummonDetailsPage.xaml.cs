@@ -103,7 +103,7 @@ namespace ParkByAgent
             // Keys are localized labels and must all differ, because a duplicate makes the
             // initializer throw. The colons are stripped from the state and council labels that
             // the details page uses.
-            Dictionary<string, string> emails = new Dictionary<string, string>
+            Dictionary<string, string> receiptDetails = new Dictionary<string, string>
             {
                 { AppResources.ReceiptNo, data["receiptNo"].ToString() },
                 { AppResources.Date, data["date"].ToString() },
@@ -124,10 +124,10 @@ namespace ParkByAgent
             // its integer value.
             var reportedType = Config.TransactionType.PayCompound;
             var id = data["transactionID"].ToString();
-            var receiptPage = new ReceiptPage(emails, reportedType.ToString(), id, false, "");
-            var printContent = new Dictionary<string, string>();
+            var receiptPage = new ReceiptPage(receiptDetails, reportedType.ToString(), id, false, "");
+            var extraInfo = new Dictionary<string, string>();
             
-            await receiptPage.setPrintContent((int)reportedType, emails, printContent);
+            await receiptPage.setPrintContent((int)reportedType, receiptDetails, extraInfo);
 
             await Navigation.PushAsync(receiptPage);
         }

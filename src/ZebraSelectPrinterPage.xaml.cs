@@ -24,7 +24,7 @@ namespace ParkByAgent
 
             printerListView.ItemsSource = printerList;
 
-            printerListView.ItemTapped += PrinterLv_ItemSelected;
+            printerListView.ItemTapped += PrinterLv_ItemTapped;
 
             if (Device.OS == TargetPlatform.Android)
             {
@@ -57,7 +57,7 @@ namespace ParkByAgent
             StartSearch();
         }
 
-        async void PrinterLv_ItemSelected(object sender, ItemTappedEventArgs e)
+        async void PrinterLv_ItemTapped(object sender, ItemTappedEventArgs e)
         {
             printerListView.SelectedItem = null;
 

@@ -209,13 +209,13 @@ namespace ParkByAgent
                 }
             }
 
-            Dictionary<string, string> parames = new Dictionary<string, string>();
-            parames.Add(AppResources.ReceiptNo, receipt["receiptNo"].ToString());
-            parames.Add(AppResources.Date, receipt["date"].ToString());
-            parames.Add(AppResources.Description, receipt["description"].ToString());
+            Dictionary<string, string> receiptDetails = new Dictionary<string, string>();
+            receiptDetails.Add(AppResources.ReceiptNo, receipt["receiptNo"].ToString());
+            receiptDetails.Add(AppResources.Date, receipt["date"].ToString());
+            receiptDetails.Add(AppResources.Description, receipt["description"].ToString());
 
             // Email is preferred, and the mobile number is used only when email is empty.
-            ReceiptPage receiptPage = new ReceiptPage(string.IsNullOrEmpty(member.email) ? member.mobileNo : member.email, permitList, parames, extend, false, "");
+            ReceiptPage receiptPage = new ReceiptPage(string.IsNullOrEmpty(member.email) ? member.mobileNo : member.email, permitList, receiptDetails, extend, false, "");
 
             Dictionary<string, string> extra = new Dictionary<string, string>();
             // The receipt must carry gstrate and gstamount; if either key is missing, ToString is
@@ -224,7 +224,7 @@ namespace ParkByAgent
             extra.Add("gstamount", receipt["gstamount"].ToString());
 
             // The print content is set before the page is pushed.
-            await receiptPage.setPrintContent((int)(extend ? Config.TransactionType.ExtendPermit : Config.TransactionType.AddPermit), parames, extra);
+            await receiptPage.setPrintContent((int)(extend ? Config.TransactionType.ExtendPermit : Config.TransactionType.AddPermit), receiptDetails, extra);
 
             await Navigation.PushAsync(receiptPage);
         }

@@ -154,9 +154,9 @@ namespace ParkByAgent
         /// when all pass is the confirm page opened. ePermitAddPage passes its new permits with
         /// extend false.
         /// </summary>
-        public void PrepareSummary(List<Permit> permitsForExtend, bool extend)
+        public void PrepareSummary(List<Permit> selectedPermits, bool extend)
         {
-            if (permitsForExtend.Count == 0)
+            if (selectedPermits.Count == 0)
             {
                 DisplayAlert("", AppResources.PermitRequired, "OK");
                 return;
@@ -165,7 +165,7 @@ namespace ParkByAgent
             bool hasEmptyStartDate = false;
             int totalCreditRequired = 0;
 
-            foreach (Permit permit in permitsForExtend)
+            foreach (Permit permit in selectedPermits)
             {
                 // DateTime.MinValue means the start date was never set.
                 if (permit.startDate == DateTime.MinValue)
@@ -185,7 +185,7 @@ namespace ParkByAgent
             // Selected permits count as duplicates when they share vehicle, start date and
             // council; two permits for one vehicle starting the same day in the same council are
             // refused.
-            var query = from x in permitsForExtend
+            var query = from x in selectedPermits
                         group x by new { x.vehicleNo, x.startDate, x.fk_council } into g
                         where g.Count() > 1
                         select g.Key;
@@ -196,7 +196,7 @@ namespace ParkByAgent
                 return;
             }
 
-            ePermitConfirmPage ePermitConfirmPage = new ePermitConfirmPage(member, permitsForExtend, totalCreditRequired, extend);
+            ePermitConfirmPage ePermitConfirmPage = new ePermitConfirmPage(member, selectedPermits, totalCreditRequired, extend);
             Navigation.PushAsync(ePermitConfirmPage);
         }
     }

@@ -85,7 +85,7 @@ namespace ParkByAgent.Tests
 			{
 				OpenMemberBays(app, "0123456789");
 				int balance = Balance(app);
-				var screen = app.Do("row ePermitListView 1");
+				var screen = app.Do("row bayListView 1");
 				Assert.Contains("bayText: Entry \"M05\" (disabled)", screen);
 				// The stored purpose (rate 22) and vehicle type are selected, not merely shown; the
 				// purposes are those of the bay's area.
@@ -117,7 +117,7 @@ namespace ParkByAgent.Tests
 			using (var app = new AppDriver())
 			{
 				OpenMemberBays(app, "0123456789");
-				Assert.Contains("vehicleNoLabel: Label \"" + AppResources.Specific + "\"", app.Do("row ePermitListView 0"));
+				Assert.Contains("vehicleNoLabel: Label \"" + AppResources.Specific + "\"", app.Do("row bayListView 0"));
 				Assert.Contains("ReceiptPage", app.Run("tap durationLabel", "pick durationPicker 0", "tap confirmButton", "tap confirmButton"));
 				Assert.Equal("[11]", (string)Bay(app, "B12")["fk_vehiclemember"]);
 			}
@@ -133,10 +133,10 @@ namespace ParkByAgent.Tests
 				Assert.Contains(AppDriver.Alert(AppResources.EmailOrMobileRequired), app.Do("tap searchButton"));
 				Assert.Contains(AppDriver.Alert(AppResources.MemberNotFound), app.Run("answer OK", "type searchText nobody@example.com", "tap searchButton"));
 				var screen = app.Run("answer OK", "type searchText tan@example.com", "tap searchButton");
-				Assert.Contains("ePermitListView: ListView header \"" + AppResources.NoResultFound + "\"", screen);
+				Assert.Contains("bayListView: ListView header \"" + AppResources.NoResultFound + "\"", screen);
 
 				screen = app.Run("type searchText 0123456789", "tap searchButton");
-				Assert.Contains("ePermitListView: ListView\n", screen);
+				Assert.Contains("bayListView: ListView\n", screen);
 				Assert.Contains("[0] B12 | MBSI | Pusat Bandar Seri Indah | Specific | Active | " + Day(DateTime.Today.AddDays(-30)) + " | " + Day(DateTime.Today.AddDays(60)), screen);
 				Assert.Contains("[1] M05 | MBSI | Jalan Melati | Any | Expired", screen);
 			}
