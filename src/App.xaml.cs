@@ -75,7 +75,7 @@ namespace ParkByAgent
 				// no softwareVersion div exists, the null result throws and no prompt appears.
 				if (doc.DocumentNode.Descendants("div").FirstOrDefault(x => x.Attributes.Contains("itemprop") && x.Attributes["itemprop"].Value == "softwareVersion").InnerText.Trim() != DependencyService.Get<IInfoService>().AppVersionName)
 				{
-					var message = string.Format(AppResources.PleaseUpdate);
+					var message = AppResources.PleaseUpdate;
 					var answer = await MainPage.DisplayAlert(AppResources.NewVersionAvailable, message, AppResources.UpdateNow, AppResources.Later);
 					if (answer)
 					{

@@ -10,8 +10,7 @@ namespace ParkByAgent
 		{
 			InitializeComponent();
 
-			var homeMenusTmp = new MenuListData();
-            var homeMenus = homeMenusTmp.Where(m => m.ShowInHome != false).ToList();
+            var homeMenus = new MenuListData().Where(m => m.ShowInHome != false).ToList();
             var model = new HomeMenu(homeMenus);
 
 

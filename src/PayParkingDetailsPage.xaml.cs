@@ -193,11 +193,7 @@ namespace ParkByAgent
                         await DisplayAlert(AppResources.GPSNotEnabled, AppResources.PleaseEnableGPS, "OK");
                     }
 
-                    var results = await CrossPermissions.Current.RequestPermissionsAsync(Permission.Location);
-                    if (results.ContainsKey(Permission.Location))
-                    {
-                        var x = results[Permission.Location];
-                    }
+                    await CrossPermissions.Current.RequestPermissionsAsync(Permission.Location);
                 }
 
                 // If location services are off the page closes itself, so the agent cannot pick an
@@ -224,8 +220,7 @@ namespace ParkByAgent
                         // loader.
                         locator.DesiredAccuracy = 120;
 
-                        var position = await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
-                        currentPosition = position;
+                        currentPosition = await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
                     }
 
                     string WebUrl = Config.UrlForAPI.AppendPathSegment("detectArea").SetQueryParams(new
@@ -243,15 +238,15 @@ namespace ParkByAgent
 
                     // The server reports success as status "1"; any other value carries a message
                     // in "msg".
-                    if (((Newtonsoft.Json.Linq.JValue)jsonObject["status"]).ToString() == "1")
+                    if (jsonObject["status"].ToString() == "1")
                     {
                         // These are locals, so they shadow the fields of the same name; the fields
                         // are only set through SetLocation below.
-                        int areaId = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_area"]).ToString());
-                        string area = ((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["areaname"]).ToString();
+                        int areaId = Convert.ToInt32(jsonObject["data"]["fk_area"].ToString());
+                        string area = jsonObject["data"]["areaname"].ToString();
 
-                        int fk_council = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_council"]).ToString());
-                        int fk_state = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)jsonObject["data"]["fk_state"]).ToString());
+                        int fk_council = Convert.ToInt32(jsonObject["data"]["fk_council"].ToString());
+                        int fk_state = Convert.ToInt32(jsonObject["data"]["fk_state"].ToString());
 
                         // Order matters: selecting the state and calling initCouncil resets the
                         // council list and the location, then the council is chosen and
@@ -269,7 +264,7 @@ namespace ParkByAgent
                     }
                     else
                     {
-                        string msg = ((Newtonsoft.Json.Linq.JValue)jsonObject["msg"]).ToString();
+                        string msg = jsonObject["msg"].ToString();
                         // Any server message that mentions "detect" is replaced with the localised
                         // CannotDetectArea text; other messages are shown as sent.
                         if(msg.ToLower().Contains("detect"))
@@ -467,14 +462,14 @@ namespace ParkByAgent
             {
                 var response = await WebUrl.GetStringAsync();
                 var jsonObject = JsonConvert.DeserializeObject<JObject>(response);
-                if (((Newtonsoft.Json.Linq.JValue)jsonObject["status"]).ToString() == "1")
+                if (jsonObject["status"].ToString() == "1")
                 {
                     ShowReceipt(jsonObject["data"]);
                     UserDialogs.Instance.HideLoading();
                 }
                 else
                 {
-                    String msg = ((Newtonsoft.Json.Linq.JValue)jsonObject["msg"]).ToString();
+                    String msg = jsonObject["msg"].ToString();
                     // A server refusal is rethrown so its "msg" text is shown by the same catch
                     // block as network errors.
                     throw new Exception(msg);
@@ -499,11 +494,11 @@ namespace ParkByAgent
                 string date = DateTime.Now.ToString(Config.DATE_FORMAT);
                 Dictionary<string, string> dict = new Dictionary<string, string>()
                 {
-                    { AppResources.ReceiptNo, ((Newtonsoft.Json.Linq.JValue)data["receiptNo"]).ToString() },
+                    { AppResources.ReceiptNo, data["receiptNo"].ToString() },
                     { AppResources.Date, date },
                     { AppResources.AgentCode, Config.AgentCode },
                     { AppResources.AgentCompany, Config.AgentCompany },
-                    { AppResources.Description, ((Newtonsoft.Json.Linq.JValue)data["description"]).ToString() },
+                    { AppResources.Description, data["description"].ToString() },
                     { AppResources.StateLabel.Replace(":", ""), parking.State },
                     { AppResources.CouncilLabel.Replace(":", ""), parking.code },
                     { AppResources.LocationLabel.Replace(":", ""), parking.Area },
@@ -511,19 +506,19 @@ namespace ParkByAgent
                     { AppResources.ParkingDurationLabel.Replace(":", ""), string.Format(Config.TIME_FORMAT, parking.Duration) },
                     { AppResources.StartTime, parking.startTime.ToString(Config.DATE_FORMAT) },
                     { AppResources.EndTime, parking.endTime.ToString(Config.DATE_FORMAT) },
-                    { AppResources.TotalCredits, string.Format("{0} {1}", ((Newtonsoft.Json.Linq.JValue)data["parkingCredit"]), AppResources.Credits) },
-                    { AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)data["parkingCredit"]).ToString())) }
+                    { AppResources.TotalCredits, string.Format("{0} {1}", data["parkingCredit"], AppResources.Credits) },
+                    { AppResources.TotalAmount, Helper.CalculateAmount(Convert.ToInt32(data["parkingCredit"].ToString())) }
                 };
 
                 // The balance is replaced with the server's figure after payment rather than being
                 // reduced locally.
-                Config.Balance = Convert.ToInt32(((Newtonsoft.Json.Linq.JValue)data["creditBalance"]).ToString());
+                Config.Balance = Convert.ToInt32(data["creditBalance"].ToString());
 
-                var receiptPage = new ReceiptPage(dict, Config.TransactionType.PayParking.ToString(), ((Newtonsoft.Json.Linq.JValue)data["id"]).ToString(), false, "");
+                var receiptPage = new ReceiptPage(dict, Config.TransactionType.PayParking.ToString(), data["id"].ToString(), false, "");
                 Dictionary<string,string> serverData = new Dictionary<string, string>();
-                serverData.Add("customerCode", ((Newtonsoft.Json.Linq.JValue)data["customerCode"]).ToString());
-                serverData.Add("gstrate", ((Newtonsoft.Json.Linq.JValue)data["gstrate"]).ToString());
-                serverData.Add("gstamount", ((Newtonsoft.Json.Linq.JValue)data["gstamount"]).ToString());
+                serverData.Add("customerCode", data["customerCode"].ToString());
+                serverData.Add("gstrate", data["gstrate"].ToString());
+                serverData.Add("gstamount", data["gstamount"].ToString());
                 await receiptPage.setPrintContent((int)Config.TransactionType.PayParking, dict,serverData);
                 await Navigation.PushAsync(receiptPage);
             }

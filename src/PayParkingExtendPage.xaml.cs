@@ -98,7 +98,7 @@ namespace ParkByAgent
                     return;
                 }
                 else
-                    extendDuration = (TimeSpan)durationPickerIOS.Time;
+                    extendDuration = durationPickerIOS.Time;
             }
             if (Device.OS == TargetPlatform.Android)
             {
@@ -197,7 +197,7 @@ namespace ParkByAgent
             TimeSpan duration = new TimeSpan();
             Device.OnPlatform(() =>
             {
-                duration = (TimeSpan)durationPickerIOS.Time;
+                duration = durationPickerIOS.Time;
             },
             () =>
             {

@@ -112,8 +112,7 @@ namespace ParkByAgent
                     var locator = CrossGeolocator.Current;
                     // The requested accuracy is in metres; the request gives up after 15 seconds.
                     locator.DesiredAccuracy = 50;
-                    var p = await locator.GetPositionAsync(TimeSpan.FromSeconds(15));
-                    position = p;
+                    position = await locator.GetPositionAsync(TimeSpan.FromSeconds(15));
                 }
                 ShowLocationInMap();
             }

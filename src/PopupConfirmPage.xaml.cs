@@ -40,11 +40,11 @@ namespace ParkByAgent
             }
             else if (page.GetType() == typeof(PayParkingDetailsPage))
             {
-                ((PayParkingDetailsPage)((Xamarin.Forms.NavigationPage)((RootPage)Xamarin.Forms.Application.Current.MainPage).Detail).CurrentPage).MakePayment();
+                ((PayParkingDetailsPage)page).MakePayment();
             }
             else if (page.GetType() == typeof(ReserveBayDetailsPage))
             {
-                ((ReserveBayDetailsPage)((Xamarin.Forms.NavigationPage)((RootPage)Xamarin.Forms.Application.Current.MainPage).Detail).CurrentPage).Submit();
+                ((ReserveBayDetailsPage)page).Submit();
             }
         }
         void OnCancel(object sender, System.EventArgs e)

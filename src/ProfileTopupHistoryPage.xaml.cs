@@ -129,9 +129,8 @@ namespace ParkByAgent
 
 
                 Config.TransactionType transType = Config.TransactionType.Topup;
-                string transTypeStr = transType.ToString();
 
-                var receiptPage = new ReceiptPage(data, transTypeStr, history.receiptNo, true, AppResources.Details);
+                var receiptPage = new ReceiptPage(data, transType.ToString(), history.receiptNo, true, AppResources.Details);
                 await receiptPage.setPrintContent((int)transType, data, totalDict);
                 // Hides any loading dialog before opening the receipt page.
                 UserDialogs.Instance.HideLoading();

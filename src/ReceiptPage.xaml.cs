@@ -113,10 +113,10 @@ namespace ParkByAgent
 
             this.permitList = permitList;
 
-            receiptNoLabel.Text = receipt[AppResources.ReceiptNo].ToString();
-            receiptDateLabel.Text = receipt[AppResources.Date].ToString();
+            receiptNoLabel.Text = receipt[AppResources.ReceiptNo];
+            receiptDateLabel.Text = receipt[AppResources.Date];
             agentCodeLabel.Text = Config.AgentCode;
-            descriptionLabel.Text = receipt[AppResources.Description].ToString();
+            descriptionLabel.Text = receipt[AppResources.Description];
             memberLabel.Text = member;
 
             ePermitLayout.IsVisible = true;
@@ -278,8 +278,7 @@ namespace ParkByAgent
                     {
                         // The exception text is replaced by a generic hint to check the printer,
                         // so the original message is not shown.
-                        var message = e.Message;
-                        message = string.Format(AppResources.MakeSurePrinterOn);
+                        var message = AppResources.MakeSurePrinterOn;
                         Device.BeginInvokeOnMainThread(() => DisplayAlert(AppResources.CouldNotConnectPrinter, message, "OK"));
                         return;
                     }

@@ -294,12 +294,7 @@ namespace ParkByAgent
                         await DisplayAlert(AppResources.GPSNotEnabled, AppResources.PleaseEnableGPS, "OK");
                     }
 
-                    var permissions =
-                        await CrossPermissions.Current.RequestPermissionsAsync(Permission.Location);
-                    if (permissions.ContainsKey(Permission.Location))
-                    {
-                        var status = permissions[Permission.Location];
-                    }
+                    await CrossPermissions.Current.RequestPermissionsAsync(Permission.Location);
                 }
 
                 if (!CrossGeolocator.Current.IsGeolocationEnabled)
@@ -325,9 +320,7 @@ namespace ParkByAgent
                     // in the TaskCanceledException handler, which closes the loader with no
                     // message.
                     locator.DesiredAccuracy = 120;
-                    var position =
-                        await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
-                    currentPosition = position;
+                    currentPosition = await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
                 }
 
                 var url = Config.UrlForAPI
@@ -371,10 +364,10 @@ namespace ParkByAgent
                         msg = AppResources.CannotDetectArea;
                     }
 
-                    await DisplayAlert("", msg + "", "OK");
+                    await DisplayAlert("", msg, "OK");
                 }
             }
-            catch (TaskCanceledException e)
+            catch (TaskCanceledException)
             {
                 UserDialogs.Instance.HideLoading();
             }

@@ -40,14 +40,14 @@ namespace ParkByAgent
 				UserDialogs.Instance.HideLoading();
 				var json = JsonConvert.DeserializeObject<JObject>(result);
 				// Only status "1" counts as success; any other value shows the server's msg text.
-				if (((JToken)json["status"]).ToString() == "1")
+				if (json["status"].ToString() == "1")
 				{
 					await DisplayAlert(AppResources.Done, AppResources.WeHadSentRecoveryEmail, "OK");
 					await Navigation.PopAsync();
 				}
 				else
 				{
-					await DisplayAlert("", ((JToken)json["msg"]).ToString(), "OK");
+					await DisplayAlert("", json["msg"].ToString(), "OK");
 				}
 
 			}

@@ -76,7 +76,7 @@ namespace ParkByAgent
                 {
                     // Keeps the local balance in step with the server after a paid summons, using
                     // the same credit amount checked above.
-                    Config.Balance -= Convert.ToInt32(totalCreditRequired);
+                    Config.Balance -= totalCreditRequired;
                     ShowReceipt(json["data"]);
                 }
                 else

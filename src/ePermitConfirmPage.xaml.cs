@@ -135,13 +135,13 @@ namespace ParkByAgent
                 UserDialogs.Instance.HideLoading();
 
                 // Only status "1" counts as success; any other value shows the server's msg.
-                if ((response["status"]).ToString() == "1")
+                if (response["status"].ToString() == "1")
                 {
                     ShowReceipt(response["data"]);
                 }
                 else
                 {
-                    await DisplayAlert("", (response["msg"]).ToString(), "OK");
+                    await DisplayAlert("", response["msg"].ToString(), "OK");
                 }
             }
             catch (Exception ex)

@@ -313,13 +313,7 @@ namespace ParkByAgent
                         await DisplayAlert(AppResources.GPSNotEnabled, AppResources.PleaseEnableGPS, "OK");
                     }
 
-                    var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Location });
-
-                    //Best practice to always check that the key exists
-                    if (results.ContainsKey(Permission.Location))
-                    {
-                        var result = results[Permission.Location];
-                    }
+                    await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Location });
                 }
 
                 if (!CrossGeolocator.Current.IsGeolocationEnabled)
@@ -340,8 +334,7 @@ namespace ParkByAgent
                 {
                     var locator = CrossGeolocator.Current;
                     locator.DesiredAccuracy = 120;
-                    var position = await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
-                    currentPosition = position;
+                    currentPosition = await locator.GetPositionAsync(TimeSpan.FromSeconds(14));
                 }
 
                 var jsonStr = await Config.UrlForAPI

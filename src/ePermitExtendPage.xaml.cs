@@ -79,7 +79,7 @@ namespace ParkByAgent
 
                 UserDialogs.Instance.HideLoading();
 
-                if ((response["status"]).ToString() == "1")
+                if (response["status"].ToString() == "1")
                 {
                     var items = JsonConvert.DeserializeObject<ObservableCollection<Permit>>(response["data"]["permits"].ToString());
 
@@ -109,7 +109,7 @@ namespace ParkByAgent
                 }
                 else
                 {
-                    string errorMessage = (response["msg"]).ToString();
+                    string errorMessage = response["msg"].ToString();
                     // Any server message containing "found", in any case, is replaced by the
                     // localized no-result text.
                     if (errorMessage.ToLower().Contains("found"))
