@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ParkByAgent.Tests
 {
-	// Issue 12: e-permits for a member (menu e-Permit: ePermitPage -> ePermitSelectVehiclePage ->
+	// E-permits for a member (menu e-Permit: ePermitPage -> ePermitSelectVehiclePage ->
 	// ePermitExtendPage / ePermitAddPage -> ePermitDetailsPage -> ePermitConfirmPage -> ReceiptPage).
 	public class EPermitTests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ParkByAgent.Tests
 {
-	// Issue 6: home page, menu navigation, settings and language.
+	// Home page, menu navigation, settings and language.
 	public class HomeSettingsTests
 	{
 		[Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ParkByAgent.Tests
 {
-	// Issue 5: sign in, keep the session, retrieve a password, sign out, the update check.
+	// Sign in, keep the session, retrieve a password, sign out, the update check.
 	public class LoginTests
 	{
 		[Fact]

@@ -1,4 +1,4 @@
-// Issue 9: the agent's profile (view, edit), credit and online top-up, top-up history and the
+// The agent's profile (view, edit), credit and online top-up, top-up history and the
 // change-password popup, driven from the Host's start against the API stand-in.
 using Host;
 using ParkByAgent.Translation;

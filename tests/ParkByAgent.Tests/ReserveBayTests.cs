@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ParkByAgent.Tests
 {
-	// Issue 13: apply for, extend and check a reserved bay (seed: member 1 aisyah, bays 8001 B12
+	// Apply for, extend and check a reserved bay (seed: member 1 aisyah, bays 8001 B12
 	// Specific/Active and 8002 M05 Any/Expired in MBSI; rates 21 Perniagaan 30000, 22 Kediaman 20000).
 	public class ReserveBayTests
 	{
