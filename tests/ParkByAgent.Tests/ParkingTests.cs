@@ -18,7 +18,7 @@ namespace ParkByAgent.Tests
 			app.Login();
 			app.Run("menu", "row menuListView 1");
 			app.Run("type vehicleNoText " + plate);
-			return app.Do("tap searchButon");
+			return app.Do("tap searchButton");
 		}
 
 		// A seed file for the API stand-in: seed.json with a change.
@@ -128,7 +128,7 @@ namespace ParkByAgent.Tests
 			{
 				// agent2 holds 300 credits: four hours (320) opens the top-up page, which is closed.
 				app.Login("agent2", "secret2");
-				app.Run("answer OK", "menu", "row menuListView 1", "type vehicleNoText WXY1234", "tap searchButon", "tap skipButton", "row profileListView 0", "tap durationRow", "time durationPickerAndroid 04:00", "tap payButton");
+				app.Run("answer OK", "menu", "row menuListView 1", "type vehicleNoText WXY1234", "tap searchButton", "tap skipButton", "row profileListView 0", "tap durationRow", "time durationPickerAndroid 04:00", "tap payButton");
 				Assert.Contains("TopupPage (modal)", app.Do("answer " + AppResources.Topup));
 				app.Run("back", "tap durationRow");
 				var screen = app.Do("time durationPickerAndroid 01:00");
@@ -152,7 +152,7 @@ namespace ParkByAgent.Tests
 				app.Login();
 				var screen = app.Run("menu", "row menuListView 1");
 				Assert.Contains("ALERT \"" + AppResources.GPSNotEnabled + "\"", screen);
-				app.Run("answer OK", "type vehicleNoText WXY1234", "tap searchButon", "tap skipButton");
+				app.Run("answer OK", "type vehicleNoText WXY1234", "tap searchButton", "tap skipButton");
 				screen = app.Do("tap skipButton");
 				Assert.Contains("PayParkingDetailsPage", screen);
 				Assert.Contains("ALERT \"" + AppResources.GPSNotEnabled + "\" \"" + AppResources.PleaseEnableGPS + "\"", screen);
@@ -172,7 +172,7 @@ namespace ParkByAgent.Tests
 				Assert.Contains("ALERT \"\" \"" + AppResources.VehicleNumberRequired + "\"", screen);
 
 				app.Run("answer OK", "type vehicleNoText  bkl-8 8 ");
-				screen = app.Do("tap searchButon");
+				screen = app.Do("tap searchButton");
 				Assert.Contains("vehicleNoLabel: Label \"BKL88\"", screen);
 				Assert.Contains(AppResources.NoResultFound, screen);
 				screen = app.Do("tap skipButton");

@@ -14,7 +14,7 @@ namespace ParkByAgent.Tests
 		// Pays 30 minutes of parking for WXY1234 near Jalan Melati (council MBSI); returns the receipt.
 		static string PayParking(AppDriver app)
 		{
-			return app.Run("menu", "row menuListView 1", "type vehicleNoText wxy 1234", "tap searchButon", "tap skipButton",
+			return app.Run("menu", "row menuListView 1", "type vehicleNoText wxy 1234", "tap searchButton", "tap skipButton",
 				"row profileListView 0", "tap payButton", "tap confirmButton");
 		}
 
