@@ -60,14 +60,14 @@ namespace ParkByAgent
 			// The credentials go in the body of a POST, so no URL log records the password.
 			var loginUrl = Config.UrlForAPI.AppendPathSegment("login");
 			var loginData = new
-													   {
-														   username = username,
-														   password = password,
-														   deviceUniqueId = device.Id.ToString(),
-														   deviceToken = "123",
-														   devicePlatform = Device.OS.ToString(),
-														   lang = Helper.GetCountryCode()
-													   };
+			{
+				username = username,
+				password = password,
+				deviceUniqueId = device.Id.ToString(),
+				deviceToken = "123",
+				devicePlatform = Device.OS.ToString(),
+				lang = Helper.GetCountryCode()
+			};
 
 			try
 			{
