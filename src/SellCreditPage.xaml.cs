@@ -159,7 +159,7 @@ namespace ParkByAgent
             };
 
                 // The agent's local balance is reduced by the credit the server reports, not by
-                // amount * 100, so it matches the printed receipt.
+                // amount * CONVERSION_RATE, so it matches the printed receipt.
                 var creditUsed = Convert.ToInt32(data["credit"].ToString());
                 Config.Balance = Config.Balance - creditUsed;
 
